@@ -1,0 +1,8 @@
+namespace NorneTia.Model.Api;
+
+/// <summary>
+/// Carries only the inherited status code and declares no body.
+/// </summary>
+public class ResponsePostRuntimeMonitoringUsageLog : ApiResponse
+{
+}
