@@ -338,6 +338,17 @@ namespace Service
         {
             try
             {
+                // サービスに依存するユーザープロセスを終了する。再起動 (clearSessions = false) では
+                // エージェントを残し、サービス再開後にエージェントがコンソールを起動し直す
+                var names = clearSessions ? new[] { ProcessName.Console, ProcessName.Agent } : new[] { ProcessName.Console };
+                foreach (var process in names.SelectMany(Process.GetProcessesByName))
+                {
+                    using (process)
+                    {
+                        process.Kill();
+                        process.WaitForExit(5000);
+                    }
+                }
             }
             catch (Exception ex)
             {

@@ -1,7 +1,5 @@
 using NorneTia.Model.Command;
 using NorneTia.Model.Entity;
-using NorneTia.Util;
-using NorneTia.Util.Extension;
 using Newtonsoft.Json;
 using System.IO;
 using System.IO.Pipes;

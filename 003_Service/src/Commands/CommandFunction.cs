@@ -43,7 +43,7 @@ namespace Service.Commands
                 }
                 else
                 {
-                    response.CommandStatusAssembler(CommandStatus.SystemRuntimeAgent);
+                    response.CommandStatusAssembler(CommandStatus.PribedexNotFound);
                     return response;
                 }
                 if (ProcessUtil.Exist(ProcessName.Console))
@@ -52,7 +52,7 @@ namespace Service.Commands
                 }
                 else
                 {
-                    response.CommandStatusAssembler(CommandStatus.SystemRuntimeAgent);
+                    response.CommandStatusAssembler(CommandStatus.PribedexNotFound);
                     return response;
                 }
                 var version = Assembly.GetExecutingAssembly().GetName().Version ?? new Version();
@@ -63,17 +63,17 @@ namespace Service.Commands
                     var requiredVersion = ParseUtil.StrToVersion(request.RequiredVersion);
                     if (version.CompareTo(requiredVersion) < 0)
                     {
-                        response.CommandStatusAssembler(CommandStatus.InvalidRuntimeRequiredVersion);
+                        response.CommandStatusAssembler(CommandStatus.PribedexCompatibilityError);
                         return response;
                     }
                 }
 
-                response.CommandStatusAssembler(CommandStatus.Success);
+                response.CommandStatusAssembler(CommandStatus.Succeed);
             }
             catch (Exception e)
             {
                 SystemLog.WriteError(e);
-                response.CommandStatusAssembler(CommandStatus.Error);
+                response.CommandStatusAssembler(CommandStatus.Failed);
             }
             return response;
         }
@@ -89,7 +89,7 @@ namespace Service.Commands
                 {
                     if (string.IsNullOrEmpty(request.DeveloperKey) || request.DeveloperKey.Length > 50)
                     {
-                        response.CommandStatusAssembler(CommandStatus.InvalidDeveloperKey);
+                        response.CommandStatusAssembler(CommandStatus.DeveloperKeyLimitError);
                         return response;
                     }
                 }
@@ -97,7 +97,7 @@ namespace Service.Commands
                 {
                     if (string.IsNullOrEmpty(request.ApplicationId))
                     {
-                        response.CommandStatusAssembler(CommandStatus.InvalidApplicationId);
+                        response.CommandStatusAssembler(CommandStatus.ApplicationIdLimitError);
                         return response;
                     }
 
@@ -106,13 +106,13 @@ namespace Service.Commands
                         var appId = int.Parse(request.ApplicationId);
                         if (appId <= 0)
                         {
-                            response.CommandStatusAssembler(CommandStatus.InvalidApplicationId);
+                            response.CommandStatusAssembler(CommandStatus.ApplicationIdLimitError);
                             return response;
                         }
                     }
                     catch
                     {
-                        response.CommandStatusAssembler(CommandStatus.InvalidApplicationId);
+                        response.CommandStatusAssembler(CommandStatus.ApplicationIdLimitError);
                         return response;
                     }
                 }
@@ -120,13 +120,13 @@ namespace Service.Commands
                 {
                     if (string.IsNullOrEmpty(request.Email) ||request.Email.Length > 256)
                     {
-                        response.CommandStatusAssembler(CommandStatus.InvalidEmail);
+                        response.CommandStatusAssembler(CommandStatus.EmailAddressLimitError);
                         return response;
                     }
 
                     if (!Regex.IsMatch(request.Email, @"\A.+@.+\z", RegexOptions.IgnoreCase))
                     {
-                        response.CommandStatusAssembler(CommandStatus.InvalidEmailFormat);
+                        response.CommandStatusAssembler(CommandStatus.EmailAddressFormatError);
                         return response;
                     }
                 }
@@ -134,7 +134,7 @@ namespace Service.Commands
                 {
                     if (string.IsNullOrEmpty(request.Password) || request.Password.Length > 256)
                     {
-                        response.CommandStatusAssembler(CommandStatus.InvalidPassword);
+                        response.CommandStatusAssembler(CommandStatus.PasswordLimitError);
                         return response;
                     }
                 }
@@ -142,7 +142,7 @@ namespace Service.Commands
                 {
                     if (request.ProcessName.Length > 256)
                     {
-                        response.CommandStatusAssembler(CommandStatus.InvalidProcessName);
+                        response.CommandStatusAssembler(CommandStatus.ProcessNameLimitError);
                         return response;
                     }
                 }
@@ -150,7 +150,7 @@ namespace Service.Commands
                 {
                     if (DateTimeOffset.TryParseExact(request.BorrowTermDate, "yyyy-MM-ddTHH:mm:ssZ", null, System.Globalization.DateTimeStyles.AssumeLocal, out _) == false)
                     {
-                        response.CommandStatusAssembler(CommandStatus.InvalidTermDate);
+                        response.CommandStatusAssembler(CommandStatus.BorrowTermDateLimitError);
                         return response;
                     }
                 }
@@ -158,23 +158,23 @@ namespace Service.Commands
                 {
                     if (string.IsNullOrEmpty(request.ServerUrl) || request.ServerUrl.Length > 2048)
                     {
-                        response.CommandStatusAssembler(CommandStatus.InvalidServerUrl);
+                        response.CommandStatusAssembler(CommandStatus.ServerUrlLimitError);
                         return response;
                     }
 
                     if (!Regex.IsMatch(request.ServerUrl, @"^s?https?://[-_.!~*'()a-zA-Z0-9;/?:@&=+$,%#]+$")) 
                     {
-                        response.CommandStatusAssembler(CommandStatus.InvalidServerUrlFormat);
+                        response.CommandStatusAssembler(CommandStatus.ServerUrlFormatError);
                         return response;
                     }
                 }
 
-                response.CommandStatusAssembler(CommandStatus.Success);
+                response.CommandStatusAssembler(CommandStatus.Succeed);
             }
             catch (Exception e)
             {
                 SystemLog.WriteError(e);
-                response.CommandStatusAssembler(CommandStatus.SystemError);
+                response.CommandStatusAssembler(CommandStatus.Failed);
             }
             return response;
         }
@@ -196,7 +196,7 @@ namespace Service.Commands
                 }
                 if (!NetworkUtil.IsInternetAvailable())
                 {
-                    response.CommandStatusAssembler(CommandStatus.ApiDisconnected);
+                    response.CommandStatusAssembler(CommandStatus.NoNetworkConnection);
                     return response;
                 }
 
@@ -215,17 +215,17 @@ namespace Service.Commands
 
                 if (status == HttpStatusCode.OK)
                 {
-                    response.CommandStatusAssembler(CommandStatus.Success);
+                    response.CommandStatusAssembler(CommandStatus.Succeed);
                 }
                 else
                 {
-                    response.CommandStatusAssembler(CommandStatus.ApiNotResponding);
+                    response.CommandStatusAssembler(CommandStatus.ApiConnectionError);
                 }
             }
             catch (Exception e)
             {
                 SystemLog.WriteError(e);
-                response.CommandStatusAssembler(CommandStatus.Error);
+                response.CommandStatusAssembler(CommandStatus.Failed);
             }
             return response;
         }
@@ -266,19 +266,19 @@ namespace Service.Commands
                 var sessionByMail = SessionService.FindSessionByServerUrlAndEmailAndDeviceKey(request.ServerUrl, request.Email, request.DeviceKey);
                 if (sessionByMail != null && CommandUtil.RefreshAccessToken(sessionByMail))
                 {
-                    response.CommandStatusAssembler(CommandStatus.Success);
+                    response.CommandStatusAssembler(CommandStatus.Succeed);
                     response.Session = sessionByMail;
                     return response;
                 }
 
                 // 認証処理をして、成功した場合セッションを返す
                 var commandStatus = CommandUtil.Authentication(request.Email, request.Password, request.ServerUrl, request.DeviceKey, out var session);
-                if (commandStatus == CommandStatus.Success)
+                if (commandStatus == CommandStatus.Succeed)
                 {
                     if (session == null)
                     {
                         SystemLog.WriteError("Session is null");
-                        response.CommandStatusAssembler(CommandStatus.Error);
+                        response.CommandStatusAssembler(CommandStatus.Failed);
                         return response;
                     }
 
@@ -292,7 +292,7 @@ namespace Service.Commands
             catch (Exception e)
             {
                 SystemLog.WriteError(e);
-                response.CommandStatusAssembler(CommandStatus.Error);
+                response.CommandStatusAssembler(CommandStatus.Failed);
             }
             return response;
         }
@@ -365,7 +365,7 @@ namespace Service.Commands
 
                 var args = ToArgument(tmp.ToArray());
 
-                response.CommandStatusAssembler(CommandStatus.Success);
+                response.CommandStatusAssembler(CommandStatus.Succeed);
                 response.Key = key;
                 response.Process = process;
                 response.Args = args;
@@ -373,7 +373,7 @@ namespace Service.Commands
             catch (Exception e)
             {
                 SystemLog.WriteError(e);
-                response.CommandStatusAssembler(CommandStatus.Error);
+                response.CommandStatusAssembler(CommandStatus.Failed);
             }
             return response;
         }
@@ -411,7 +411,7 @@ namespace Service.Commands
                             {
                                 // ライセンスを戻す履歴を残すために、品目レベルで処理完了フラグを立てる
                                 license.IsLicenseReturnCompleted = true;
-                                CommandUtil.EndLicense(tempSession, license, LicenseTokenStatusValue.Returned);
+                                CommandUtil.EndLicense(tempSession, license, LicenseTokenStatusValue.Returned, false);
                             }
                             else 
                             {
@@ -435,17 +435,17 @@ namespace Service.Commands
                 }
                 if (SessionService.FindSessionsByServerUrl(request.ServerUrl).Count == 0)
                 {
-                    response.CommandStatusAssembler(CommandStatus.Success);
+                    response.CommandStatusAssembler(CommandStatus.Succeed);
                 }
                 else
                 {
-                    response.CommandStatusAssembler(CommandStatus.Error);
+                    response.CommandStatusAssembler(CommandStatus.Failed);
                 }
             }
             catch (Exception e)
             {
                 SystemLog.WriteError(e);
-                response.CommandStatusAssembler(CommandStatus.Error);
+                response.CommandStatusAssembler(CommandStatus.Failed);
             }
             return response;
         }
@@ -466,25 +466,25 @@ namespace Service.Commands
 
                 if (session == null)
                 {
-                    response.CommandStatusAssembler(CommandStatus.NoAuthenticated);
+                    response.CommandStatusAssembler(CommandStatus.AccountNotFound);
                     return response;
                 }
 
                 if (CommandUtil.RefreshAccessToken(session))
                 {
-                    response.CommandStatusAssembler(CommandStatus.Success);
+                    response.CommandStatusAssembler(CommandStatus.Succeed);
                     response.Session = session;
                 }
                 else
                 {
-                    response.CommandStatusAssembler(CommandStatus.Error);
+                    response.CommandStatusAssembler(CommandStatus.Failed);
                 }
 
             }
             catch (Exception e)
             {
                 SystemLog.WriteError(e);
-                response.CommandStatusAssembler(CommandStatus.Error);
+                response.CommandStatusAssembler(CommandStatus.Failed);
             }
             return response;
         }
@@ -525,12 +525,12 @@ namespace Service.Commands
 
                 if (session == null)
                 {
-                    response.CommandStatusAssembler(CommandStatus.NoAuthenticated);
+                    response.CommandStatusAssembler(CommandStatus.AccountNotFound);
                     return response;
                 }
 
                 var commandStatus = CommandUtil.Authorization(session, request.ApplicationId, request.DeveloperKey, request.LicenseType, request.ServerUrl, request.AutoLogoutOnExit, request.ProcessName, request.DeviceKey, true, out var licenseIndex);
-                if (commandStatus == CommandStatus.Success)
+                if (commandStatus == CommandStatus.Succeed)
                 {
                     response.CommandStatusAssembler(commandStatus);
                     response.Session = session;
@@ -547,7 +547,7 @@ namespace Service.Commands
             catch (Exception e)
             {
                 SystemLog.WriteError(e);
-                response.CommandStatusAssembler(CommandStatus.Error);
+                response.CommandStatusAssembler(CommandStatus.Failed);
             }
             return response;
         }
@@ -581,7 +581,7 @@ namespace Service.Commands
                     {
                         if (getResponse.Body?.IsAvailable == false)
                         {
-                            response.CommandStatusAssembler(CommandStatus.Success);
+                            response.CommandStatusAssembler(CommandStatus.Succeed);
                         }
                     }
                 }
@@ -590,17 +590,17 @@ namespace Service.Commands
                 {
                     license.IsLicenseReturnCompleted = true;
                     CommandUtil.EndLicense(session, license, LicenseTokenStatusValue.Returned, true);
-                    response.CommandStatusAssembler(CommandStatus.Success);
+                    response.CommandStatusAssembler(CommandStatus.Succeed);
                 }
                 else
                 {
-                    response.CommandStatusAssembler(CommandStatus.Error);
+                    response.CommandStatusAssembler(CommandStatus.Failed);
                 }
             }
             catch (Exception e)
             {
                 SystemLog.WriteError(e);
-                response.CommandStatusAssembler(CommandStatus.Error);
+                response.CommandStatusAssembler(CommandStatus.Failed);
             }
             return response;
         }
@@ -633,13 +633,13 @@ namespace Service.Commands
                 var app = license.Applications.Find(a => a.ApplicationId == request.ApplicationId);
                 if (app == null)
                 {
-                    response.CommandStatusAssembler(CommandStatus.Error);
+                    response.CommandStatusAssembler(CommandStatus.Failed);
                     return response;
                 }
 
                 if (app.IsUsing)
                 {
-                    CommandUtil.EndApplication(session, license, app);
+                    CommandUtil.EndApplication(session, license, app, true);
                 }
 
                 if (license.Applications.Exists(a => a.IsUsing) == false)
@@ -651,7 +651,7 @@ namespace Service.Commands
                         {
                             if (getResponse.Body?.IsAvailable == false)
                             {
-                                response.CommandStatusAssembler(CommandStatus.Success);
+                                response.CommandStatusAssembler(CommandStatus.Succeed);
                             }
                         }
                     }
@@ -662,22 +662,22 @@ namespace Service.Commands
                     {
                         license.IsLicenseReturnCompleted = true;
                         CommandUtil.EndLicense(session, license, LicenseTokenStatusValue.Returned, true);
-                        response.CommandStatusAssembler(CommandStatus.Success);
+                        response.CommandStatusAssembler(CommandStatus.Succeed);
                     }
                     else
                     {
-                        response.CommandStatusAssembler(CommandStatus.Error);
+                        response.CommandStatusAssembler(CommandStatus.Failed);
                     }
                 }
                 else
                 {
-                    response.CommandStatusAssembler(CommandStatus.Success);
+                    response.CommandStatusAssembler(CommandStatus.Succeed);
                 }
             }
             catch (Exception e)
             {
                 SystemLog.WriteError(e);
-                response.CommandStatusAssembler(CommandStatus.Error);
+                response.CommandStatusAssembler(CommandStatus.Failed);
             }
             return response;
         }
@@ -722,7 +722,7 @@ namespace Service.Commands
 
                             response.Session = session;
                             response.LicenseIndex = licenseIndex;
-                            response.CommandStatusAssembler(CommandStatus.Success);
+                            response.CommandStatusAssembler(CommandStatus.Succeed);
 
                             CommandUtil.ShowBalloon(request.DeveloperKey, request.ApplicationId);
 
@@ -740,7 +740,7 @@ namespace Service.Commands
                             }
 
                             var commandStatusAuth = CommandUtil.Authorization(session, request.ApplicationId, request.DeveloperKey, TokenType.Network, session.ServerUrl, request.AutoLogoutOnExit, request.ProcessName, session.DeviceKey, false, out var authLicenseIndex);
-                            if (commandStatusAuth == CommandStatus.Success)
+                            if (commandStatusAuth == CommandStatus.Succeed)
                             {
                                 response.CommandStatusAssembler(commandStatusAuth);
                                 response.Session = session;
@@ -781,7 +781,7 @@ namespace Service.Commands
 
                         response.Session = session;
                         response.LicenseIndex = licenseIndex;
-                        response.CommandStatusAssembler(CommandStatus.Success);
+                        response.CommandStatusAssembler(CommandStatus.Succeed);
 
                         CommandUtil.ShowBalloon(request.DeveloperKey, request.ApplicationId);
 
@@ -811,7 +811,7 @@ namespace Service.Commands
 
                         response.Session = session;
                         response.LicenseIndex = licenseIndex;
-                        response.CommandStatusAssembler(CommandStatus.Success);
+                        response.CommandStatusAssembler(CommandStatus.Succeed);
 
                         CommandUtil.ShowBalloon(request.DeveloperKey, request.ApplicationId);
 
@@ -841,7 +841,7 @@ namespace Service.Commands
 
                         response.Session = session;
                         response.LicenseIndex = licenseIndex;
-                        response.CommandStatusAssembler(CommandStatus.Success);
+                        response.CommandStatusAssembler(CommandStatus.Succeed);
 
                         CommandUtil.ShowBalloon(request.DeveloperKey, request.ApplicationId);
 
@@ -856,7 +856,7 @@ namespace Service.Commands
                 SystemLog.WriteError(e);
             }
 
-            response.CommandStatusAssembler(CommandStatus.NoAuthenticated);
+            response.CommandStatusAssembler(CommandStatus.AccountNotFound);
             return response;
         }
 
@@ -906,7 +906,7 @@ namespace Service.Commands
                 if (session == null)
                 {
                     var commandStatus = CommandUtil.Authentication(request.Email, request.Password, request.ServerUrl, request.DeviceKey, out session);
-                    if (commandStatus != CommandStatus.Success)
+                    if (commandStatus != CommandStatus.Succeed)
                     {
                         response.CommandStatusAssembler(commandStatus);
                         return response;
@@ -915,13 +915,13 @@ namespace Service.Commands
                     if (session == null)
                     {
                         SystemLog.WriteError("Session is empty and failed authentication");
-                        response.CommandStatusAssembler(CommandStatus.Error);
+                        response.CommandStatusAssembler(CommandStatus.Failed);
                         return response;
                     }
                 }
 
                 var commandStatus2 = CommandUtil.Authorization(session, request.ApplicationId, request.DeveloperKey, request.LicenseType, request.ServerUrl, request.AutoLogoutOnExit, request.ProcessName, request.DeviceKey, true, out var licenseIndex);
-                if (commandStatus2 == CommandStatus.Success)
+                if (commandStatus2 == CommandStatus.Succeed)
                 {
                     response.CommandStatusAssembler(commandStatus2);
                     response.Session = session;
@@ -936,7 +936,7 @@ namespace Service.Commands
             catch (Exception e)
             {
                 SystemLog.WriteError(e);
-                response.CommandStatusAssembler(CommandStatus.Error);
+                response.CommandStatusAssembler(CommandStatus.Failed);
             }
             return response;
         }
@@ -1029,12 +1029,12 @@ namespace Service.Commands
                 response.Process = process;
                 response.Args = args;
 
-                response.CommandStatusAssembler(CommandStatus.Success);
+                response.CommandStatusAssembler(CommandStatus.Succeed);
             }
             catch (Exception e)
             {
                 SystemLog.WriteError(e);
-                response.CommandStatusAssembler(CommandStatus.Error);
+                response.CommandStatusAssembler(CommandStatus.Failed);
             }
             return response;
         }
@@ -1090,12 +1090,12 @@ namespace Service.Commands
                 }
 
                 response.Content = json;
-                response.CommandStatusAssembler(CommandStatus.Success);
+                response.CommandStatusAssembler(CommandStatus.Succeed);
             }
             catch (Exception e)
             {
                 SystemLog.WriteError(e);
-                response.CommandStatusAssembler(CommandStatus.Error);
+                response.CommandStatusAssembler(CommandStatus.Failed);
             }
             return response;
         }
@@ -1134,20 +1134,20 @@ namespace Service.Commands
                     if (activationApps == null)
                     {
                         SystemLog.WriteError("ApplicationId error");
-                        response.CommandStatusAssembler(CommandStatus.Error);
+                        response.CommandStatusAssembler(CommandStatus.Failed);
                         return response;
                     }
                       
                     if (string.IsNullOrEmpty(request.DeveloperKey) || !activationApps.DeveloperKey.Equals(request.DeveloperKey))
                     {
                         SystemLog.WriteError("DeveloperKey error");
-                        response.CommandStatusAssembler(CommandStatus.Error);
+                        response.CommandStatusAssembler(CommandStatus.Failed);
                         return response;
                     }
                     if (DateTimeUtil.LessEqual(activation.License.LicenseEndAt, DateTimeUtil.UtcNow()))
                     {
                         SystemLog.WriteError("LicenseEndAt error");
-                        response.CommandStatusAssembler(CommandStatus.Error);
+                        response.CommandStatusAssembler(CommandStatus.Failed);
                         return response;
                     }
 
@@ -1180,19 +1180,19 @@ namespace Service.Commands
                     if (!activation.DeviceKey.Equals(request.DeviceKey))
                     {
                         SystemLog.WriteError("DeviceKey error");
-                        response.CommandStatusAssembler(CommandStatus.Error);
+                        response.CommandStatusAssembler(CommandStatus.Failed);
                         return response;
                     }
                     if (activation.License.Applications.Find(a => a.ApplicationId.Equals(request.ApplicationId)) == null)
                     {
                         SystemLog.WriteError("ApplicationId error");
-                        response.CommandStatusAssembler(CommandStatus.Error);
+                        response.CommandStatusAssembler(CommandStatus.Failed);
                         return response;
                     }
                     if (SessionRegistry.ExistImported(activation.License.LicenseToken))
                     {
                         SystemLog.WriteError("Imported");
-                        response.CommandStatusAssembler(CommandStatus.ActivationFileImported);
+                        response.CommandStatusAssembler(CommandStatus.UsedActivationFile);
                         return response;
                     }
 
@@ -1208,7 +1208,7 @@ namespace Service.Commands
                                 activation.License.BorrowEndAt = actuallyEndAt;
                             }
                         }
-                        if (status != CommandStatus.Success)
+                        if (status != CommandStatus.Succeed)
                         {
                             ReturnedLicenseHistoryFile.CreateFile(activation.Type, activation.License.LicenseTokenType, activation.License.LicenseToken, activation.License.LicenseName);
                             if (NetworkUtil.IsInternetAvailable() && AgentClient.DeleteRuntimeLicenseToken(activation.License.LicenseToken, activation.ServerUrl).StatusCode == HttpStatusCode.NoContent)
@@ -1291,12 +1291,12 @@ namespace Service.Commands
                     }
                 }
 
-                CommandUtil.StartLicense(session, activation.License);
+                CommandUtil.StartLicense(session, activation.License, false);
                 foreach (var app in activation.License.Applications)
                 {
                     if (app.ApplicationId.Equals(request.ApplicationId))
                     {
-                        CommandUtil.StartApplication(session, activation.License, app, request.AutoLogoutOnExit, request.ProcessName);
+                        CommandUtil.StartApplication(session, activation.License, app, request.AutoLogoutOnExit, request.ProcessName, false);
                     }
                 }
                 SessionService.SetSession(session);
@@ -1316,12 +1316,12 @@ namespace Service.Commands
 
                 response.Session = session;
                 response.LicenseIndex = session.Licenses.IndexOf(licenseByToken);
-                response.CommandStatusAssembler(CommandStatus.Success);
+                response.CommandStatusAssembler(CommandStatus.Succeed);
             }
             catch (Exception e)
             {
                 SystemLog.WriteError(e);
-                response.CommandStatusAssembler(CommandStatus.Error);
+                response.CommandStatusAssembler(CommandStatus.Failed);
             }
             return response;
         }
@@ -1352,7 +1352,7 @@ namespace Service.Commands
                             }
 
                             response.Content = deactivationJson;
-                            response.CommandStatusAssembler(CommandStatus.Success);
+                            response.CommandStatusAssembler(CommandStatus.Succeed);
                             return response;
                         }
                     }
@@ -1365,7 +1365,7 @@ namespace Service.Commands
 
                 if (!license.IsAuthorized && license.IsLicenseReturnCompleted)
                 {
-                    response.CommandStatusAssembler(CommandStatus.Success);
+                    response.CommandStatusAssembler(CommandStatus.Succeed);
                 }
 
                 var json = ParseUtil.ObjectToJson(new Deactivation() { LicenseToken = license.LicenseToken });
@@ -1376,14 +1376,14 @@ namespace Service.Commands
 
                 response.Content = json;
                 ReturnedLicenseHistoryFile.CreateFile(session, license);
-                CommandUtil.EndLicense(session, license, LicenseTokenStatusValue.Exported);
+                CommandUtil.EndLicense(session, license, LicenseTokenStatusValue.Exported, true);
 
-                response.CommandStatusAssembler(CommandStatus.Success);
+                response.CommandStatusAssembler(CommandStatus.Succeed);
             }
             catch (Exception e)
             {
                 SystemLog.WriteError(e);
-                response.CommandStatusAssembler(CommandStatus.Error);
+                response.CommandStatusAssembler(CommandStatus.Failed);
             }
             return response;
         }
@@ -1405,7 +1405,7 @@ namespace Service.Commands
                 }
 
                 var status = CommandUtil.ValidateTrial(request.ApplicationId, request.Content, out var trial);
-                if (status != CommandStatus.Success)
+                if (status != CommandStatus.Succeed)
                 {
                     response.CommandStatusAssembler(status);
                     return response;
@@ -1418,12 +1418,12 @@ namespace Service.Commands
                 response.TermUnit = trial.TrialTermUnit;
                 response.LicenseStartAt = trial.License.LicenseStartAt;
                 response.LicenseEndAt = trial.License.LicenseEndAt;
-                response.CommandStatusAssembler(CommandStatus.Success);
+                response.CommandStatusAssembler(CommandStatus.Succeed);
             }
             catch (Exception e)
             {
                 SystemLog.WriteError(e);
-                response.CommandStatusAssembler(CommandStatus.Error);
+                response.CommandStatusAssembler(CommandStatus.Failed);
             }
             return response;
         }
@@ -1445,7 +1445,7 @@ namespace Service.Commands
                 }
 
                 var status = CommandUtil.ValidateTrial(request.ApplicationId, request.Content, out var trial);
-                if (status != CommandStatus.Success)
+                if (status != CommandStatus.Succeed)
                 {
                     response.CommandStatusAssembler(status);
                     return response;
@@ -1487,12 +1487,12 @@ namespace Service.Commands
                     }
                 }
 
-                CommandUtil.StartLicense(session, trial.License);
+                CommandUtil.StartLicense(session, trial.License, false);
                 foreach (var app in trial.License.Applications)
                 {
                     if (app.ApplicationId.Equals(request.ApplicationId))
                     {
-                        CommandUtil.StartApplication(session, trial.License, app, request.AutoLogoutOnExit, request.ProcessName);
+                        CommandUtil.StartApplication(session, trial.License, app, request.AutoLogoutOnExit, request.ProcessName, false);
                     }
                 }
                 SessionService.SetSession(session);
@@ -1513,12 +1513,12 @@ namespace Service.Commands
 
                 response.Session = session;
                 response.LicenseIndex = session.Licenses.IndexOf(trial.License);
-                response.CommandStatusAssembler(CommandStatus.Success);
+                response.CommandStatusAssembler(CommandStatus.Succeed);
             }
             catch (Exception e)
             {
                 SystemLog.WriteError(e);
-                response.CommandStatusAssembler(CommandStatus.Error);
+                response.CommandStatusAssembler(CommandStatus.Failed);
             }
             return response;
         }
@@ -1551,7 +1551,7 @@ namespace Service.Commands
                     }
                     if (status.CompareNoCase(LicenseTokenStatusValue.Expired))
                     {
-                        response.CommandStatusAssembler(CommandStatus.LicenseEndAtExpired);
+                        response.CommandStatusAssembler(CommandStatus.LicenseExpired);
                         return response;
                     }
                     if (status.CompareNoCase(LicenseTokenStatusValue.Invalidate))
@@ -1561,21 +1561,21 @@ namespace Service.Commands
                     }
                     if (status.CompareNoCase(LicenseTokenStatusValue.Disconnection))
                     {
-                        response.CommandStatusAssembler(CommandStatus.ApiDisconnected);
+                        response.CommandStatusAssembler(CommandStatus.NoNetworkConnection);
                         return response;
                     }
                     if (status.CompareNoCase(LicenseTokenStatusValue.NotResponding))
                     {
-                        response.CommandStatusAssembler(CommandStatus.ApiNotResponding);
+                        response.CommandStatusAssembler(CommandStatus.ApiConnectionError);
                         return response;
                     }
                     if (status.CompareNoCase(LicenseTokenStatusValue.None))
                     {
-                        response.CommandStatusAssembler(CommandStatus.UnsupportedLicenseToken);
+                        response.CommandStatusAssembler(CommandStatus.LicenseError);
                         return response;
                     }
 
-                    response.CommandStatusAssembler(CommandStatus.Error);
+                    response.CommandStatusAssembler(CommandStatus.Failed);
                     return response;
                 }
 
@@ -1583,7 +1583,7 @@ namespace Service.Commands
 
                 if (license.IsAuthorized)
                 {
-                    response.CommandStatusAssembler(CommandStatus.Success);
+                    response.CommandStatusAssembler(CommandStatus.Succeed);
                     return response;
                 }
 
@@ -1599,7 +1599,7 @@ namespace Service.Commands
                 }
                 if (license.LicenseTokenStatus.CompareNoCase(LicenseTokenStatusValue.Expired))
                 {
-                    response.CommandStatusAssembler(CommandStatus.LicenseEndAtExpired);
+                    response.CommandStatusAssembler(CommandStatus.LicenseExpired);
                     return response;
                 }
                 if (license.LicenseTokenStatus.CompareNoCase(LicenseTokenStatusValue.Invalidate))
@@ -1609,27 +1609,27 @@ namespace Service.Commands
                 }
                 if (license.LicenseTokenStatus.CompareNoCase(LicenseTokenStatusValue.Disconnection))
                 {
-                    response.CommandStatusAssembler(CommandStatus.ApiDisconnected);
+                    response.CommandStatusAssembler(CommandStatus.NoNetworkConnection);
                     return response;
                 }
                 if (license.LicenseTokenStatus.CompareNoCase(LicenseTokenStatusValue.NotResponding))
                 {
-                    response.CommandStatusAssembler(CommandStatus.ApiNotResponding);
+                    response.CommandStatusAssembler(CommandStatus.ApiConnectionError);
                     return response;
                 }
                 if (license.LicenseTokenStatus.CompareNoCase(LicenseTokenStatusValue.None))
                 {
-                    response.CommandStatusAssembler(CommandStatus.UnsupportedLicenseToken);
+                    response.CommandStatusAssembler(CommandStatus.LicenseError);
                     return response;
                 }
 
-                response.CommandStatusAssembler(CommandStatus.Error);
+                response.CommandStatusAssembler(CommandStatus.Failed);
                 return response;
             }
             catch (Exception e)
             {
                 SystemLog.WriteError(e);
-                response.CommandStatusAssembler(CommandStatus.Error);
+                response.CommandStatusAssembler(CommandStatus.Failed);
             }
             return response;
         }
@@ -1657,7 +1657,7 @@ namespace Service.Commands
                                     SessionService.SetSession(sessionByServerUrl);
                                 }
 
-                                response.CommandStatusAssembler(CommandStatus.Success);
+                                response.CommandStatusAssembler(CommandStatus.Succeed);
                                 return response;
                             }
                         }
@@ -1699,7 +1699,7 @@ namespace Service.Commands
 
                                 CommandUtil.StartApplication(session, license, app, app.AutoLogoutOnExit, app.ProcessName, true);
 
-                                response.CommandStatusAssembler(CommandStatus.Success);
+                                response.CommandStatusAssembler(CommandStatus.Succeed);
                                 return response;
                             }
                             else
@@ -1718,19 +1718,19 @@ namespace Service.Commands
 
                                 CommandUtil.StartApplication(session, license, app, app.AutoLogoutOnExit, app.ProcessName, true);
 
-                                response.CommandStatusAssembler(CommandStatus.Success);
+                                response.CommandStatusAssembler(CommandStatus.Succeed);
                                 return response;
                             }
                         }
                     }
                 }
 
-                response.CommandStatusAssembler(CommandStatus.Error);
+                response.CommandStatusAssembler(CommandStatus.Failed);
             }
             catch (Exception e)
             {
                 SystemLog.WriteError(e);
-                response.CommandStatusAssembler(CommandStatus.Error);
+                response.CommandStatusAssembler(CommandStatus.Failed);
             }
             return response;
         }
@@ -1751,19 +1751,19 @@ namespace Service.Commands
 
                 if (session == null)
                 {
-                    response.CommandStatusAssembler(CommandStatus.Error);
+                    response.CommandStatusAssembler(CommandStatus.Failed);
                     return response;
                 }
                 if (!session.User.BuyerRole.CompareNoCase("admin") && !session.User.BuyerRole.CompareNoCase("borrow"))
                 {
-                    response.CommandStatusAssembler(CommandStatus.PermissionBorrowingFromBuyerRoles);
+                    response.CommandStatusAssembler(CommandStatus.NotAthorized);
                     return response;
                 }
 
                 var license = session.Licenses[licenseIndex];
                 if (!license.LicenseTokenType.CompareNoCase(TokenType.Network))
                 {
-                    response.CommandStatusAssembler(CommandStatus.Error);
+                    response.CommandStatusAssembler(CommandStatus.Failed);
                     return response;
                 }
 
@@ -1774,18 +1774,18 @@ namespace Service.Commands
                     license.LicenseTokenType = TokenType.Borrow;
                     SessionService.SetSession(session);
 
-                    response.CommandStatusAssembler(CommandStatus.Success);
+                    response.CommandStatusAssembler(CommandStatus.Succeed);
                 }
                 else
                 {
-                    response.CommandStatusAssembler(CommandStatus.Error);
+                    response.CommandStatusAssembler(CommandStatus.Failed);
                 }
 
             }
             catch (Exception e)
             {
                 SystemLog.WriteError(e);
-                response.CommandStatusAssembler(CommandStatus.Error);
+                response.CommandStatusAssembler(CommandStatus.Failed);
             }
             return response;
         }
@@ -1806,14 +1806,14 @@ namespace Service.Commands
 
                 if (session == null)
                 {
-                    response.CommandStatusAssembler(CommandStatus.Error);
+                    response.CommandStatusAssembler(CommandStatus.Failed);
                     return response;
                 }
 
                 var license = session.Licenses[licenseIndex];
                 if (!license.LicenseTokenType.CompareNoCase(TokenType.Borrow))
                 {
-                    response.CommandStatusAssembler(CommandStatus.Error);
+                    response.CommandStatusAssembler(CommandStatus.Failed);
                     return response;
                 }
 
@@ -1823,18 +1823,18 @@ namespace Service.Commands
                     license.LicenseTokenType = TokenType.Network;
                     SessionService.SetSession(session);
 
-                    response.CommandStatusAssembler(CommandStatus.Success);
+                    response.CommandStatusAssembler(CommandStatus.Succeed);
                 }
                 else
                 {
-                    response.CommandStatusAssembler(CommandStatus.Error);
+                    response.CommandStatusAssembler(CommandStatus.Failed);
                 }
 
             }
             catch (Exception e)
             {
                 SystemLog.WriteError(e);
-                response.CommandStatusAssembler(CommandStatus.Error);
+                response.CommandStatusAssembler(CommandStatus.Failed);
             }
             return response;
         }
@@ -1847,7 +1847,7 @@ namespace Service.Commands
             {
                 var sessions = SessionService.GetSessions();
                 response.Sessions = sessions;
-                response.CommandStatusAssembler(CommandStatus.Success);
+                response.CommandStatusAssembler(CommandStatus.Succeed);
                 return response;
             }
             catch (Exception e)
@@ -1855,7 +1855,7 @@ namespace Service.Commands
                 SystemLog.WriteError(e);
             }
 
-            response.CommandStatusAssembler(CommandStatus.Error);
+            response.CommandStatusAssembler(CommandStatus.Failed);
             return response;
         }
 
@@ -1875,18 +1875,18 @@ namespace Service.Commands
 
                 if (session != null)
                 {
-                    response.CommandStatusAssembler(CommandStatus.Success);
+                    response.CommandStatusAssembler(CommandStatus.Succeed);
                     response.Session = session;
                 }
                 else
                 {
-                    response.CommandStatusAssembler(CommandStatus.Error);
+                    response.CommandStatusAssembler(CommandStatus.Failed);
                 }
             }
             catch (Exception e)
             {
                 SystemLog.WriteError(e);
-                response.CommandStatusAssembler(CommandStatus.Error);
+                response.CommandStatusAssembler(CommandStatus.Failed);
             }
             return response;
         }
@@ -1913,18 +1913,18 @@ namespace Service.Commands
                 {
                     response.Session = session;
                     response.LicenseIndex = licenseIndex;
-                    response.CommandStatusAssembler(CommandStatus.Success);
+                    response.CommandStatusAssembler(CommandStatus.Succeed);
 
                 }
                 else
                 {
-                    response.CommandStatusAssembler(CommandStatus.NoAuthenticated);
+                    response.CommandStatusAssembler(CommandStatus.AccountNotFound);
                 }
             }
             catch (Exception e)
             {
                 SystemLog.WriteError(e);
-                response.CommandStatusAssembler(CommandStatus.Error);
+                response.CommandStatusAssembler(CommandStatus.Failed);
             }
             return response;
         }
@@ -1961,7 +1961,7 @@ namespace Service.Commands
 
                             response.Session = session;
                             response.LicenseIndex = session.Licenses.IndexOf(license);
-                            response.CommandStatusAssembler(CommandStatus.Success);
+                            response.CommandStatusAssembler(CommandStatus.Succeed);
                             return response;
                         }
                     }
@@ -1974,7 +1974,7 @@ namespace Service.Commands
                         {
                             response.Session = session;
                             response.LicenseIndex = session.Licenses.IndexOf(license);
-                            response.CommandStatusAssembler(CommandStatus.Success);
+                            response.CommandStatusAssembler(CommandStatus.Succeed);
                             return response;
                         }
                     }
@@ -1988,16 +1988,16 @@ namespace Service.Commands
 
                     response.Session = firstSession;
                     response.LicenseIndex = firstSession.Licenses.IndexOf(licenses[0]);
-                    response.CommandStatusAssembler(CommandStatus.Success);
+                    response.CommandStatusAssembler(CommandStatus.Succeed);
                     return response;
                 }
 
-                response.CommandStatusAssembler(CommandStatus.NoAuthenticated);
+                response.CommandStatusAssembler(CommandStatus.AccountNotFound);
             }
             catch (Exception e)
             {
                 SystemLog.WriteError(e);
-                response.CommandStatusAssembler(CommandStatus.Error);
+                response.CommandStatusAssembler(CommandStatus.Failed);
             }
             return response;
         }
@@ -2019,17 +2019,17 @@ namespace Service.Commands
                 if (session != null)
                 {
                     response.Session = session;
-                    response.CommandStatusAssembler(CommandStatus.Success);
+                    response.CommandStatusAssembler(CommandStatus.Succeed);
                 }
                 else
                 {
-                    response.CommandStatusAssembler(CommandStatus.NoAuthenticated);
+                    response.CommandStatusAssembler(CommandStatus.AccountNotFound);
                 }
             }
             catch (Exception e)
             {
                 SystemLog.WriteError(e);
-                response.CommandStatusAssembler(CommandStatus.Error);
+                response.CommandStatusAssembler(CommandStatus.Failed);
             }
             return response;
         }
@@ -2055,17 +2055,17 @@ namespace Service.Commands
                 {
                     response.Session = session;
                     response.LicenseIndex = licenseIndex;
-                    response.CommandStatusAssembler(CommandStatus.Success);
+                    response.CommandStatusAssembler(CommandStatus.Succeed);
                 }
                 else
                 {
-                    response.CommandStatusAssembler(CommandStatus.NoAuthenticated);
+                    response.CommandStatusAssembler(CommandStatus.AccountNotFound);
                 }
             }
             catch (Exception e)
             {
                 SystemLog.WriteError(e);
-                response.CommandStatusAssembler(CommandStatus.Error);
+                response.CommandStatusAssembler(CommandStatus.Failed);
             }
             return response;
         }
@@ -2091,17 +2091,17 @@ namespace Service.Commands
                     if (session.Type == SessionType.Auth) //認証セッションのデータを返す
                     {
                         response.Session = session;
-                        response.CommandStatusAssembler(CommandStatus.Success);
+                        response.CommandStatusAssembler(CommandStatus.Succeed);
                         return response;
                     }
                 }
 
-                response.CommandStatusAssembler(CommandStatus.NoAuthenticated);
+                response.CommandStatusAssembler(CommandStatus.AccountNotFound);
             }
             catch (Exception e)
             {
                 SystemLog.WriteError(e);
-                response.CommandStatusAssembler(CommandStatus.Error);
+                response.CommandStatusAssembler(CommandStatus.Failed);
             }
             return response;
         }
@@ -2120,7 +2120,7 @@ namespace Service.Commands
 
                 var commandStatus = CommandUtil.CreateSession(request.AccessToken, request.RefreshToken, request.ExpiresIn, request.ExpiredAt, request.ServerUrl, request.DeviceKey, request.TemporaryKey, out var session);
 
-                if (commandStatus == CommandStatus.Success)
+                if (commandStatus == CommandStatus.Succeed)
                 {
                     if (session == null)
                     {
@@ -2136,7 +2136,7 @@ namespace Service.Commands
             catch (Exception e)
             {
                 SystemLog.WriteError(e);
-                response.CommandStatusAssembler(CommandStatus.Error);
+                response.CommandStatusAssembler(CommandStatus.Failed);
             }
 
             return response;
@@ -2162,7 +2162,7 @@ namespace Service.Commands
                     var recUser = AgentClient.GetRuntimeUser(recAccess.Body.AccessToken, session.ServerUrl);
                     if (recUser.StatusCode != HttpStatusCode.OK || recAccess.Body == null)
                     {
-                        response.CommandStatusAssembler(CommandStatus.Error);
+                        response.CommandStatusAssembler(CommandStatus.Failed);
                         return response;
                     }
 
@@ -2185,17 +2185,17 @@ namespace Service.Commands
                     SessionService.SetSession(session);
 
                     response.Session = session;
-                    response.CommandStatusAssembler(CommandStatus.Success);
+                    response.CommandStatusAssembler(CommandStatus.Succeed);
                 }
                 else
                 {
-                    response.CommandStatusAssembler(CommandStatus.Error);
+                    response.CommandStatusAssembler(CommandStatus.Failed);
                 }
             }
             catch (Exception e)
             {
                 SystemLog.WriteError(e);
-                response.CommandStatusAssembler(CommandStatus.Error);
+                response.CommandStatusAssembler(CommandStatus.Failed);
             }
             return response;
         }
@@ -2216,17 +2216,17 @@ namespace Service.Commands
 
                 if (session != null && SessionService.UnsetSession(session))
                 {
-                    response.CommandStatusAssembler(CommandStatus.Success);
+                    response.CommandStatusAssembler(CommandStatus.Succeed);
                 }
                 else
                 {
-                    response.CommandStatusAssembler(CommandStatus.Error);
+                    response.CommandStatusAssembler(CommandStatus.Failed);
                 }
             }
             catch (Exception e)
             {
                 SystemLog.WriteError(e);
-                response.CommandStatusAssembler(CommandStatus.Error);
+                response.CommandStatusAssembler(CommandStatus.Failed);
             }
             return response;
         }
@@ -2251,23 +2251,23 @@ namespace Service.Commands
                 var license = session.Licenses.Find(l => l.LicenseToken.Equals(request.LicenseToken));
                 if (license == null)
                 {
-                    response.CommandStatusAssembler(CommandStatus.Error);
+                    response.CommandStatusAssembler(CommandStatus.Failed);
                     return response;
                 }
                 if (session.Type.CompareNoCase(SessionType.Auth) && license.IsAuthorized)
                 {
-                    response.CommandStatusAssembler(CommandStatus.Error);
+                    response.CommandStatusAssembler(CommandStatus.Failed);
                     return response;
                 }
 
                 session.Licenses.Remove(license);
                 SessionService.SetSession(session);
-                response.CommandStatusAssembler(CommandStatus.Success);
+                response.CommandStatusAssembler(CommandStatus.Succeed);
             }
             catch (Exception e)
             {
                 SystemLog.WriteError(e);
-                response.CommandStatusAssembler(CommandStatus.Error);
+                response.CommandStatusAssembler(CommandStatus.Failed);
             }
             return response;
         }
@@ -2296,18 +2296,18 @@ namespace Service.Commands
 
                 if (apiResponse.StatusCode == HttpStatusCode.OK && apiResponse.Body != null && apiResponse.Body.Version != null)
                 {
-                    response.CommandStatusAssembler(CommandStatus.Success);
+                    response.CommandStatusAssembler(CommandStatus.Succeed);
                     response.LatestVersion = apiResponse.Body.Version;
                 }
                 else
                 {
-                    response.CommandStatusAssembler(CommandStatus.Error);
+                    response.CommandStatusAssembler(CommandStatus.Failed);
                 }
             }
             catch (Exception e)
             {
                 SystemLog.WriteError(e);
-                response.CommandStatusAssembler(CommandStatus.Error);
+                response.CommandStatusAssembler(CommandStatus.Failed);
             }
             return response;
         }
@@ -2356,7 +2356,7 @@ namespace Service.Commands
                 if (!isUpdatedUpdater && !isUpdatedRuntime)
                 {
                     response.IsNeedUpdater = false;
-                    response.CommandStatusAssembler(CommandStatus.Success);
+                    response.CommandStatusAssembler(CommandStatus.Succeed);
                     return response;
                 }
 
@@ -2419,14 +2419,14 @@ namespace Service.Commands
 
                 response.Process = process;
                 response.Args = args;
-                response.CommandStatusAssembler(CommandStatus.Success);
+                response.CommandStatusAssembler(CommandStatus.Succeed);
 
 
             }
             catch (Exception e)
             {
                 SystemLog.WriteError(e);
-                response.CommandStatusAssembler(CommandStatus.SystemError);
+                response.CommandStatusAssembler(CommandStatus.Failed);
             }
             return response;
         }

@@ -80,6 +80,11 @@ namespace Service.Commands
                 //サーバー処理
                 Task.Factory.StartNew(() => ServerTask(_id++)).ContinueWith(t =>
                 {
+                    // 停止処理 (Procedure.Terminate) 中は再開しない
+                    if (Procedure.IsQuit)
+                    {
+                        return;
+                    }
                     //エラー処理
                     if (t.Exception is null)
                     {
@@ -172,7 +177,7 @@ namespace Service.Commands
                             {
                                 SystemLog.WriteError("Digital signature is incorrect. file=" + requestBase.ClientPath);
                                 CommandResponseBase response = new CommandResponseBase();
-                                response.CommandStatusAssembler(CommandStatus.CommandSignatureVerifyError);
+                                response.CommandStatusAssembler(CommandStatus.PribedexSignatureError);
                                 sw.Write(JsonConvert.SerializeObject(response));
                                 continue;
                             }
@@ -247,7 +252,7 @@ namespace Service.Commands
                             throw new Exception("CommandRequestScanRuntime is null.");
                         }
                         CommandResponseScanRuntime response0 = cmdFunction.ScanRuntime(request0);
-                        if (response0.Status != CommandStatus.CommandSucceed)
+                        if (response0.Status != CommandStatus.Succeed)
                         {
                             SystemLog.WriteInfo($"ScanRuntime:{response0.Status}");
                         }
@@ -265,7 +270,7 @@ namespace Service.Commands
                             throw new Exception("CommandRequestValidateInput is null.");
                         }
                         CommandResponseValidateInput response1 = cmdFunction.ValidateInput(request1);
-                        if (response1.Status != CommandStatus.CommandSucceed)
+                        if (response1.Status != CommandStatus.Succeed)
                         {
                             SystemLog.WriteInfo($"ValidateInput:{response1.Status}");
                         }
@@ -282,7 +287,7 @@ namespace Service.Commands
                             throw new Exception("CommandRequestPing is null.");
                         }
                         CommandResponsePing responsePing = cmdFunction.Ping(requestPing);
-                        if (responsePing.Status != CommandStatus.CommandSucceed)
+                        if (responsePing.Status != CommandStatus.Succeed)
                         {
                             SystemLog.WriteInfo($"Ping:{responsePing.Status}");
                         }
@@ -299,7 +304,7 @@ namespace Service.Commands
                             throw new Exception("CommandRequestAuthentication is null.");
                         }
                         CommandResponseAuthentication response2 = cmdFunction.Authentication(request2);
-                        if (response2.Status != CommandStatus.CommandSucceed)
+                        if (response2.Status != CommandStatus.Succeed)
                         {
                             SystemLog.WriteInfo($"Authentication:{response2.Status}");
                         }
@@ -316,7 +321,7 @@ namespace Service.Commands
                             throw new Exception("CommandRequestGetAuthNFormSetting is null.");
                         }
                         CommandResponseGetAuthNFormSetting responseGetAuthNFormSetting = cmdFunction.GetAuthNFormSetting(requestGetAuthNFormSetting);
-                        if (responseGetAuthNFormSetting.Status != CommandStatus.CommandSucceed)
+                        if (responseGetAuthNFormSetting.Status != CommandStatus.Succeed)
                         {
                             SystemLog.WriteInfo($"GetAuthNFormSetting:{responseGetAuthNFormSetting.Status}");
                         }
@@ -333,7 +338,7 @@ namespace Service.Commands
                             throw new Exception("CommandRequestDeauthentication is null.");
                         }
                         CommandResponseDeauthentication response3 = cmdFunction.Deauthentication(request3);
-                        if (response3.Status != CommandStatus.CommandSucceed)
+                        if (response3.Status != CommandStatus.Succeed)
                         {
                             SystemLog.WriteInfo($"Deauthentication:{response3.Status}");
                         }
@@ -349,7 +354,7 @@ namespace Service.Commands
                             throw new Exception("CommandRequestGetAccessToken is null.");
                         }
                         CommandResponseGetAccessToken responseGetAccessToken = cmdFunction.GetAccessToken(requestGetAccessToken);
-                        if (responseGetAccessToken.Status != CommandStatus.CommandSucceed)
+                        if (responseGetAccessToken.Status != CommandStatus.Succeed)
                         {
                             SystemLog.WriteInfo($"GetAccessToken:{responseGetAccessToken.Status}");
                         }
@@ -380,7 +385,7 @@ namespace Service.Commands
                             throw new Exception("CommandRequestDeauthorization is null.");
                         }
                         CommandResponseDeauthorization response5 = cmdFunction.Deauthorization(request5);
-                        if (response5.Status != CommandStatus.CommandSucceed)
+                        if (response5.Status != CommandStatus.Succeed)
                         {
                             SystemLog.WriteInfo($"Deauthorization:{response5.Status}");
                         }
@@ -396,7 +401,7 @@ namespace Service.Commands
                             throw new Exception("CommandRequestDeauthorizationApplication is null.");
                         }
                         CommandResponseDeauthorizationApplication response41 = cmdFunction.DeauthorizationApplication(request41);
-                        if (response41.Status != CommandStatus.CommandSucceed)
+                        if (response41.Status != CommandStatus.Succeed)
                         {
                             SystemLog.WriteInfo($"DeauthorizationApplication:{response41.Status}");
                         }
@@ -412,7 +417,7 @@ namespace Service.Commands
                             throw new Exception("CommandRequestReauthorization is null.");
                         }
                         CommandResponseReauthorization response6 = cmdFunction.Reauthorization(request6);
-                        if (response6.Status != CommandStatus.CommandSucceed)
+                        if (response6.Status != CommandStatus.Succeed)
                         {
                             SystemLog.WriteInfo($"Reauthorization:{response6.Status}");
                         }
@@ -442,7 +447,7 @@ namespace Service.Commands
                             throw new Exception("CommandRequestGetAuthNAndAuthZFormSetting is null.");
                         }
                         CommandResponseGetAuthNAndAuthZFormSetting responseGetAuthNAndAuthZFormSetting = cmdFunction.GetAuthNAndAuthZFormSetting(requestGetAuthNAndAuthZFormSetting);
-                        if (responseGetAuthNAndAuthZFormSetting.Status != CommandStatus.CommandSucceed)
+                        if (responseGetAuthNAndAuthZFormSetting.Status != CommandStatus.Succeed)
                         {
                             SystemLog.WriteInfo($"GetAuthNAndAuthZFormSetting:{responseGetAuthNAndAuthZFormSetting.Status}");
                         }
@@ -459,7 +464,7 @@ namespace Service.Commands
                             throw new Exception("CommandRequestExportSeedFile is null.");
                         }
                         CommandResponseExportSeedFile response9 = cmdFunction.ExportSeedFile(request9);
-                        if (response9.Status != CommandStatus.CommandSucceed)
+                        if (response9.Status != CommandStatus.Succeed)
                         {
                             SystemLog.WriteInfo($"ExportSeedFile:{response9.Status}");
                         }
@@ -477,7 +482,7 @@ namespace Service.Commands
                             throw new Exception("CommandRequestImportActivationFile is null.");
                         }
                         CommandResponseImportActivationFile response100 = cmdFunction.ImportActivationFile(request100);
-                        if (response100.Status != CommandStatus.CommandSucceed)
+                        if (response100.Status != CommandStatus.Succeed)
                         {
                             SystemLog.WriteInfo($"ImportActivationFile:{response100.Status}");
                         }
@@ -495,7 +500,7 @@ namespace Service.Commands
                             throw new Exception("CommandRequestExportDeactivationFile is null.");
                         }
                         CommandResponseExportDeactivationFile responseExportDeactivationFile = cmdFunction.ExportDeactivationFile(requestExportDeactivationFile);
-                        if (responseExportDeactivationFile.Status != CommandStatus.CommandSucceed)
+                        if (responseExportDeactivationFile.Status != CommandStatus.Succeed)
                         {
                             SystemLog.WriteInfo($"ExportDeactivationFile:{responseExportDeactivationFile.Status}");
                         }
@@ -513,7 +518,7 @@ namespace Service.Commands
                             throw new Exception("CommandRequestValidateTrialFile is null.");
                         }
                         CommandResponseValidateTrialFile responseValidateTrialFile = cmdFunction.ValidateTrialFile(requestValidateTrialFile);
-                        if (responseValidateTrialFile.Status != CommandStatus.CommandSucceed)
+                        if (responseValidateTrialFile.Status != CommandStatus.Succeed)
                         {
                             SystemLog.WriteInfo($"ValidateTrialFile:{responseValidateTrialFile.Status}");
                         }
@@ -531,7 +536,7 @@ namespace Service.Commands
                             throw new Exception("CommandRequestImportTrialFile is null.");
                         }
                         CommandResponseImportTrialFile responseImportTrialFile = cmdFunction.ImportTrialFile(requestImportTrialFile);
-                        if (responseImportTrialFile.Status != CommandStatus.CommandSucceed)
+                        if (responseImportTrialFile.Status != CommandStatus.Succeed)
                         {
                             SystemLog.WriteInfo($"ImportTrialFile:{responseImportTrialFile.Status}");
                         }
@@ -549,7 +554,7 @@ namespace Service.Commands
                             throw new Exception("CommandRequestCheckLicenseToken is null.");
                         }
                         CommandResponseCheckLicenseToken response10 = cmdFunction.CheckLicenseToken(request10);
-                        if (response10.Status != CommandStatus.CommandSucceed)
+                        if (response10.Status != CommandStatus.Succeed)
                         {
                             SystemLog.WriteInfo($"CheckLicenseToken:{response10.Status}");
                         }
@@ -566,7 +571,7 @@ namespace Service.Commands
                             throw new Exception("CommandRequestCheckAuth is null.");
                         }
                         CommandResponseCheckAuth response11 = cmdFunction.CheckAuth(request11);
-                        if (response11.Status != CommandStatus.CommandSucceed)
+                        if (response11.Status != CommandStatus.Succeed)
                         {
                             SystemLog.WriteInfo($"CheckAuth:{response11.Status}");
                         }
@@ -585,7 +590,7 @@ namespace Service.Commands
                             throw new Exception("CommandRequestBorrowLicense is null.");
                         }
                         CommandResponseBorrowLicense responseBorrowLicense = cmdFunction.BorrowLicense(requestBorrowLicense);
-                        if (responseBorrowLicense.Status != CommandStatus.CommandSucceed)
+                        if (responseBorrowLicense.Status != CommandStatus.Succeed)
                         {
                             SystemLog.WriteInfo($"BorrowLicense:{responseBorrowLicense.Status}");
                         }
@@ -603,7 +608,7 @@ namespace Service.Commands
                             throw new Exception("CommandRequestReturnLicense is null.");
                         }
                         CommandResponseReturnLicense responseReturnLicense = cmdFunction.ReturnLicense(requestReturnLicense);
-                        if (responseReturnLicense.Status != CommandStatus.CommandSucceed)
+                        if (responseReturnLicense.Status != CommandStatus.Succeed)
                         {
                             SystemLog.WriteInfo($"ReturnLicense:{responseReturnLicense.Status}");
                         }
@@ -619,7 +624,7 @@ namespace Service.Commands
                             throw new Exception("CommandRequestGetSessions is null.");
                         }
                         CommandResponseGetSessions responseGetSessions = cmdFunction.GetSessions(requestGetSessions);
-                        if (responseGetSessions.Status != CommandStatus.CommandSucceed && responseGetSessions.Status != CommandStatus.CommandNoExistError)
+                        if (responseGetSessions.Status != CommandStatus.Succeed && responseGetSessions.Status != CommandStatus.AccountNotFound)
                         {
                             SystemLog.WriteInfo($"GetSessions:{responseGetSessions.Status}");
                         }
@@ -636,7 +641,7 @@ namespace Service.Commands
                             throw new Exception("CommandRequestGetSessionByTemporaryKey is null.");
                         }
                         CommandResponseGetSessionByTemporaryKey responseGetSessionByTemporaryKey = cmdFunction.GetSessionByTemporaryKey(requestGetSessionByTemporaryKey);
-                        if (responseGetSessionByTemporaryKey.Status != CommandStatus.CommandSucceed && responseGetSessionByTemporaryKey.Status != CommandStatus.CommandNoExistError)
+                        if (responseGetSessionByTemporaryKey.Status != CommandStatus.Succeed && responseGetSessionByTemporaryKey.Status != CommandStatus.AccountNotFound)
                         {
                             SystemLog.WriteInfo($"GetSessionByTemporaryKey:{responseGetSessionByTemporaryKey.Status}");
                         }
@@ -653,7 +658,7 @@ namespace Service.Commands
                             throw new Exception("CommandRequestGetSessionByTemporaryKeyAndApplicationId is null.");
                         }
                         CommandResponseGetSessionByTemporaryKeyAndApplicationId responseGetSessionByTemporaryKeyAndApplicationId = cmdFunction.GetSessionByTemporaryKeyAndApplicationId(requestGetSessionByTemporaryKeyAndApplicationId);
-                        if (responseGetSessionByTemporaryKeyAndApplicationId.Status != CommandStatus.CommandSucceed && responseGetSessionByTemporaryKeyAndApplicationId.Status != CommandStatus.CommandNoExistError)
+                        if (responseGetSessionByTemporaryKeyAndApplicationId.Status != CommandStatus.Succeed && responseGetSessionByTemporaryKeyAndApplicationId.Status != CommandStatus.AccountNotFound)
                         {
                             SystemLog.WriteInfo($"GetSessionByTemporaryKeyAndApplicationId:{responseGetSessionByTemporaryKeyAndApplicationId.Status}");
                         }
@@ -670,7 +675,7 @@ namespace Service.Commands
                             throw new Exception("CommandRequestGetSessionByDeveloperKeyAndApplicationId is null.");
                         }
                         CommandResponseGetSessionByDeveloperKeyAndApplicationId responseGetSessionByDeveloperKeyAndApplicationId = cmdFunction.GetSessionByDeveloperKeyAndApplicationId(requestGetSessionByDeveloperKeyAndApplicationId);
-                        if (responseGetSessionByDeveloperKeyAndApplicationId.Status != CommandStatus.CommandSucceed && responseGetSessionByDeveloperKeyAndApplicationId.Status != CommandStatus.CommandNoExistError)
+                        if (responseGetSessionByDeveloperKeyAndApplicationId.Status != CommandStatus.Succeed && responseGetSessionByDeveloperKeyAndApplicationId.Status != CommandStatus.AccountNotFound)
                         {
                             SystemLog.WriteInfo($"GetSessionByDeveloperKeyAndApplicationId:{responseGetSessionByDeveloperKeyAndApplicationId.Status}");
                         }
@@ -687,7 +692,7 @@ namespace Service.Commands
                             throw new Exception("CommandRequestGetSessionBySessionId is null.");
                         }
                         CommandResponseGetSessionBySessionId responseGetSessionBySessionId = cmdFunction.GetSessionBySessionId(requestGetSessionBySessionId);
-                        if (responseGetSessionBySessionId.Status != CommandStatus.CommandSucceed && responseGetSessionBySessionId.Status != CommandStatus.CommandNoExistError)
+                        if (responseGetSessionBySessionId.Status != CommandStatus.Succeed && responseGetSessionBySessionId.Status != CommandStatus.AccountNotFound)
                         {
                             SystemLog.WriteInfo($"GetSessionBySessionId:{responseGetSessionBySessionId.Status}");
                         }
@@ -704,7 +709,7 @@ namespace Service.Commands
                             throw new Exception("CommandRequestGetSessionBySessionIdAndApplicationSetId is null.");
                         }
                         CommandResponseGetSessionBySessionIdAndApplicationSetId responseGetSessionBySessionIdAndApplicationSetId = cmdFunction.GetSessionBySessionIdAndApplicationSetId(requestGetSessionBySessionIdAndApplicationSetId);
-                        if (responseGetSessionBySessionIdAndApplicationSetId.Status != CommandStatus.CommandSucceed && responseGetSessionBySessionIdAndApplicationSetId.Status != CommandStatus.CommandNoExistError)
+                        if (responseGetSessionBySessionIdAndApplicationSetId.Status != CommandStatus.Succeed && responseGetSessionBySessionIdAndApplicationSetId.Status != CommandStatus.AccountNotFound)
                         {
                             SystemLog.WriteInfo($"GetSessionBySessionIdAndApplicationSetId:{responseGetSessionBySessionIdAndApplicationSetId.Status}");
                         }
@@ -720,7 +725,7 @@ namespace Service.Commands
                             throw new Exception("CommandRequestGetSessionByServerUrl is null.");
                         }
                         CommandResponseGetSessionByServerUrl responseGetSessionByServerUrlKey = cmdFunction.GetSessionByServerUrl(requestGetSessionByServerUrlKey);
-                        if (responseGetSessionByServerUrlKey.Status != CommandStatus.CommandSucceed && responseGetSessionByServerUrlKey.Status != CommandStatus.CommandNoExistError)
+                        if (responseGetSessionByServerUrlKey.Status != CommandStatus.Succeed && responseGetSessionByServerUrlKey.Status != CommandStatus.AccountNotFound)
                         {
                             SystemLog.WriteInfo($"GetSessionByServerUrl:{responseGetSessionByServerUrlKey.Status}");
                         }
@@ -736,7 +741,7 @@ namespace Service.Commands
                             throw new Exception("CommandRequestCreateSession is null.");
                         }
                         CommandResponseCreateSession responseCreateSession = cmdFunction.CreateSession(requestCreateSession);
-                        if (responseCreateSession.Status != CommandStatus.CommandSucceed)
+                        if (responseCreateSession.Status != CommandStatus.Succeed)
                         {
                             SystemLog.WriteInfo($"CreateSession:{responseCreateSession.Status}");
                         }
@@ -753,7 +758,7 @@ namespace Service.Commands
                             throw new Exception("CommandRequestRefreshSession is null.");
                         }
                         CommandResponseRefreshSession responseRefreshSession = cmdFunction.RefreshSession(requestRefreshSession);
-                        if (responseRefreshSession.Status != CommandStatus.CommandSucceed)
+                        if (responseRefreshSession.Status != CommandStatus.Succeed)
                         {
                             SystemLog.WriteInfo($"RefreshSession:{responseRefreshSession.Status}");
                         }
@@ -770,7 +775,7 @@ namespace Service.Commands
                             throw new Exception("CommandRequestDeleteSession is null.");
                         }
                         CommandResponseDeleteSession responseDeleteSession = cmdFunction.DeleteSession(requestDeleteSession);
-                        if (responseDeleteSession.Status != CommandStatus.CommandSucceed)
+                        if (responseDeleteSession.Status != CommandStatus.Succeed)
                         {
                             SystemLog.WriteInfo($"DeleteSession:{responseDeleteSession.Status}");
                         }
@@ -787,7 +792,7 @@ namespace Service.Commands
                             throw new Exception("CommandRequestDeleteSessionLicense is null.");
                         }
                         CommandResponseDeleteSessionLicense responseDeleteSessionLicense = cmdFunction.DeleteSessionLicense(requestDeleteSessionLicense);
-                        if (responseDeleteSessionLicense.Status != CommandStatus.CommandSucceed)
+                        if (responseDeleteSessionLicense.Status != CommandStatus.Succeed)
                         {
                             SystemLog.WriteInfo($"DeleteSessionLicense:{responseDeleteSessionLicense.Status}");
                         }
@@ -804,7 +809,7 @@ namespace Service.Commands
                             throw new Exception("CommandRequestGetLatestVersion is null.");
                         }
                         CommandResponseGetLatestVersion responseGetLatestVersion = cmdFunction.GetLatestVersion(requestGetLatestVersion);
-                        if (responseGetLatestVersion.Status != CommandStatus.CommandSucceed)
+                        if (responseGetLatestVersion.Status != CommandStatus.Succeed)
                         {
                             SystemLog.WriteInfo($"GetLatestVersion:{responseGetLatestVersion.Status}");
                         }
@@ -821,7 +826,7 @@ namespace Service.Commands
                             throw new Exception("CommandRequestGetUpdaterSetting is null.");
                         }
                         CommandResponseGetUpdaterSetting responseGetUpdaterSetting = cmdFunction.GetUpdaterSetting(requestGetUpdaterSetting);
-                        if (responseGetUpdaterSetting.Status != CommandStatus.CommandSucceed)
+                        if (responseGetUpdaterSetting.Status != CommandStatus.Succeed)
                         {
                             SystemLog.WriteInfo($"GetUpdaterSetting:{responseGetUpdaterSetting.Status}");
                         }

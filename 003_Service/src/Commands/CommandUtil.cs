@@ -1,5 +1,4 @@
 using NorneTia;
-using NorneTia.Entity;
 using NorneTia.Model;
 using NorneTia.Model.Api;
 using NorneTia.Model.Command;
@@ -7,7 +6,6 @@ using NorneTia.Model.Entity;
 using NorneTia.Model.File;
 using CommonUtil;
 using Service.DataLogs;
-using Service.Logs;
 using Service.Sessions;
 using System;
 using System.IO;
@@ -88,7 +86,7 @@ namespace Service.Commands
                     if (session == null) {
                         if (SessionService.FindSessionsByServerUrl(serverUrl).Count > 0) {
                             session = null;
-                            return CommandStatus.SessionErrorPribedex2;
+                            return CommandStatus.AccountNotMatched;
                         }
 
                         PribedexUser user = new() {
@@ -150,17 +148,17 @@ namespace Service.Commands
                         SessionService.SetSession(session);
                     }
 
-                    return CommandStatus.OK;
+                    return CommandStatus.Succeed;
                 }
 
                 session = null;
-                return CommandStatus.ServerConnectionError1_Trouble;
+                return CommandStatus.NetworkError;
             } catch (Exception ex) {
                 SystemLog.WriteError(ex, Constants.File.Path(), Constants.Method.GetCurrentMethodName(), Constants.Method.GetCurrentLine());
             }
 
             session = null;
-            return CommandStatus.Error;
+            return CommandStatus.Failed;
         }
 
         /// <summary>
@@ -172,7 +170,7 @@ namespace Service.Commands
             try {
                 if (!NetworkUtil.IsInternetAvailable()) {
                     session = null;
-                    return CommandStatus.ClientConnectionError31;
+                    return CommandStatus.NoNetworkConnection;
                 }
 
                 ResponsePostRuntimeAccessToken createAccessToken = AgentClient.PostRuntimeAccessToken(email, password, serverUrl);
@@ -183,11 +181,11 @@ namespace Service.Commands
                         serverUrl, deviceKey, string.Empty, out session);
                 } else if (createAccessToken.StatusCode == System.Net.HttpStatusCode.Unauthorized) {
                     session = null;
-                    return CommandStatus.AuthenticationErrorIncorrect_email_address_or_password;
+                    return CommandStatus.AccountNotMatched;
                 } else {
                     if (AgentClient.Ping(serverUrl).StatusCode != System.Net.HttpStatusCode.OK) {
                         session = null;
-                        return CommandStatus.ClientConnectionError32;
+                        return CommandStatus.ApiConnectionError;
                     }
                 }
             } catch (Exception ex) {
@@ -195,7 +193,7 @@ namespace Service.Commands
             }
 
             session = null;
-            return CommandStatus.ServerConnectionError1_Trouble;
+            return CommandStatus.NetworkError;
         }
 
         public static CommandStatus Authorization(Session ss, string applicationId, string developerKey, string licenseType,
@@ -216,13 +214,13 @@ namespace Service.Commands
                             StartApplication(ss, license, app, autoLogoutOnExit, processName, true);
 
                             licenseIndex = ss.Licenses.IndexOf(license);
-                            return CommandStatus.OK;
+                            return CommandStatus.Succeed;
                         }
                     }
                 }
 
                 if (!NetworkUtil.IsInternetAvailable()) {
-                    return CommandStatus.ClientConnectionError31;
+                    return CommandStatus.NoNetworkConnection;
                 }
 
                 // The token is refreshed first, and the refresh is saved. If the refresh fails
@@ -254,7 +252,7 @@ namespace Service.Commands
                             // The trial was already used, so the token just issued is given back
                             // at once. The returned-history file is written before the delete so a
                             // record exists even if the server call fails.
-                            if (returnValue != CommandStatus.OK) {
+                            if (returnValue != CommandStatus.Succeed) {
                                 // Send Return Token
                                 NorneTia.ReturnedLicenseHistoryFile.CreateFile(ss.Type, TokenType.StringToTokenType(response.Body.License.LicenseType), response.Body.LicenseToken, response.Body.License.LicenseName);
                                 // If the server did not accept the return, the license is kept in
@@ -361,46 +359,46 @@ namespace Service.Commands
                         // The index is read after the replace, so it points at newLicense.
                         licenseIndex = ss.Licenses.IndexOf(newLicense);
                 
-                        return CommandStatus.OK;
+                        return CommandStatus.Succeed;
                 
                     } else {
                         // An unreachable server is reported first; otherwise the HTTP status is
                         // mapped to a command status.
                         if (AgentClient.Ping(ss.ServerUrl).StatusCode != System.Net.HttpStatusCode.OK) {
-                            return CommandStatus.ClientConnectionError32;
+                            return CommandStatus.ApiConnectionError;
                         }
                 
                         if (response.StatusCode == System.Net.HttpStatusCode.PreconditionFailed) {
-                            return CommandStatus.RequestErrorMustContainApplicationId;
+                            return CommandStatus.ApplicationNotFound;
                         } else if (response.StatusCode == System.Net.HttpStatusCode.NotAcceptable) {
-                            return CommandStatus.Error506;
+                            return CommandStatus.LicenseExpired;
                         } else if (response.StatusCode == System.Net.HttpStatusCode.Conflict) {
-                            return CommandStatus.DiscordanceErrorIdentifierDuplication;
+                            return CommandStatus.ConcurrentUsed;
                         } else if (response.StatusCode == System.Net.HttpStatusCode.Locked) {
-                            return CommandStatus.NotFoundErrorNoUsefulRest;
+                            return CommandStatus.LicenseNotAvailable;
                         } else if (response.StatusCode == System.Net.HttpStatusCode.FailedDependency) {
-                            return CommandStatus.NotFoundError405_Unavailable;
+                            return CommandStatus.LicenseNotFound;
                         } else if (response.StatusCode == System.Net.HttpStatusCode.UpgradeRequired) {
-                            return CommandStatus.Error508;
+                            return CommandStatus.BorrowedLicense;
                         } else if (response.StatusCode == System.Net.HttpStatusCode.UnavailableForLegalReasons) {
-                            return CommandStatus.Error509;
+                            return CommandStatus.Invalidate;
                         }
                 
-                        return CommandStatus.RequestError;
+                        return CommandStatus.LicenseError;
                     }
                 
                 } else {
                     if (AgentClient.Ping(ss.ServerUrl).StatusCode != System.Net.HttpStatusCode.OK) {
-                        return CommandStatus.ClientConnectionError32;
+                        return CommandStatus.ApiConnectionError;
                     }
 
-                    return CommandStatus.ClientProcessError427_NeedAttachCommand;
+                    return CommandStatus.AccountError;
                 }
             } catch (Exception ex) {
                 SystemLog.WriteError(ex, Constants.File.Path(), Constants.Method.GetCurrentMethodName(), Constants.Method.GetCurrentLine());
             }
 
-            return CommandStatus.Error;
+            return CommandStatus.Failed;
         }
 
         /// <summary>
@@ -428,19 +426,19 @@ namespace Service.Commands
 
                 if (!find) {
                     SystemLog.WriteError("ApplicationId error", Constants.File.Path(), Constants.Method.GetCurrentMethodName(), Constants.Method.GetCurrentLine());
-                    return CommandStatus.Error;
+                    return CommandStatus.Failed;
                 }
 
                 if (!trial.License.LicenseTokenType.CompareNoCase(TokenType.Trial)) {
                     SystemLog.WriteError("LicenseTokenType error", Constants.File.Path(), Constants.Method.GetCurrentMethodName(), Constants.Method.GetCurrentLine());
-                    return CommandStatus.Error;
+                    return CommandStatus.Failed;
                 }
 
                 // A TrialNumber of zero or less is rejected, so a trial always ends after it
                 // starts.
                 if (trial.TrialNumber <= Constants.Trial.Zero) {
                     SystemLog.WriteError("TrialNumber error", Constants.File.Path(), Constants.Method.GetCurrentMethodName(), Constants.Method.GetCurrentLine());
-                    return CommandStatus.Error;
+                    return CommandStatus.Failed;
                 }
 
                 // Minute and hour terms keep the current time of day. Day, week and month terms
@@ -476,7 +474,7 @@ namespace Service.Commands
                 } else {
                     // error
                     SystemLog.WriteError("TrialTermUnit error", Constants.File.Path(), Constants.Method.GetCurrentMethodName(), Constants.Method.GetCurrentLine());
-                    return CommandStatus.Error;
+                    return CommandStatus.Failed;
                 }
 
                 // Applications[0] always exists here, because the ApplicationId check above
@@ -486,7 +484,7 @@ namespace Service.Commands
                 var returnValue = returnTrialCheckUsed.Item1;
                 var newTrialEndAt = returnTrialCheckUsed.Item2;
 
-                if (returnValue != CommandStatus.OK) {
+                if (returnValue != CommandStatus.Succeed) {
                     return returnValue;
                 }
 
@@ -500,13 +498,13 @@ namespace Service.Commands
                     }
                 }
 
-                return CommandStatus.OK;
+                return CommandStatus.Succeed;
             } catch (Exception ex) {
                 SystemLog.WriteError(ex, Constants.File.Path(), Constants.Method.GetCurrentMethodName(), Constants.Method.GetCurrentLine());
             }
 
             trial = new Trial();
-            return CommandStatus.Error;
+            return CommandStatus.Failed;
         }
 
         /// <summary>
@@ -523,7 +521,7 @@ namespace Service.Commands
                 SessionService.SetSession(session);
             }
 
-            LogManager.WriteLicenseLog(status ?? CommandStatus.OK, session, license);
+            LogManager.WriteLicenseLog(status ?? CommandStatus.Succeed, session, license);
         }
 
         /// <summary>
@@ -544,7 +542,7 @@ namespace Service.Commands
             if (isSave) {
                 SessionService.SetSession(session);
             }
-            LogManager.WriteLicenseLog(status ?? CommandStatus.ClientProcessError638_ImmediateLogoutFailure, session, license);
+            LogManager.WriteLicenseLog(status ?? CommandStatus.Terminated, session, license);
         }
 
         public static void StartApplication(Session session, PribedexLicense license, PribedexApplication application, bool autoLogoutOnExit, string processName, bool isSave) {
@@ -605,13 +603,13 @@ namespace Service.Commands
             } else if (firstTrialDateTime != null && firstTrialDateTime.Value.LessThan(DateTimeUtil.UtcNow())) {
                 // not modify
                 SystemLog.WriteError("Trial Already Used error", Constants.File.Path(), Constants.Method.GetCurrentMethodName(), Constants.Method.GetCurrentLine());
-                return (CommandStatus.NotFoundErrorTrialAlreadyUsed, licenseEndAt);
+                return (CommandStatus.TrialAlreadyUsed, licenseEndAt);
 
             } else if (firstTrialDateTime != null && firstTrialDateTime.Value.LessThan(licenseEndAt)) {
-                return (CommandStatus.OK, firstTrialDateTime.Value);
+                return (CommandStatus.Succeed, firstTrialDateTime.Value);
             }
 
-            return (CommandStatus.OK, licenseEndAt);
+            return (CommandStatus.Succeed, licenseEndAt);
         }
         /// <summary>
         /// Makes up to 3 attempts and sleeps 1 second after every failed one, including the last.

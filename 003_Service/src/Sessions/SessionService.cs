@@ -353,7 +353,7 @@ public static class SessionService
                         }
 
                         // ライセンスを終了
-                        CommandUtil.EndLicense(session1, license1, LicenseTokenStatusValue.Returned);
+                        CommandUtil.EndLicense(session1, license1, LicenseTokenStatusValue.Returned, false);
 
                         // セッションファイルを保存
                         ssc.Save(session1);
@@ -395,7 +395,7 @@ public static class SessionService
                         }
 
                         // ライセンスを終了
-                        CommandUtil.EndLicense(session1, license1, license1.LicenseTokenStatus);
+                        CommandUtil.EndLicense(session1, license1, license1.LicenseTokenStatus, false);
 
                         // セッションファイルを保存
                         ssc.Save(session1);

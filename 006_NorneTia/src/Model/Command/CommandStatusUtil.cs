@@ -4,13 +4,13 @@ namespace NorneTia.Model.Command;
 /// Turns a command status into the user message stored in the response. Every text comes from the
 /// Melvania resources.
 /// </summary>
-public class CommandStatusUtil
+public static class CommandStatusUtil
 {
     /// <summary>
     /// response must not be null, or the first assignment throws NullReferenceException. Any
     /// Message already on it is overwritten for every status.
     /// </summary>
-    public static void CommandStatusAssembler(CommandResponseBase response,CommandStatus status)
+    public static void CommandStatusAssembler(this CommandResponseBase response, CommandStatus status)
     {
         // Written before the switch so the listed cases keep the caller's status. Only the default
         // branch replaces it.
