@@ -52,8 +52,7 @@ public static class Runtime
                 Run("/start");
             }
         }
-        WaitFor(() => CommandClient.Ping(CloudUrl).Status != NorneTia.Model.Command.CommandStatus.PribedexSignatureError
-            && CommandClient.GetSessions().Status == NorneTia.Model.Command.CommandStatus.Succeed);
+        WaitFor(() => CommandClient.GetSessions().Status == NorneTia.Model.Command.CommandStatus.Succeed);
         if (!CommonUtil.ProcessUtil.Exist(ProcessName.Agent, ModuleName.Agent))
         {
             Process.Start(ModuleName.Agent)?.Dispose();
