@@ -52,7 +52,7 @@ namespace Service.Commands
                 }
                 else
                 {
-                    response.CommandStatusAssembler(CommandStatus.PribedexNotFound);
+                    response.CommandStatusAssembler(CommandStatus.PribedexConsoleNotFound);
                     return response;
                 }
                 var version = Assembly.GetExecutingAssembly().GetName().Version ?? new Version();
@@ -2160,7 +2160,7 @@ namespace Service.Commands
                 {
                     //ユーザー情報を最新化するために再取得を行う。
                     var recUser = AgentClient.GetRuntimeUser(recAccess.Body.AccessToken, session.ServerUrl);
-                    if (recUser.StatusCode != HttpStatusCode.OK || recAccess.Body == null)
+                    if (recUser.StatusCode != HttpStatusCode.OK || recUser.Body == null)
                     {
                         response.CommandStatusAssembler(CommandStatus.Failed);
                         return response;

@@ -63,7 +63,7 @@ namespace Service.Commands
         /// <summary>
         /// Only one session may exist per server URL. An existing session for the same user is
         /// updated in place; a session for a different user on that server causes
-        /// SessionErrorPribedex2. A response other than OK gives ServerConnectionError1_Trouble, and
+        /// AccountNotMatched. A response other than OK gives NetworkError, and
         /// an exception gives Error.
         /// </summary>
         public static CommandStatus CreateSession(string accessToken, string refreshToken, int expiresIn, DateTime expiredAt,
@@ -163,8 +163,8 @@ namespace Service.Commands
 
         /// <summary>
         /// The local network is checked before any request. A 401 means bad credentials. For other
-        /// failures, the server is pinged to tell an unreachable server (ClientConnectionError32)
-        /// from a server-side problem (ServerConnectionError1_Trouble).
+        /// failures, the server is pinged to tell an unreachable server (ApiConnectionError)
+        /// from a server-side problem (NetworkError).
         /// </summary>
         public static CommandStatus Authentication(string email, string password, string serverUrl, string deviceKey, out Session session) {
             try {
@@ -586,7 +586,7 @@ namespace Service.Commands
         /// <summary>
         /// The registry keeps one date per applicationSetId and developerKey: the end date of the
         /// first trial that was granted. If that date has passed, the trial counts as used and the
-        /// caller gets NotFoundErrorTrialAlreadyUsed with licenseEndAt unchanged. If it is still
+        /// caller gets TrialAlreadyUsed with licenseEndAt unchanged. If it is still
         /// ahead but earlier than licenseEndAt, the end is cut back to it. For example, with a
         /// stored end of day 20, a request ending day 30 and today day 15, the result is day 20.
         /// With no record and writeRegFlag false, nothing is written and licenseEndAt comes back

@@ -217,6 +217,15 @@ namespace Melvania.Properties {
         }
         
         /// <summary>
+        ///   &quot;Console is not running.&quot; に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        public static string CommandStatusPribedexConsoleNotFound {
+            get {
+                return ResourceManager.GetString("CommandStatusPribedexConsoleNotFound", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   &quot;Canceled&quot; に類似しているローカライズされた文字列を検索します。
         /// </summary>
         public static string CommandStatusCancel {

@@ -81,6 +81,9 @@ public enum CommandStatus
 	/// <summary>シグネチャー異常<summary>
 	PribedexSignatureError = -2004,
 
+	/// <summary>コンソールが起動していない<summary>
+	PribedexConsoleNotFound = -2005,
+
 	/// <summary>ネットワークエラー<summary>
 	NetworkError = -3000,
 

@@ -91,6 +91,10 @@ public static class CommandStatusUtil
                 response.Message = Melvania.Properties.Resources.CommandStatusPribedexSignatureError;
                 break;
 
+            case CommandStatus.PribedexConsoleNotFound:
+                response.Message = Melvania.Properties.Resources.CommandStatusPribedexConsoleNotFound;
+                break;
+
             // The network statuses likewise keep separate texts instead of one generic network
             // message.
             case CommandStatus.NetworkError:
