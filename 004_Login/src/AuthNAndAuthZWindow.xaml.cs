@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Input;
 using Login.Properties;
@@ -33,7 +34,7 @@ namespace Login
         /// Stays UndefinedError if the window is closed before any handler sets a result, e.g.
         /// through the X button.
         /// </summary>
-        public int ExitCode { get; set; } = (int)CommandStatus.UndefinedError;
+        public int ExitCode { get; set; } = (int)CommandStatus.None;
 
         public AuthNAndAuthZWindow(string key, string title, string serverUrl, string applicationId, string developerKey, bool autoLogoutOnExit, string processName, string trialFilePath, string firebaseApiKey, string deviceKey, string displayUrl, string redirectUrl, string copyright = "")
         {
@@ -150,13 +151,13 @@ namespace Login
                 }
 
                 var response = CommandClient.ImportActivationFile(_key, importFileText, _applicationId, _autoLogoutOnExit, _processName, _deviceKey, _developerKey);
-                if (response.Status == CommandStatus.Success)
+                if (response.Status == CommandStatus.Succeed)
                 {
                     MessageBox.Show(Properties.Resources.MessageAuthorizationFileImported, Properties.Resources.MessageBoxTitle, MessageBoxButton.OK, MessageBoxImage.Information);
-                    ExitCode = (int)CommandStatus.Success;
+                    ExitCode = (int)CommandStatus.Succeed;
                     Close();
                 }
-                else if (response.Status == CommandStatus.UnauthorizedUsedImportActivationFile)
+                else if (response.Status == CommandStatus.UsedActivationFile)
                 {
                     // On both failure paths the window stays open and the exit code carries the
                     // status, so a later close reports it.
@@ -179,9 +180,9 @@ namespace Login
         private void ButtonTrial_Click(object sender, RoutedEventArgs e)
         {
             var status = TrialUtil.UseTrial(_key, _trialFilePath, _applicationId, _autoLogoutOnExit, _processName, _serverUrl, _deviceKey);
-            if (status == CommandStatus.Success)
+            if (status == CommandStatus.Succeed)
             {
-                ExitCode = (int)CommandStatus.Success;
+                ExitCode = (int)CommandStatus.Succeed;
                 Close();
             }
             else
@@ -212,7 +213,7 @@ namespace Login
                 {
                     if (WebView2Checker.Install())
                     {
-                        ExitCode = (int)CommandStatus.UndefinedError; // Let start.bat retry
+                        ExitCode = (int)CommandStatus.None; // Let start.bat retry
                         Close();
                     }
                     return;
@@ -232,7 +233,7 @@ namespace Login
                     ExitCode = -1; // User cancel
                     return;
                 }
-                ExitCode = (int)CommandStatus.UnauthorizedInvalidToken; // Unknown error
+                ExitCode = (int)CommandStatus.Unauthorized; // Unknown error
                 return;
             }
 
@@ -254,7 +255,7 @@ namespace Login
                 DateTime tokenExpiration = DateTimeUtil.UtcNow().AddSeconds(response.Body.ExpiresIn);
 
                 CommandResponseCreateSession responseCreateSession = CommandClient.CreateSession(firebaseAccessToken, response.Body.ExpiresIn, tokenExpiration, firebaseRefreshToken, _serverUrl, _deviceKey, _key);
-                if (responseCreateSession.Status != CommandStatus.Success)
+                if (responseCreateSession.Status != CommandStatus.Succeed)
                 {
                     ExitCode = (int)responseCreateSession.Status;
                     MessageBox.Show(responseCreateSession.Message, Properties.Resources.MessageBoxTitle, MessageBoxButton.OK, MessageBoxImage.Error);
@@ -264,14 +265,14 @@ namespace Login
                 // Authorization needs the session ID from the step above, so the order of these
                 // calls is fixed.
                 CommandResponseAuthorization responseAuthorization = CommandClient.Authorization(responseCreateSession.Session.SessionId, _applicationId, _developerKey, TokenType.Network, _autoLogoutOnExit, _processName, _deviceKey, _serverUrl);
-                if (responseAuthorization.Status != CommandStatus.Success)
+                if (responseAuthorization.Status != CommandStatus.Succeed)
                 {
                     ExitCode = (int)responseAuthorization.Status;
                     MessageBox.Show(responseAuthorization.Message, Properties.Resources.MessageBoxTitle, MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
 
-                ExitCode = (int)CommandStatus.Success;
+                ExitCode = (int)CommandStatus.Succeed;
                 Close();
 
             }

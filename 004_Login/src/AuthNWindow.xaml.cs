@@ -72,7 +72,7 @@ namespace Login
             {
                 if (WebView2Checker.Install())
                 {
-                    ExitCode = (int)CommandStatus.UndefinedError; // Let start.bat retry
+                    ExitCode = (int)CommandStatus.None; // Let start.bat retry
                     Close();
                 }
                 return;
@@ -102,7 +102,7 @@ namespace Login
                 DateTime tokenExpiration = DateTimeUtil.UtcNow().AddSeconds(response.Body.ExpiresIn);
 
                 CommandResponseCreateSession responseCreateSession = CommandClient.CreateSession(firebaseAccessToken, response.Body.ExpiresIn, tokenExpiration, firebaseRefreshToken, _serverUrl, _deviceKey, _key);
-                if (responseCreateSession.Status != CommandStatus.Success)
+                if (responseCreateSession.Status != CommandStatus.Succeed)
                 {
                     // A failed session sets the exit code but shows no message and keeps the
                     // window open.
@@ -110,7 +110,7 @@ namespace Login
                     return;
                 }
 
-                ExitCode = (int)CommandStatus.Success;
+                ExitCode = (int)CommandStatus.Succeed;
                 Close();
             }
             catch (Exception e)

@@ -62,7 +62,7 @@ namespace Login
                 var b64pubkey = string.Empty;
                 try
                 {
-                    FileUtil.GenerateRSAKeys(ref b64pubkey, ref b64privkey);
+                    FileUtil.GenerateRSAKeys(out b64pubkey, out b64privkey);
                 }
                 catch (Exception x)
                 {

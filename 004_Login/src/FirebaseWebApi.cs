@@ -135,10 +135,10 @@ namespace Login
             WebProxy? webProxy = null;
             try
             {
-                var bp = DraleTra.ReadProxyData();
+                var bp = TaltaTia.DraleTra.ReadProxyData();
                 if (bp is not null && bp.IsEnabled)
                 {
-                    webProxy = DraleTra.GetProxy();
+                    webProxy = TaltaTia.DraleTra.GetProxy();
                     if (webProxy is not null && string.IsNullOrEmpty(bp.User))
                     {
                         webProxy.UseDefaultCredentials = true;

@@ -140,7 +140,7 @@ namespace Login
                 // The expiry date is sent as UTC, while the success message below formats the
                 // value before conversion.
                 CommandResponseExportSeedFile response = CommandClient.ExportSeedFile(_applicationId, _developerKey, NorneTia.TokenType.Borrow, this.Id.Trim(), this.Password.Trim(), _deviceKey, standaloneWindow.ExpireDate.ToUniversalTime(), expandoObject);
-                if (response.Status == CommandStatus.Success && response.Content.IsEmpty() == false)
+                if (response.Status == CommandStatus.Succeed && response.Content.IsEmpty() == false)
                 {
                     string temporaryFile;
                     using (var sfd = new System.Windows.Forms.SaveFileDialog())
@@ -164,7 +164,7 @@ namespace Login
                         {
                             streamWriter.Write(response.Content);
                         }
-                        response.Status = CommandStatus.TransientError;
+                        response.Status = CommandStatus.FileAuth;
                     }
                     // The invariant short date is month/day/year, with two digits for month and
                     // day and four for the year, whatever the user's locale.

@@ -100,7 +100,7 @@ namespace Login
                     seedFileContent = sr.ReadToEnd();
                 }
                 var response = CommandClient.ImportActivationFile(_key, seedFileContent, _applicationId, _autoLogoutOnExit, _processName, _deviceKey, _developerKey);
-                if (response.Status == NorneTia.Model.Command.CommandStatus.Success)
+                if (response.Status == NorneTia.Model.Command.CommandStatus.Succeed)
                 {
                     MessageBox.Show(Login.Properties.Resources.MessageAuthorizationFileImported, Login.Properties.Resources.MessageBoxTitle, MessageBoxButton.OK, MessageBoxImage.Information);
                     ExitCode = 0;
@@ -151,7 +151,7 @@ namespace Login
             }
 
             var response = CommandClient.AuthNAndAuthZ(this.txtId.Text.Trim(), txtPassword.Password.Trim(), _applicationId, _developerKey, NorneTia.TokenType.Network, _autoLogoutOnExit, _processName, _serverUrl, _deviceKey);
-            if (response.Status == NorneTia.Model.Command.CommandStatus.Success)
+            if (response.Status == NorneTia.Model.Command.CommandStatus.Succeed)
             {
                 ExitCode = 0;
                 this.Close();

@@ -86,7 +86,7 @@ namespace Login
                 return;
             }
             var response = CommandClient.Authentication(this.txtId.Text.Trim(), txtPassword.Password.Trim(), _serverUrl, _deviceKey);
-            if (response.Status == NorneTia.Model.Command.CommandStatus.Success)
+            if (response.Status == NorneTia.Model.Command.CommandStatus.Succeed)
             {
                 ExitCode = 0;
                 this.Close();

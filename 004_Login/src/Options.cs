@@ -14,7 +14,6 @@ using System.Security.Cryptography;
 using System.Dynamic;
 using Newtonsoft.Json;
 using NorneTia.Model.Command;
-using NorneTia.Model.Message;
 
 using NorneTia;
 using CommonUtil;

@@ -47,10 +47,13 @@ namespace Login
                 options.Title ??= string.Empty;
                 options.Copyright ??= string.Empty;
                 options.TrialFilePath ??= string.Empty;
+                // Only the AuthNAndAuthZ arguments carry the application; AuthN runs without it.
+                options.ApplicationId ??= string.Empty;
+                options.DeveloperKey ??= string.Empty;
 
                 var processName = ProcessName.Login;
-                // These four are required for every path; a missing one is logged by the catch
-                // below and gives -1.
+                // AuthType and DeviceKey are required for every path (the keys were defaulted
+                // above); a missing one is logged by the catch below and gives -1.
                 if (options.DeveloperKey == null || options.ApplicationId == null ||
                     options.AuthType == null || options.DeviceKey == null)
                 {
@@ -71,8 +74,8 @@ namespace Login
                 // An already authenticated user exits with 0 before any WPF Application is
                 // created.
                 if (CommandClient.CheckAuth(options.AuthType, options.DeviceKey,
-                        options.ApplicationId, options.DeveloperKey,
-                        options.ApplicationId, options.TemporaryKey).Status == CommandStatus.Success)
+                        options.ServerUrl, options.DeveloperKey,
+                        options.ApplicationId, options.TemporaryKey).Status == CommandStatus.Succeed)
                 {
                     return 0; // Start Web Apps quickly.(skip AuthN and AuthNAndAuthZStep1 in case that current status is authenticated)
                 }

@@ -36,7 +36,7 @@ namespace Login
                 System.Windows.MessageBox.Show(Properties.Resources.MessageNotExistsTrialFile,
                     Properties.Resources.MessageBoxTitle,
                     MessageBoxButton.OK, MessageBoxImage.Warning);
-                return CommandStatus.Failure;
+                return CommandStatus.Failed;
             }
 
             string licenseKey;
@@ -51,7 +51,7 @@ namespace Login
             // The file is validated before the user is asked anything; on rejection the server's
             // own status is returned.
             var responseValidateTrialFile = CommandClient.ValidateTrialFile(licenseKey, applicationId);
-            if (responseValidateTrialFile.Status != CommandStatus.Success)
+            if (responseValidateTrialFile.Status != CommandStatus.Succeed)
             {
                 System.Windows.MessageBox.Show(Properties.Resources.MessageInvalidTrialFile,
                     Properties.Resources.MessageBoxTitle,
@@ -78,7 +78,7 @@ namespace Login
             {
                 term = Properties.Resources.UnitWeek;
             }
-            else if (responseValidateTrialFile.TermUnit.CompareNoCase(TrialTermUnit.Week))
+            else if (responseValidateTrialFile.TermUnit.CompareNoCase(TrialTermUnit.Month))
             {
                 term = Properties.Resources.UnitMonth;
             }
@@ -98,7 +98,7 @@ namespace Login
                 var response = CommandClient.ImportTrialFile(key, licenseKey, applicationId,
                     autoLogoutOnExit, processName, deviceKey, serverUrl);
 
-                if (response.Status != CommandStatus.Success)
+                if (response.Status != CommandStatus.Succeed)
                 {
                     System.Windows.MessageBox.Show("体験版ライセンスの有効化に失敗しました。",
                         Properties.Resources.MessageBoxTitle,
@@ -106,9 +106,9 @@ namespace Login
                     return response.Status;
                 }
 
-                return CommandStatus.Success;
+                return CommandStatus.Succeed;
             }
-            return CommandStatus.Failure; // Cancel.
+            return CommandStatus.Failed; // Cancel.
         }
     }
 }

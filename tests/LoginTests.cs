@@ -1,0 +1,47 @@
+using System.Text.RegularExpressions;
+using CommandLine;
+using Login;
+using NorneTia;
+using NorneTia.Model.Command;
+using Xunit;
+
+namespace Tests;
+
+public class LoginTests
+{
+    /// <summary>Splits the argument text the Service returns as Windows splits a command line of quoted values.</summary>
+    private static string[] Split(string args) => Regex.Matches(args, "\"([^\"]*)\"|(\\S+)").Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Value).ToArray();
+
+    [Fact]
+    public void LoginParsesTheArgumentsTheServiceGivesIt()
+    {
+        Runtime.Ready();
+        var authN = CommandClient.GetAuthNFormSetting(Runtime.CloudUrl, "https://auth.example/login", "api-key", "Title", "device");
+        var options = Assert.IsType<Parsed<Options>>(Parser.Default.ParseArguments<Options>(Split(authN.Args))).Value;
+        Assert.Equal(("AuthN", Runtime.CloudUrl, "device", authN.Key), (options.AuthType, options.ServerUrl, options.DeviceKey, options.TemporaryKey));
+        Assert.Null(options.ApplicationId);
+
+        var authZ = CommandClient.GetAuthNAndAuthZFormSetting("100", "developer-key", true, "app", "", Runtime.CloudUrl, "https://auth.example/login", "api-key", "Title", "device", true);
+        options = Assert.IsType<Parsed<Options>>(Parser.Default.ParseArguments<Options>(Split(authZ.Args))).Value;
+        Assert.Equal(("AuthNAndAuthZ", "100", "developer-key", "app"), (options.AuthType, options.ApplicationId, options.DeveloperKey, options.ProcessName));
+        Assert.True(options.AutoLogoutOnExit);
+        Assert.True(options.OldStyle);
+    }
+
+    [Fact]
+    public void CustomTokenSignInCreatesASession()
+    {
+        Runtime.Ready();
+        CommandClient.Deauthentication(Runtime.CloudUrl);
+        FirebaseWebApi.Setup();
+        var signIn = FirebaseWebApi.SignInWithCustomTokenAsync("custom-token-1001", "api-key", Runtime.CloudUrl);
+        Assert.Equal(System.Net.HttpStatusCode.OK, signIn.StatusCode);
+        Assert.NotEqual(System.Net.HttpStatusCode.OK, FirebaseWebApi.SignInWithCustomTokenAsync("unknown-token", "api-key", Runtime.CloudUrl).StatusCode);
+
+        var created = CommandClient.CreateSession("Bearer " + signIn.Body!.IdToken, signIn.Body.ExpiresIn, DateTime.UtcNow.AddSeconds(signIn.Body.ExpiresIn),
+            signIn.Body.RefreshToken, Runtime.CloudUrl, Runtime.DeviceKey, "login-key");
+        Assert.Equal(CommandStatus.Succeed, created.Status);
+        Assert.Equal(Runtime.Email, created.Session!.User.Email);
+        Assert.Equal(CommandStatus.Succeed, CommandClient.Deauthentication(Runtime.CloudUrl).Status);
+    }
+}
