@@ -418,7 +418,7 @@ namespace Console
                 }
 
                 var res = CommandClient.GetSessionByDeveloperKeyAndApplicationId(devKey, appId);
-                if (res.Status != CommandStatus.Success)
+                if (res.Status != CommandStatus.Succeed)
                 {
                     return;
                 }
@@ -651,7 +651,7 @@ namespace Console
                 }
 
                 var res = CommandClient.GetSessionBySessionId(userRow.SessionId);
-                if (res.Status != CommandStatus.Success)
+                if (res.Status != CommandStatus.Succeed)
                 {
                     MessageBox.Show(Properties.Resources.MessageFailedGetUserInformation,
                                     Properties.Resources.MessageBoxTitle,
@@ -705,7 +705,7 @@ namespace Console
                 }
 
                 var res = CommandClient.GetSessionBySessionId(userRow.SessionId);
-                if (res.Status != CommandStatus.Success)
+                if (res.Status != CommandStatus.Succeed)
                 {
                     MessageBox.Show(Properties.Resources.MessageFailedGetUserInformation,
                                     Properties.Resources.MessageBoxTitle,
@@ -736,9 +736,8 @@ namespace Console
                     }
 
                     var deauthorizationResponse = CommandClient.Deauthorization(license.LicenseToken);
-                    // OnlineDeauth is accepted as well as Success.
-                    if (deauthorizationResponse.Status == CommandStatus.Success
-                        || deauthorizationResponse.Status == CommandStatus.OnlineDeauth)
+                    // An online deauthorization answers Succeed.
+                    if (deauthorizationResponse.Status == CommandStatus.Succeed)
                     {
                         continue;
                     }
@@ -751,7 +750,7 @@ namespace Console
                 }
 
                 var deleteSessionResponse = CommandClient.DeleteSession(res.Session.SessionId);
-                if (deleteSessionResponse.Status != CommandStatus.Success)
+                if (deleteSessionResponse.Status != CommandStatus.Succeed)
                 {
                     MessageBox.Show(deleteSessionResponse.Message,
                                     Properties.Resources.MessageBoxTitle,
@@ -950,7 +949,7 @@ namespace Console
                 }
 
                 var res = CommandClient.GetSessionBySessionIdAndApplicationSetId(sessionId, appSetId);
-                if (res.Status != CommandStatus.Success)
+                if (res.Status != CommandStatus.Succeed)
                 {
                     MessageBox.Show(Properties.Resources.MessageFailedGetLicenseInformation,
                                     Properties.Resources.MessageBoxTitle,
@@ -1012,7 +1011,7 @@ namespace Console
                 }
 
                 var res = CommandClient.GetSessionBySessionIdAndApplicationSetId(sessionId, appSetId);
-                if (res.Status != CommandStatus.Success)
+                if (res.Status != CommandStatus.Succeed)
                 {
                     MessageBox.Show(Properties.Resources.MessageFailedGetLicenseInformation,
                                     Properties.Resources.MessageBoxTitle,
@@ -1107,7 +1106,7 @@ namespace Console
                 }
 
                 var res = CommandClient.GetSessionBySessionIdAndApplicationSetId(sessionId, appSetId);
-                if (res.Status != CommandStatus.Success)
+                if (res.Status != CommandStatus.Succeed)
                 {
                     MessageBox.Show(Properties.Resources.MessageFailedGetLicenseInformation,
                                     Properties.Resources.MessageBoxTitle,
@@ -1166,7 +1165,7 @@ namespace Console
                 }
 
                 var res = CommandClient.GetSessionBySessionIdAndApplicationSetId(sessionId, appSetId);
-                if (res.Status != CommandStatus.Success)
+                if (res.Status != CommandStatus.Succeed)
                 {
                     MessageBox.Show(Properties.Resources.MessageFailedGetLicenseInformation,
                                     Properties.Resources.MessageBoxTitle,
@@ -1196,10 +1195,10 @@ namespace Console
                     // of the session's own server. If either check fails, the offline branch below
                     // runs.
                     if (res2 && 
-                        CommandClient.Ping(session.ServerUrl).Status == CommandStatus.Success)
+                        CommandClient.Ping(session.ServerUrl).Status == CommandStatus.Succeed)
                     {
                         var deauthorizationResponse = CommandClient.Deauthorization(license.LicenseToken);
-                        if (deauthorizationResponse.Status != CommandStatus.Success)
+                        if (deauthorizationResponse.Status != CommandStatus.Succeed)
                         {
                             MessageBox.Show(Properties.Resources.MessageLicenseReturnFailed,
                                             Properties.Resources.MessageBoxTitle,
@@ -1222,7 +1221,7 @@ namespace Console
                         }
 
                         var exportDeactivationFileResponse = CommandClient.ExportDeactivationFile(license.LicenseToken);
-                        if (exportDeactivationFileResponse.Status != CommandStatus.Success)
+                        if (exportDeactivationFileResponse.Status != CommandStatus.Succeed)
                         {
 
 
@@ -1405,7 +1404,7 @@ namespace Console
             try
             {
                 var sessionsResponse = CommandClient.GetSessions();
-                if (sessionsResponse.Status != CommandStatus.Success)
+                if (sessionsResponse.Status != CommandStatus.Succeed)
                 {
                     return res;
                 }

@@ -4,7 +4,8 @@
 //   - sign-in, refresh, user and custom-token issue and check tokens of its own, kept in memory;
 //   - it grants no licence: POST license-token answers 423 (a refusal the runtime maps), POST
 //     borrow answers 423, and GET license-token answers isAvailable false;
-//   - ping answers 200, both DELETEs 204, latest-version reads the data file, usage-log appends
+//   - ping answers 200, both DELETEs 204, latest-version reads the data file (a relative download
+//     path is made absolute on this server), usage-log appends
 //     what it is sent to usage-log.jsonl beside the data file;
 //   - it also answers proxy-form requests (an absolute URL in the request line), so the runtime's
 //     own proxy setting can point the Agent at it, and GET /connecttest.txt for the connectivity
@@ -108,7 +109,17 @@ app.MapDelete("/runtime/license-token/borrow", () => Results.NoContent());
 app.MapGet("/runtime/applications/{id}/latest-version", (string id) =>
 {
     var application = data["applications"]!.AsArray().FirstOrDefault(a => (string?)a!["applicationId"] == id);
-    return application != null ? Results.Json(application.DeepClone()) : Error(404, "Application not found");
+    if (application == null)
+    {
+        return Error(404, "Application not found");
+    }
+    // A download path in the data file may be relative to this server.
+    var answer = application.DeepClone();
+    if (((string?)answer["downloadPath"])?.StartsWith('/') == true)
+    {
+        answer["downloadPath"] = $"http://127.0.0.1:{port}{answer["downloadPath"]}";
+    }
+    return Results.Json(answer);
 });
 
 app.MapPost("/runtime/monitoring/usage-log", async (HttpRequest request) =>

@@ -47,11 +47,11 @@ namespace CommonUtil
         /// <summary>
         /// プロセス起動
         /// </summary>
-        public static bool Start(string modulePath, bool waitForExit, ProcessWindowStyle windowStyle, string arguments = "")
+        public static bool Start(string modulePath, bool waitForExit, ProcessWindowStyle windowStyle)
         {
             try
             {
-                using Process? process = Process.Start(new ProcessStartInfo(modulePath, arguments)
+                using Process? process = Process.Start(new ProcessStartInfo(modulePath)
                 {
                     UseShellExecute = true,
                     WindowStyle = windowStyle,
@@ -76,11 +76,26 @@ namespace CommonUtil
         }
 
         /// <summary>
-        /// ランタイム (サービス) の再起動。サービスの実行ファイルを /restart で起動し、終了を待つ
+        /// ランタイム (サービス) の再起動。サービスの実行ファイルを管理者として /restart で起動し、終了を待つ
         /// </summary>
         public static bool RestartRuntime()
         {
-            return Start(ModuleName.Service, true, ProcessWindowStyle.Hidden, "/restart");
+            try
+            {
+                using Process? process = Process.Start(new ProcessStartInfo(ModuleName.Service, "/restart")
+                {
+                    UseShellExecute = true,
+                    Verb = "runas",
+                    WindowStyle = ProcessWindowStyle.Hidden
+                });
+                process?.WaitForExit();
+                return process?.ExitCode == 0;
+            }
+            catch (Exception ex)
+            {
+                SystemLog.WriteError(ex);
+                return false;
+            }
         }
     }
 }
