@@ -582,6 +582,7 @@ namespace Service.Commands
                         if (getResponse.Body?.IsAvailable == false)
                         {
                             response.CommandStatusAssembler(CommandStatus.Succeed);
+                            return response;
                         }
                     }
                 }
@@ -652,6 +653,7 @@ namespace Service.Commands
                             if (getResponse.Body?.IsAvailable == false)
                             {
                                 response.CommandStatusAssembler(CommandStatus.Succeed);
+                                return response;
                             }
                         }
                     }
@@ -1366,6 +1368,7 @@ namespace Service.Commands
                 if (!license.IsAuthorized && license.IsLicenseReturnCompleted)
                 {
                     response.CommandStatusAssembler(CommandStatus.Succeed);
+                    return response;
                 }
 
                 var json = ParseUtil.ObjectToJson(new Deactivation() { LicenseToken = license.LicenseToken });
