@@ -59,11 +59,17 @@ public class CommonUtilTests
     }
 
     [Fact]
-    public void NativeEncryptionRoundTripsAsText()
+    public void NativeEncryptionAndRsaRoundTrip()
     {
         var encrypted = FileUtil.Encryption("session-id,chunk");
         Assert.NotEqual("session-id,chunk", encrypted);
         Assert.Equal(encrypted, FileUtil.Encryption("session-id,chunk"));
         Assert.Equal("session-id,chunk", FileUtil.Decryption(encrypted));
+
+        // The default-browser sign-in: the page encrypts the token's head with the public key
+        // (DER SubjectPublicKeyInfo), and Login decrypts it with the private key.
+        FileUtil.GenerateRSAKeys(out var publicKey, out var privateKey);
+        Assert.Equal(0x30, Convert.FromBase64String(publicKey)[0]);
+        Assert.Equal("token-head", FileUtil.RSADecrypt(FileUtil.RSAEncrypt("token-head", publicKey), privateKey));
     }
 }
