@@ -8,7 +8,7 @@ namespace Tests;
 public class AgentTests
 {
     [Fact]
-    public void SignInFetchesTheUserAndAWrongPasswordIsRefused()
+    public async Task SignInFetchesTheUserAndAWrongPasswordIsRefused()
     {
         Runtime.Ready();
         var signIn = AgentClient.PostRuntimeAccessToken(Runtime.Email, Runtime.Password, Runtime.CloudUrl);
@@ -22,7 +22,7 @@ public class AgentTests
     }
 
     [Fact]
-    public void LicenseTokenRequestIsRefused()
+    public async Task LicenseTokenRequestIsRefused()
     {
         Runtime.Ready();
         var signIn = AgentClient.PostRuntimeAccessToken(Runtime.Email, Runtime.Password, Runtime.CloudUrl);
@@ -41,7 +41,7 @@ public class AgentTests
     }
 
     [Fact]
-    public void ConnectivityCheckPassesOnlyThroughTheProxySetting()
+    public async Task ConnectivityCheckPassesOnlyThroughTheProxySetting()
     {
         Runtime.Ready();
         Assert.Equal(HttpStatusCode.OK, AgentClient.IsInternetAvailable().StatusCode);

@@ -6,7 +6,7 @@ namespace Tests;
 public class CommonUtilTests
 {
     [Fact]
-    public void IniFileGivesDefaultsCreatesOnlyWhenAskedAndOverwrites()
+    public async Task IniFileGivesDefaultsCreatesOnlyWhenAskedAndOverwrites()
     {
         var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "user.ini");
         var ini = new IniFile(path);
@@ -30,7 +30,7 @@ public class CommonUtilTests
     }
 
     [Fact]
-    public void ParseUtilRoundTripsWebApiDatesAndPadsVersions()
+    public async Task ParseUtilRoundTripsWebApiDatesAndPadsVersions()
     {
         var date = ParseUtil.StrToDateTime("2026-03-04T05:06:07Z");
         Assert.Equal(DateTimeKind.Utc, date.Kind);
@@ -47,7 +47,7 @@ public class CommonUtilTests
     }
 
     [Fact]
-    public void XmlRoundTripsUnderTheGivenRootAndSkipsBadText()
+    public async Task XmlRoundTripsUnderTheGivenRootAndSkipsBadText()
     {
         var session = new NorneTia.Model.Entity.Session { SessionId = "abc", Licenses = [new() { LicenseToken = "t1" }] };
         var xml = ParseUtil.ObjectToXml(session, "session");
@@ -59,7 +59,7 @@ public class CommonUtilTests
     }
 
     [Fact]
-    public void NativeEncryptionAndRsaRoundTrip()
+    public async Task NativeEncryptionAndRsaRoundTrip()
     {
         var encrypted = FileUtil.Encryption("session-id,chunk");
         Assert.NotEqual("session-id,chunk", encrypted);

@@ -38,7 +38,7 @@ public class LicenseCommandTests
     };
 
     [Fact]
-    public void LicenseRefusedByTheServerIsLoggedAsAFailure()
+    public async Task LicenseRefusedByTheServerIsLoggedAsAFailure()
     {
         var session = SignIn();
         var deviceKey = Runtime.DeviceKey;
@@ -55,7 +55,7 @@ public class LicenseCommandTests
     }
 
     [Fact]
-    public void CommandsOnALicenseTheRuntimeDoesNotHoldAreRefused()
+    public async Task CommandsOnALicenseTheRuntimeDoesNotHoldAreRefused()
     {
         var session = SignIn();
         Assert.Equal(CommandStatus.AccountNotFound, CommandClient.Reauthorization(ApplicationId, DeveloperKey, false, "app").Status);
@@ -70,7 +70,7 @@ public class LicenseCommandTests
     }
 
     [Fact]
-    public void SeedFileCarriesTheRequestForOfflineActivation()
+    public async Task SeedFileCarriesTheRequestForOfflineActivation()
     {
         Runtime.Ready();
         var endAt = new DateTime(2027, 1, 31, 0, 0, 0, DateTimeKind.Utc);
@@ -81,7 +81,7 @@ public class LicenseCommandTests
     }
 
     [Fact]
-    public void ActivationFilesForAnotherDeviceOrApplicationOrAlreadyImportedAreRefused()
+    public async Task ActivationFilesForAnotherDeviceOrApplicationOrAlreadyImportedAreRefused()
     {
         Runtime.Ready();
         var deviceKey = Runtime.DeviceKey;
@@ -95,7 +95,7 @@ public class LicenseCommandTests
     }
 
     [Fact]
-    public void UsedTrialIsRefusedAndItsReturnedTokenCanBeDeactivated()
+    public async Task UsedTrialIsRefusedAndItsReturnedTokenCanBeDeactivated()
     {
         Runtime.Ready();
         var deviceKey = Runtime.DeviceKey;
@@ -120,7 +120,7 @@ public class LicenseCommandTests
     }
 
     [Fact]
-    public void LatestVersionComesFromTheServer()
+    public async Task LatestVersionComesFromTheServer()
     {
         Runtime.Ready();
         var latest = CommandClient.GetLatestVersion(ApplicationId, Runtime.CloudUrl);

@@ -13,7 +13,7 @@ public class LoginTests
     private static string[] Split(string args) => Regex.Matches(args, "\"([^\"]*)\"|(\\S+)").Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Value).ToArray();
 
     [Fact]
-    public void LoginParsesTheArgumentsTheServiceGivesIt()
+    public async Task LoginParsesTheArgumentsTheServiceGivesIt()
     {
         Runtime.Ready();
         var authN = CommandClient.GetAuthNFormSetting(Runtime.CloudUrl, "https://auth.example/login", "api-key", "Title", "device");
@@ -29,7 +29,7 @@ public class LoginTests
     }
 
     [Fact]
-    public void CustomTokenSignInCreatesASession()
+    public async Task CustomTokenSignInCreatesASession()
     {
         Runtime.Ready();
         CommandClient.Deauthentication(Runtime.CloudUrl);

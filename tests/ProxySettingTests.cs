@@ -5,7 +5,7 @@ namespace Tests;
 public class ProxySettingTests
 {
     [Fact]
-    public void SavedProxySettingIsReadBackThroughRegistryAndDpapi()
+    public async Task SavedProxySettingIsReadBackThroughRegistryAndDpapi()
     {
         try
         {

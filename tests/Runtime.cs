@@ -3,6 +3,9 @@ using System.ServiceProcess;
 using NorneTia;
 using Xunit;
 
+// The tests run one at a time: they share the installed runtime. Each test is an async Task, so a
+// failed assertion is kept in its task rather than thrown back through the reflection call;
+// under Wine, that throw left the test program hanging at the next test.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Tests;

@@ -10,7 +10,7 @@ public class ServiceTests
     private static string Shortcut => Path.Combine(PribedexDirectory.Startup, "PribedexAgent3.lnk");
 
     [Fact]
-    public void UninstallRemovesTheServiceAndInstallPutsItBack()
+    public async Task UninstallRemovesTheServiceAndInstallPutsItBack()
     {
         Runtime.Ready();
 
@@ -31,7 +31,7 @@ public class ServiceTests
     }
 
     [Fact]
-    public void StopAndStartSwitchesControlTheService()
+    public async Task StopAndStartSwitchesControlTheService()
     {
         Runtime.Ready();
         using var service = new ServiceController(Const.ServiceName);
@@ -43,7 +43,7 @@ public class ServiceTests
     }
 
     [Fact]
-    public void ScanRuntimeReachesTheServiceWithAStableDeviceKey()
+    public async Task ScanRuntimeReachesTheServiceWithAStableDeviceKey()
     {
         Runtime.Ready();
         var response = CommandClient.ScanRuntime(Environment.UserName, new Version(99, 0, 0));
@@ -53,7 +53,7 @@ public class ServiceTests
     }
 
     [Fact]
-    public void CommandsAreRefusedWithoutTheSignatureMarker()
+    public async Task CommandsAreRefusedWithoutTheSignatureMarker()
     {
         Runtime.Ready();
         File.Delete(Runtime.SignatureMarker);
@@ -69,7 +69,7 @@ public class ServiceTests
     }
 
     [Fact]
-    public void SessionIsRestoredAtTheNextStartFromItsFileOrTheRegistry()
+    public async Task SessionIsRestoredAtTheNextStartFromItsFileOrTheRegistry()
     {
         Runtime.Ready();
         var signIn = CommandClient.Authentication(Runtime.Email, Runtime.Password, Runtime.CloudUrl, Runtime.DeviceKey);

@@ -16,7 +16,7 @@ public class SessionCommandTests
     }
 
     [Fact]
-    public void ScanRuntimeReportsWhetherTheConsoleRuns()
+    public async Task ScanRuntimeReportsWhetherTheConsoleRuns()
     {
         Runtime.Ready();
         var response = CommandClient.ScanRuntime(Environment.UserName, null);
@@ -26,7 +26,7 @@ public class SessionCommandTests
     }
 
     [Fact]
-    public void ValidateInputChecksEachFieldsLimitAndFormat()
+    public async Task ValidateInputChecksEachFieldsLimitAndFormat()
     {
         Runtime.Ready();
         CommandStatus Check(CommandRequestValidateInput request) => CommandClient.ValidateInput(request).Status;
@@ -46,14 +46,14 @@ public class SessionCommandTests
     }
 
     [Fact]
-    public void PingReachesTheCloudThroughTheAgent()
+    public async Task PingReachesTheCloudThroughTheAgent()
     {
         Runtime.Ready();
         Assert.Equal(CommandStatus.Succeed, CommandClient.Ping(Runtime.CloudUrl).Status);
     }
 
     [Fact]
-    public void AuthenticationWithAWrongPasswordIsRefused()
+    public async Task AuthenticationWithAWrongPasswordIsRefused()
     {
         Runtime.Ready();
         CommandClient.Deauthentication(Runtime.CloudUrl);
@@ -61,7 +61,7 @@ public class SessionCommandTests
     }
 
     [Fact]
-    public void SessionIsFoundByEachLookupAndItsTokensRefresh()
+    public async Task SessionIsFoundByEachLookupAndItsTokensRefresh()
     {
         var session = SignIn();
         var deviceKey = Runtime.DeviceKey;
@@ -90,7 +90,7 @@ public class SessionCommandTests
     }
 
     [Fact]
-    public void CreateSessionFromATokenAndDeleteIt()
+    public async Task CreateSessionFromATokenAndDeleteIt()
     {
         Runtime.Ready();
         CommandClient.Deauthentication(Runtime.CloudUrl);
@@ -105,7 +105,7 @@ public class SessionCommandTests
     }
 
     [Fact]
-    public void FormSettingsNameTheLoginProgramAndItsArguments()
+    public async Task FormSettingsNameTheLoginProgramAndItsArguments()
     {
         Runtime.Ready();
         var authN = CommandClient.GetAuthNFormSetting(Runtime.CloudUrl, "https://auth.example/login", "api-key", "Title", "device");

@@ -10,7 +10,7 @@ namespace Tests;
 public class UpdaterTests
 {
     [Fact]
-    public void UpdaterParsesTheUpdateTheServiceFinds()
+    public async Task UpdaterParsesTheUpdateTheServiceFinds()
     {
         Runtime.Ready();
         var setting = CommandClient.GetUpdaterSetting("100", new Version(1, 0, 0), true, Runtime.CloudUrl);
