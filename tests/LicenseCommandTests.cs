@@ -16,14 +16,6 @@ public class LicenseCommandTests
 {
     private const string ApplicationId = "100", DeveloperKey = "developer-key";
 
-    private static Session SignIn()
-    {
-        Runtime.Ready();
-        var response = CommandClient.Authentication(Runtime.Email, Runtime.Password, Runtime.CloudUrl, Runtime.DeviceKey);
-        Assert.Equal(CommandStatus.Succeed, response.Status);
-        return response.Session!;
-    }
-
     /// <summary>Records in the registry, as the Service does, what an earlier import or trial left behind.</summary>
     private static void RecordEarlier(string subKey, string name, int value)
     {
@@ -40,7 +32,7 @@ public class LicenseCommandTests
     [Fact]
     public async Task LicenseRefusedByTheServerIsLoggedAsAFailure()
     {
-        var session = SignIn();
+        var session = Runtime.SignIn();
         var deviceKey = Runtime.DeviceKey;
         Assert.Equal(CommandStatus.LicenseNotAvailable,
             CommandClient.Authorization(session.SessionId, ApplicationId, DeveloperKey, TokenType.Network, false, "app", deviceKey, Runtime.CloudUrl).Status);
@@ -57,7 +49,7 @@ public class LicenseCommandTests
     [Fact]
     public async Task CommandsOnALicenseTheRuntimeDoesNotHoldAreRefused()
     {
-        var session = SignIn();
+        var session = Runtime.SignIn();
         Assert.Equal(CommandStatus.AccountNotFound, CommandClient.Reauthorization(ApplicationId, DeveloperKey, false, "app").Status);
         Assert.Equal(CommandStatus.LicenseError, CommandClient.CheckLicenseToken("no-such-token").Status);
         Assert.Equal(CommandStatus.LicenseNotFound, CommandClient.Deauthorization("no-such-token").Status);

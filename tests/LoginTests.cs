@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using CommandLine;
 using Login;
 using NorneTia;
@@ -9,20 +8,17 @@ namespace Tests;
 
 public class LoginTests
 {
-    /// <summary>Splits the argument text the Service returns as Windows splits a command line of quoted values.</summary>
-    private static string[] Split(string args) => Regex.Matches(args, "\"([^\"]*)\"|(\\S+)").Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Value).ToArray();
-
     [Fact]
     public async Task LoginParsesTheArgumentsTheServiceGivesIt()
     {
         Runtime.Ready();
         var authN = CommandClient.GetAuthNFormSetting(Runtime.CloudUrl, "https://auth.example/login", "api-key", "Title", "device");
-        var options = Assert.IsType<Parsed<Options>>(Parser.Default.ParseArguments<Options>(Split(authN.Args))).Value;
+        var options = Assert.IsType<Parsed<Options>>(Parser.Default.ParseArguments<Options>(Runtime.SplitArguments(authN.Args))).Value;
         Assert.Equal(("AuthN", Runtime.CloudUrl, "device", authN.Key), (options.AuthType, options.ServerUrl, options.DeviceKey, options.TemporaryKey));
         Assert.Null(options.ApplicationId);
 
         var authZ = CommandClient.GetAuthNAndAuthZFormSetting("100", "developer-key", true, "app", "", Runtime.CloudUrl, "https://auth.example/login", "api-key", "Title", "device", true);
-        options = Assert.IsType<Parsed<Options>>(Parser.Default.ParseArguments<Options>(Split(authZ.Args))).Value;
+        options = Assert.IsType<Parsed<Options>>(Parser.Default.ParseArguments<Options>(Runtime.SplitArguments(authZ.Args))).Value;
         Assert.Equal(("AuthNAndAuthZ", "100", "developer-key", "app"), (options.AuthType, options.ApplicationId, options.DeveloperKey, options.ProcessName));
         Assert.True(options.AutoLogoutOnExit);
         Assert.True(options.OldStyle);

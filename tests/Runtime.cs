@@ -63,6 +63,18 @@ public static class Runtime
         WaitFor(() => AgentClient.IsAgentPipeAvailable().StatusCode == System.Net.HttpStatusCode.OK);
     }
 
+    /// <summary>Signs the test account in through the installed runtime.</summary>
+    public static NorneTia.Model.Entity.Session SignIn()
+    {
+        Ready();
+        var response = CommandClient.Authentication(Email, Password, CloudUrl, DeviceKey);
+        Assert.Equal(NorneTia.Model.Command.CommandStatus.Succeed, response.Status);
+        return response.Session!;
+    }
+
+    /// <summary>Splits the argument text the Service returns, quoted values, as Windows splits a command line.</summary>
+    public static string[] SplitArguments(string args) => System.Text.RegularExpressions.Regex.Matches(args, "\"([^\"]*)\"|(\\S+)").Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Value).ToArray();
+
     public static void WaitFor(Func<bool> condition, int seconds = 60)
     {
         var until = DateTime.UtcNow.AddSeconds(seconds);

@@ -7,14 +7,6 @@ namespace Tests;
 /// <summary>Sign-in and session commands, through CommandClient against the Service, the Agent and the cloud stand-in.</summary>
 public class SessionCommandTests
 {
-    private static NorneTia.Model.Entity.Session SignIn()
-    {
-        Runtime.Ready();
-        var response = CommandClient.Authentication(Runtime.Email, Runtime.Password, Runtime.CloudUrl, Runtime.DeviceKey);
-        Assert.Equal(CommandStatus.Succeed, response.Status);
-        return response.Session!;
-    }
-
     [Fact]
     public async Task ScanRuntimeReportsWhetherTheConsoleRuns()
     {
@@ -63,7 +55,7 @@ public class SessionCommandTests
     [Fact]
     public async Task SessionIsFoundByEachLookupAndItsTokensRefresh()
     {
-        var session = SignIn();
+        var session = Runtime.SignIn();
         var deviceKey = Runtime.DeviceKey;
         Assert.Equal(CommandStatus.Succeed, CommandClient.GetAccessToken(session.SessionId, deviceKey).Status);
         Assert.Equal(CommandStatus.AccountNotFound, CommandClient.GetAccessToken("no-such-session", deviceKey).Status);

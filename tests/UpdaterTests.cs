@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using CommandLine;
 using NorneTia;
 using NorneTia.Model.Command;
@@ -18,7 +17,7 @@ public class UpdaterTests
         Assert.True(setting.IsNeedUpdater);
         Assert.Equal(ModuleName.Updater, setting.Process);
 
-        var args = Regex.Matches(setting.Args, "\"([^\"]*)\"|(\\S+)").Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Value).ToArray();
+        var args = Runtime.SplitArguments(setting.Args);
         var options = Assert.IsType<Parsed<Options>>(Parser.Default.ParseArguments<Options>(args)).Value;
         Assert.True(options.Confirmation && options.RuntimeUpdate && options.ApplicationUpdate);
         Assert.Equal(("2", "3.2.0"), (options.RuntimeId, options.RuntimeNewVersion));

@@ -75,7 +75,7 @@ namespace CommonUtil
                     lines.Add("[" + section + "]");
                     lines.Add(line);
                 }
-                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path))!);
+                FileUtil.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path)) ?? string.Empty);
                 File.WriteAllLines(_path, lines, _encoding);
             }
         }
