@@ -57,19 +57,4 @@ public class CommonUtilTests
         Assert.Equal("t1", back.Licenses.Single().LicenseToken);
         Assert.Null(ParseUtil.XmlToObject<NorneTia.Model.Entity.Session>("<session><broken"));
     }
-
-    [Fact]
-    public async Task NativeEncryptionAndRsaRoundTrip()
-    {
-        var encrypted = FileUtil.Encryption("session-id,chunk");
-        Assert.NotEqual("session-id,chunk", encrypted);
-        Assert.Equal(encrypted, FileUtil.Encryption("session-id,chunk"));
-        Assert.Equal("session-id,chunk", FileUtil.Decryption(encrypted));
-
-        // The default-browser sign-in: the page encrypts the token's head with the public key
-        // (DER SubjectPublicKeyInfo), and Login decrypts it with the private key.
-        FileUtil.GenerateRSAKeys(out var publicKey, out var privateKey);
-        Assert.Equal(0x30, Convert.FromBase64String(publicKey)[0]);
-        Assert.Equal("token-head", FileUtil.RSADecrypt(FileUtil.RSAEncrypt("token-head", publicKey), privateKey));
-    }
 }

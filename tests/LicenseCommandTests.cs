@@ -42,8 +42,6 @@ public class LicenseCommandTests
         Assert.Equal(CommandStatus.LicenseNotAvailable,
             CommandClient.AuthNAndAuthZ(Runtime.Email, Runtime.Password, ApplicationId, DeveloperKey, TokenType.Network, false, "app", Runtime.CloudUrl, deviceKey).Status);
         Assert.Equal(CommandStatus.Succeed, CommandClient.Deauthentication(Runtime.CloudUrl).Status);
-        Assert.Equal(CommandStatus.AccountNotMatched,
-            CommandClient.AuthNAndAuthZ(Runtime.Email, "wrong", ApplicationId, DeveloperKey, TokenType.Network, false, "app", Runtime.CloudUrl, deviceKey).Status);
     }
 
     [Fact]

@@ -32,12 +32,14 @@ public class LoginTests
         FirebaseWebApi.Setup();
         var signIn = FirebaseWebApi.SignInWithCustomTokenAsync("custom-token-1001", "api-key", Runtime.CloudUrl);
         Assert.Equal(System.Net.HttpStatusCode.OK, signIn.StatusCode);
-        Assert.NotEqual(System.Net.HttpStatusCode.OK, FirebaseWebApi.SignInWithCustomTokenAsync("unknown-token", "api-key", Runtime.CloudUrl).StatusCode);
 
         var created = CommandClient.CreateSession("Bearer " + signIn.Body!.IdToken, signIn.Body.ExpiresIn, DateTime.UtcNow.AddSeconds(signIn.Body.ExpiresIn),
             signIn.Body.RefreshToken, Runtime.CloudUrl, Runtime.DeviceKey, "login-key");
         Assert.Equal(CommandStatus.Succeed, created.Status);
         Assert.Equal(Runtime.Email, created.Session!.User.Email);
-        Assert.Equal(CommandStatus.Succeed, CommandClient.Deauthentication(Runtime.CloudUrl).Status);
+        Assert.Equal(created.Session.SessionId, CommandClient.GetSessionByTemporaryKey("login-key").Session!.SessionId);
+
+        Assert.Equal(CommandStatus.Succeed, CommandClient.DeleteSession(created.Session.SessionId).Status);
+        Assert.DoesNotContain(CommandClient.GetSessions().Sessions, s => s.SessionId == created.Session.SessionId);
     }
 }

@@ -46,7 +46,7 @@ public class ServiceTests
     public async Task ScanRuntimeReachesTheServiceWithAStableDeviceKey()
     {
         Runtime.Ready();
-        var response = CommandClient.ScanRuntime(Environment.UserName, new Version(99, 0, 0));
+        var response = CommandClient.ScanRuntime(Environment.UserName, null);
         Assert.NotEmpty(response.DeviceKey);
         Assert.Equal(response.DeviceKey, CommandClient.ScanRuntime(Environment.UserName, null).DeviceKey);
         Assert.NotEqual(response.DeviceKey, CommandClient.ScanRuntime("another-user", null).DeviceKey);

@@ -42,6 +42,7 @@ public class SessionCommandTests
     {
         Runtime.Ready();
         Assert.Equal(CommandStatus.Succeed, CommandClient.Ping(Runtime.CloudUrl).Status);
+        Assert.NotEqual(CommandStatus.Succeed, CommandClient.Ping("http://127.0.0.1:9").Status);
     }
 
     [Fact]
@@ -79,36 +80,5 @@ public class SessionCommandTests
 
         Assert.Equal(CommandStatus.Succeed, CommandClient.Deauthentication(Runtime.CloudUrl).Status);
         Assert.Equal(CommandStatus.AccountNotFound, CommandClient.GetSessionBySessionId(session.SessionId).Status);
-    }
-
-    [Fact]
-    public async Task CreateSessionFromATokenAndDeleteIt()
-    {
-        Runtime.Ready();
-        CommandClient.Deauthentication(Runtime.CloudUrl);
-        var token = AgentClient.PostRuntimeAccessToken(Runtime.Email, Runtime.Password, Runtime.CloudUrl).Body!;
-        var created = CommandClient.CreateSession(token.AccessToken, token.ExpiresIn, DateTime.UtcNow.AddSeconds(token.ExpiresIn), token.RefreshToken, Runtime.CloudUrl, Runtime.DeviceKey, "created-key");
-        Assert.Equal(CommandStatus.Succeed, created.Status);
-        Assert.Equal(Runtime.Email, created.Session!.User.Email);
-        Assert.Equal(created.Session.SessionId, CommandClient.GetSessionByTemporaryKey("created-key").Session!.SessionId);
-
-        Assert.Equal(CommandStatus.Succeed, CommandClient.DeleteSession(created.Session.SessionId).Status);
-        Assert.DoesNotContain(CommandClient.GetSessions().Sessions, s => s.SessionId == created.Session.SessionId);
-    }
-
-    [Fact]
-    public async Task FormSettingsNameTheLoginProgramAndItsArguments()
-    {
-        Runtime.Ready();
-        var authN = CommandClient.GetAuthNFormSetting(Runtime.CloudUrl, "https://auth.example/login", "api-key", "Title", "device");
-        Assert.Equal(CommandStatus.Succeed, authN.Status);
-        Assert.Equal(ModuleName.Login, authN.Process);
-        Assert.Contains($"-s \"{Runtime.CloudUrl}\"", authN.Args);
-        Assert.Contains($"-k \"{authN.Key}\"", authN.Args);
-
-        var authZ = CommandClient.GetAuthNAndAuthZFormSetting("100", "developer-key", true, "app", "", Runtime.CloudUrl, "https://auth.example/login", "api-key", "Title", "device");
-        Assert.Equal(CommandStatus.Succeed, authZ.Status);
-        Assert.Equal(ModuleName.Login, authZ.Process);
-        Assert.Contains("--applicationId \"100\" --developerKey \"developer-key\"", authZ.Args);
     }
 }

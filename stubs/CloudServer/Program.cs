@@ -1,6 +1,7 @@
 // Stand-in for the cloud server that the Agent's WebApi (and Login's FirebaseWebApi) call, which
-// can't be had here. It answers the contract in shared/CLOUD-API.md on 127.0.0.1, computing each
-// answer from the request and from cloud-data.json (accounts and application versions):
+// can't be had here. On 127.0.0.1 it answers each path those calls read (mapped below, at
+// {ServerUrl}{path}; forms and JSON bodies as the callers send them, dates yyyy-MM-ddTHH:mm:ssZ),
+// computing each answer from the request and from cloud-data.json (accounts and application versions):
 //   - sign-in, refresh, user and custom-token issue and check tokens of its own, kept in memory;
 //   - it grants no licence: POST license-token answers 423 (a refusal the runtime maps), POST
 //     borrow answers 423, and GET license-token answers isAvailable false;
@@ -8,8 +9,9 @@
 //     path is made absolute on this server), usage-log appends
 //     what it is sent to usage-log.jsonl beside the data file;
 //   - it also answers proxy-form requests (an absolute URL in the request line), so the runtime's
-//     own proxy setting can point the Agent at it, and GET /connecttest.txt for the connectivity
-//     check.
+//     own proxy setting can point the Agent at it: for its own address, and for the connectivity
+//     check URL (GET http://www.msftconnecttest.com/connecttest.txt). Any other host gets 502, as
+//     from a proxy that can't reach it.
 // Usage: dotnet CloudServer.dll PORT [DATAFILE]
 using System.Collections.Concurrent;
 using System.Text.Json;
@@ -56,6 +58,17 @@ string? Caller(HttpRequest request)
     token = token.StartsWith("Bearer ", StringComparison.Ordinal) ? token[7..] : token;
     return accessTokens.TryGetValue(token, out var userId) ? userId : null;
 }
+
+app.Use(async (context, next) =>
+{
+    var host = context.Request.Host.Value;
+    if (host == $"127.0.0.1:{port}" || host == $"localhost:{port}" || host == "www.msftconnecttest.com" && context.Request.Path == "/connecttest.txt")
+    {
+        await next();
+        return;
+    }
+    context.Response.StatusCode = 502;
+});
 
 app.MapGet("/connecttest.txt", () => Results.Text("Microsoft Connect Test"));
 app.MapGet("/runtime/ping", () => Results.Ok());

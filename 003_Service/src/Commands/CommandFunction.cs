@@ -582,7 +582,6 @@ namespace Service.Commands
                         if (getResponse.Body?.IsAvailable == false)
                         {
                             response.CommandStatusAssembler(CommandStatus.Succeed);
-                            return response;
                         }
                     }
                 }
@@ -653,7 +652,6 @@ namespace Service.Commands
                             if (getResponse.Body?.IsAvailable == false)
                             {
                                 response.CommandStatusAssembler(CommandStatus.Succeed);
-                                return response;
                             }
                         }
                     }
@@ -1368,7 +1366,6 @@ namespace Service.Commands
                 if (!license.IsAuthorized && license.IsLicenseReturnCompleted)
                 {
                     response.CommandStatusAssembler(CommandStatus.Succeed);
-                    return response;
                 }
 
                 var json = ParseUtil.ObjectToJson(new Deactivation() { LicenseToken = license.LicenseToken });
