@@ -34,9 +34,11 @@ public class LicenseCommandTests
     {
         var session = Runtime.SignIn();
         var deviceKey = Runtime.DeviceKey;
+        // An empty log file gets its columns again.
+        var failureLog = Path.Combine(PribedexDirectory.System, "FailureLog.csv");
+        File.WriteAllText(failureLog, string.Empty);
         Assert.Equal(CommandStatus.LicenseNotAvailable,
             CommandClient.Authorization(session.SessionId, ApplicationId, DeveloperKey, TokenType.Network, false, "app", deviceKey, Runtime.CloudUrl).Status);
-        var failureLog = Path.Combine(PribedexDirectory.System, "FailureLog.csv");
         Assert.Contains($"{CommandStatus.LicenseNotAvailable},{Runtime.CloudUrl},1001,{ApplicationId}", File.ReadAllText(failureLog));
 
         Assert.Equal(CommandStatus.LicenseNotAvailable,

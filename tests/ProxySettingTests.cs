@@ -9,9 +9,9 @@ public class ProxySettingTests
     {
         try
         {
-            Assert.True(TaltaTia.DraleTra.SaveProxyData(true, "proxy.example", 8080, "someone", "secret"));
+            Assert.True(TaltaTia.DraleTra.SaveProxyData(true, "proxy.example", 8080, "someone", "se,cret"));
             var data = TaltaTia.DraleTra.ReadProxyData()!;
-            Assert.Equal(("proxy.example", 8080, "someone", "secret"), (data.Host, data.Port, data.User, data.Password));
+            Assert.Equal(("proxy.example", 8080, "someone", "se,cret"), (data.Host, data.Port, data.User, data.Password));
             var proxy = TaltaTia.DraleTra.GetProxy()!;
             Assert.Equal(new Uri("http://proxy.example:8080/"), proxy.Address);
             Assert.Equal("someone", ((System.Net.NetworkCredential)proxy.Credentials!).UserName);

@@ -68,6 +68,7 @@ namespace Login
                 {
                     SystemLog.WriteError(x);
                     MessageBox.Show("暗号化の初期化に失敗しました。", Properties.Resources.MessageBoxTitle, MessageBoxButton.OK, MessageBoxImage.Error);
+                    Close();
                     return;
                 }
                 if (this._displayUrl.Contains("?") == false)
@@ -96,12 +97,14 @@ namespace Login
                     // ブラウザが見つからない場合のエラーハンドリング
                     SystemLog.WriteError(ex);
                     MessageBox.Show("ブラウザがインストールされていません。", Properties.Resources.MessageBoxTitle, MessageBoxButton.OK, MessageBoxImage.Error);
+                    Close();
                     return;
                 }
                 catch (System.Exception ex)
                 {
                     SystemLog.WriteError(ex);
                     MessageBox.Show("ブラウザが使用できません。", Properties.Resources.MessageBoxTitle, MessageBoxButton.OK, MessageBoxImage.Error);
+                    Close();
                     return;
                 }
             }

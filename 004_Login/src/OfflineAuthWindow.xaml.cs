@@ -35,7 +35,7 @@ namespace Login
 
         public string Password
         {
-            get => this.txtPassword.Password;
+            get => this.revealModeCheckBox.IsChecked == true ? this.PasswordVisible.Text : this.txtPassword.Password;
             protected set => this.txtPassword.Password = value;
         }
 
@@ -174,8 +174,9 @@ namespace Login
                     return;
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                SystemLog.WriteError(ex);
             }
             // Reached after a non-success status, after empty content, or after any exception in
             // the steps above.
@@ -199,8 +200,8 @@ namespace Login
         }
 
         /// <summary>
-        /// Swaps which box is visible and copies the text into it. Password reads only txtPassword,
-        /// so edits made while the password is revealed count only after the box is unchecked.
+        /// Swaps which box is visible and copies the text into it. Password reads the box that is
+        /// shown.
         /// </summary>
         private void CheckBox_Changed(object sender, RoutedEventArgs e)
         {

@@ -26,7 +26,7 @@ namespace Login
             try
             {
                 using (var uxKeyx64 =
-                       Registry.LocalMachine.OpenSubKey(@"\SOFTWARE\Microsoft\EdgeUpdate\Clients\{F3017226-FE2A-4295-8BDF-00C3A9A7E4C5}"))
+                       Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\EdgeUpdate\Clients\{F3017226-FE2A-4295-8BDF-00C3A9A7E4C5}"))
                 {
                     //x64
                     if (uxKeyx64 != null)

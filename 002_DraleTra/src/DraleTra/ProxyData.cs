@@ -14,8 +14,8 @@ namespace DraleTra
 
         public override string ToString()
         {
-            // FromString reads these five fields back by position, so a comma inside any field
-            // changes the count and makes it throw.
+            // FromString reads these five fields back by position; the last, the password, takes
+            // the rest of the text, commas included.
             return $"{IsEnabled},{Host},{Port},{User},{Password}";
         }
 
@@ -24,7 +24,7 @@ namespace DraleTra
         /// </summary>
         public static ProxyData FromString(string data)
         {
-            var splitData = data.Split(',');
+            var splitData = data.Split(',', 5);
             if (splitData.Length != 5)
             {
                 throw new ArgumentException("Invalid data format");

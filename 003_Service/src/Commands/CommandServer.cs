@@ -4,6 +4,9 @@ using System.IO.Pipes;
 using System.Security.Principal;
 using System.IO;
 using System.Security.AccessControl;
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using Microsoft.Win32.SafeHandles;
 using Newtonsoft.Json;
 using PribedexDigitalSignature;
 using NorneTia;
@@ -78,7 +81,7 @@ namespace Service.Commands
             try
             {
                 //サーバー処理
-                Task.Factory.StartNew(() => ServerTask(_id++)).ContinueWith(t =>
+                Task.Factory.StartNew(() => ServerTask(Interlocked.Increment(ref _id) - 1)).ContinueWith(t =>
                 {
                     // 停止処理 (Procedure.Terminate) 中は再開しない
                     if (Procedure.IsQuit)
@@ -171,8 +174,8 @@ namespace Service.Commands
                                 throw new Exception("CommandRequestBase is null.");
                             }
 
-                            // 署名検証
-                            bool bResult = DigitalSignature.Verify(requestBase.ClientPath);
+                            // 署名検証: ClientPath は接続元プロセスが読み込んでいるファイルであること
+                            bool bResult = IsClientModule(pipeServer, requestBase.ClientPath) && DigitalSignature.Verify(requestBase.ClientPath);
                             if (bResult != true || Service.Sessions.SessionService.SignatureFlag != true)
                             {
                                 SystemLog.WriteError("Digital signature is incorrect. file=" + requestBase.ClientPath);
@@ -194,10 +197,10 @@ namespace Service.Commands
                         //処理BGNログ出力要否：処理と処理終了の時だけ出力する
                         var responseStr2 = string.Empty;
                         bool isOutput = requestBase.Command == CommandType.ScanRuntime;
-                        isOutput = isOutput && requestBase.Command == CommandType.ValidateInput;
-                        isOutput = isOutput && requestBase.Command == CommandType.Ping;
-                        isOutput = isOutput && requestBase.Command == CommandType.Authentication;
-                        isOutput = isOutput && requestBase.Command == CommandType.Authorization;
+                        isOutput = isOutput || requestBase.Command == CommandType.ValidateInput;
+                        isOutput = isOutput || requestBase.Command == CommandType.Ping;
+                        isOutput = isOutput || requestBase.Command == CommandType.Authentication;
+                        isOutput = isOutput || requestBase.Command == CommandType.Authorization;
 
                         lock (GBusy)
                         {
@@ -231,6 +234,22 @@ namespace Service.Commands
                 SystemLog.WriteError($"Server-{serverId}, {ex}");
             }
         }
+
+        /// <summary>
+        /// True when the process at the other end of the pipe has the file at path loaded.
+        /// </summary>
+        private static bool IsClientModule(NamedPipeServerStream pipeServer, string path)
+        {
+            if (!GetNamedPipeClientProcessId(pipeServer.SafePipeHandle, out uint processId))
+            {
+                return false;
+            }
+            using var process = Process.GetProcessById((int)processId);
+            return process.Modules.Cast<ProcessModule>().Any(m => m.FileName.Equals(path, StringComparison.OrdinalIgnoreCase));
+        }
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool GetNamedPipeClientProcessId(SafePipeHandle pipe, out uint clientProcessId);
 
         /// <summary>
         /// Client To Servicコマンド振り分け処理

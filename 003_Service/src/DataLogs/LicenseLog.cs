@@ -24,11 +24,11 @@ public class LicenseLog
     {
         _fileName = Path.Combine(PribedexDirectory.System, "LicenseLog.csv");
 
-        // An existing file supplies its own columns; columns are added below only when no file
-        // exists.
+        // A file that could be read supplies its own columns; columns are added below when none
+        // came from it.
         _table = File.Exists(_fileName) ? DataTableUtil.Read(_fileName, true, _limit, ",") ?? new DataTable("LicenseLog") : new DataTable("LicenseLog");
 
-        if (File.Exists(_fileName))
+        if (_table.Columns.Count > 0)
         {
             CheckLimit();
             return;

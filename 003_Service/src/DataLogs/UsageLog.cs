@@ -28,13 +28,13 @@ public class UsageLog
             = Path.Combine(PribedexDirectory.System, "UsageLog.csv");
 
         // The read also takes the limit. If it returns null, the table starts empty under the name
-        // UsageLog.
+        // UsageLog, and a table with no columns (an empty file) gets them below.
         _table
             = File.Exists(_fileName)
                 ? (DataTableUtil.Read(_fileName, true, _limit) ?? new("UsageLog"))
                 : new("UsageLog");
 
-        if (File.Exists(_fileName))
+        if (_table.Columns.Count > 0)
         {
             //更新
             CheckLimit();

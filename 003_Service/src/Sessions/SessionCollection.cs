@@ -361,7 +361,7 @@ internal class SessionCollection
                 if (!session.Type.CompareNoCase(SessionType.Trial)
                     && !session.Type.CompareNoCase(SessionType.SuperKey)
                     && session.ServerUrl.Equals(serverUrl)
-                    && session.User.Email.Equals(email)
+                    && session.User != null && session.User.Email.Equals(email)
                     && session.DeviceKey.Equals(deviceKey))
                 {
                     return session;
