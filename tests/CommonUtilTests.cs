@@ -1,4 +1,5 @@
 using CommonUtil;
+using NorneTia.Model.Command;
 using Xunit;
 
 namespace Tests;
@@ -56,5 +57,40 @@ public class CommonUtilTests
         Assert.Equal("abc", back!.SessionId);
         Assert.Equal("t1", back.Licenses.Single().LicenseToken);
         Assert.Null(ParseUtil.XmlToObject<NorneTia.Model.Entity.Session>("<session><broken"));
+    }
+
+    [Fact]
+    public async Task CsvThatCannotBeReadIsKeptAsideAndAFailedWriteThrows()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        var path = Path.Combine(folder, "log.csv");
+        File.WriteAllText(path, "a,a\n1,2\n");
+        Assert.Null(DataTableUtil.Read(path, true));
+        Assert.Equal("a,a\n1,2\n", File.ReadAllText(path + ".bak"));
+
+        var table = new System.Data.DataTable();
+        table.Columns.Add("a");
+        Assert.ThrowsAny<Exception>(() => DataTableUtil.Write(table, Path.Combine(folder, "missing", "log.csv"), true));
+    }
+
+    [Fact]
+    public async Task ALogLineLongerThanTheWriterBufferIsWrittenWhole()
+    {
+        var line = new string('x', 20_000) + Guid.NewGuid().ToString("N");
+        NorneTia.SystemLog.WriteInfo(line);
+        Assert.Contains(Directory.GetFiles(NorneTia.PribedexDirectory.Log), file =>
+        {
+            using var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+            return reader.ReadToEnd().Contains(line);
+        });
+    }
+
+    [Fact]
+    public async Task TimeoutKeepsItsStatus()
+    {
+        var response = new CommandResponseBase();
+        response.CommandStatusAssembler(CommandStatus.Timeout);
+        Assert.Equal(CommandStatus.Timeout, response.Status);
     }
 }

@@ -1450,7 +1450,7 @@ namespace Console
                         ss.User != null && ss.User.UserId.Equals(user.UserId) && ss.ServerUrl.Equals(user.ServerUrl));
                     if (session != null)
                     {
-                        res = res || UpdateUserRow(user, session);
+                        res = UpdateUserRow(user, session) || res;
                     }
                 }
             }
@@ -1562,7 +1562,7 @@ namespace Console
                 var license = session.Licenses.Find(l => l.ApplicationSetId.Equals(licenseRow.ApplicationSetId));
                 if (license != null)
                 {
-                    res = res || UpdateLicenseRow(licenseRow, session, license);
+                    res = UpdateLicenseRow(licenseRow, session, license) || res;
                 }
             }
 
@@ -1707,7 +1707,7 @@ namespace Console
                 var application = license.Applications.Find(a => a.ApplicationId.Equals(applicationRow.ApplicationId));
                 if (application != null)
                 {
-                    res = res || UpdateApplicationRow(applicationRow, session, license, application);
+                    res = UpdateApplicationRow(applicationRow, session, license, application) || res;
                 }
             }
 

@@ -123,7 +123,7 @@ public static class SystemLog
             {
                 using (StreamWriter sw = new StreamWriter(fs, Encoding.UTF8))
                 {
-                    sw.WriteLineAsync(str);
+                    sw.WriteLine(str);
                 }
             }
         }

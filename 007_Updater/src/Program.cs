@@ -152,6 +152,10 @@ internal class Program
                 var preparationUpdateWindow = new Windows.PreparationUpdateWindow(
                      options.RuntimeDownloadPath, System.IO.Path.Combine(System.IO.Path.GetTempPath(), runtimeInstallersName));
                 preparationUpdateWindow.ShowDialog();
+                if (!preparationUpdateWindow.IsPrepared)
+                {
+                    return 1;
+                }
 
                 setups.Add(System.IO.Path.Combine(System.IO.Path.Combine(System.IO.Path.GetTempPath(), runtimeInstallersName), options.RuntimeSetupFilePath));
             }
@@ -174,6 +178,10 @@ internal class Program
                 var preparationUpdateWindow = new Windows.PreparationUpdateWindow(
                     options.ApplicationDownloadPath, System.IO.Path.Combine(System.IO.Path.GetTempPath(), appInstallersName));
                 preparationUpdateWindow.ShowDialog();
+                if (!preparationUpdateWindow.IsPrepared)
+                {
+                    return 1;
+                }
 
                 setups.Add(System.IO.Path.Combine(System.IO.Path.Combine(System.IO.Path.GetTempPath(), appInstallersName), options.ApplicationSetupFilePath));
             }

@@ -74,7 +74,7 @@ public static class AgentServer
     {
         try
         {
-            Task.Factory.StartNew(() => ServerTask(windowsUserCount, _id++)).ContinueWith(t =>
+            Task.Factory.StartNew(() => ServerTask(windowsUserCount, Interlocked.Increment(ref _id) - 1)).ContinueWith(t =>
             {
                 if (t.Exception == null)
                 {

@@ -241,6 +241,7 @@ public static class WebApi
                     SystemLog.WriteError($"Nested InnerException: {innerEx.InnerException.GetType().FullName}: {innerEx.InnerException.Message}");
                 }
             }
+            result.StatusCode = HttpStatusCode.InternalServerError;
         }
         catch (Exception ex)
         {

@@ -97,8 +97,9 @@ namespace CommonUtil
             {
                 try
                 {
-                    // On any failure the source file itself is deleted and null is returned.
-                    File.Delete(filename);
+                    // On any failure the source file is moved aside to filename.bak, keeping its
+                    // data, and null is returned.
+                    File.Move(filename, filename + ".bak", true);
                 }
                 catch
                 {
@@ -119,8 +120,7 @@ namespace CommonUtil
         public static void Write(DataTable dt, string filename, bool writeHeader, string delimiter = ",",
             bool isAppend = false)
         {
-            // Every error is swallowed, so the caller gets no sign that nothing, or only part, was
-            // written.
+            // An error reaches the caller, so nothing, or only part, written is not taken as saved.
             try
             {
                 // When appending to a file that already exists the header is left out, so it
@@ -143,6 +143,7 @@ namespace CommonUtil
             }
             catch
             {
+                throw;
             }
         }
 
@@ -170,7 +171,7 @@ namespace CommonUtil
         {
             // ダブルクォーテーションで括る必要があるかチェック
             if (pField.Contains('\"') ||
-                pField.Contains(',') || pField.Contains('\r') || pField.Contains('\n') ||
+                pField.Contains(',') || pField.Contains('\t') || pField.Contains('\r') || pField.Contains('\n') ||
                 pField.StartsWith(" ") || pField.StartsWith("\t") ||                         // Excelの始めの空白減衰する（半角スペースがなくなる）
                 pField.EndsWith(" ") || pField.EndsWith("\t"))                               // Excelの終わりの空白減衰する（半角スペースがなくなる）
             {

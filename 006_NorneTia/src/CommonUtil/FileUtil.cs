@@ -486,15 +486,23 @@ namespace CommonUtil
             byte[] encrypted = new byte[4096];
             uint encryptedSize;
 
+            // The string is marshalled as ANSI, so its length is counted in the ANSI bytes, which
+            // are more than its UTF-16 chars where a character takes two bytes.
+            uint length = 0;
+            var ansi = Marshal.StringToHGlobalAnsi(data);
+            while (Marshal.ReadByte(ansi, (int)length) != 0)
+            {
+                length++;
+            }
+            Marshal.FreeHGlobal(ansi);
+
             if (IntPtr.Size == 4)
             {
-                // Length is data's count of UTF-16 chars. The string is marshalled as ANSI, which
-                // has the same byte count only when each character takes one byte.
-                encryptedSize = rsaEncrypt32(data, (uint)data.Length, encrypted, publicKey);
+                encryptedSize = rsaEncrypt32(data, length, encrypted, publicKey);
             }
             else
             {
-                encryptedSize = rsaEncrypt64(data, (uint)data.Length, encrypted, publicKey);
+                encryptedSize = rsaEncrypt64(data, length, encrypted, publicKey);
             }
 
             return Encoding.UTF8.GetString(encrypted, 0, (int)encryptedSize);

@@ -18,6 +18,9 @@ namespace Updater.Windows
         string _installersPath;
         string _zipFilePath;
 
+        /// <summary>True once the installers are downloaded and extracted.</summary>
+        public bool IsPrepared { get; private set; }
+
         public PreparationUpdateWindow(string downloadPath, string installersPath)
         {
             InitializeComponent();
@@ -47,55 +50,69 @@ namespace Updater.Windows
             }
             _zipFilePath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), temp);
 
-            using (var client = new HttpClient() { Timeout = TimeSpan.FromMinutes(30) })
-            using (var result = await client.GetAsync(_downloadPath, HttpCompletionOption.ResponseHeadersRead))
+            try
             {
-                result.EnsureSuccessStatusCode();
-
-                using (var fs = new System.IO.FileStream(_zipFilePath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None))
+                using (var client = new HttpClient() { Timeout = TimeSpan.FromMinutes(30) })
+                using (var result = await client.GetAsync(_downloadPath, HttpCompletionOption.ResponseHeadersRead))
                 {
-                    const int defaultCopyBufferSize = 8192;
-                    long totalBytes = result.Content.Headers.ContentLength ?? -1L;
-                    var canReportProgress = totalBytes != -1;
-                    var totalRead = 0L;
-                    var buffer = new byte[defaultCopyBufferSize];
-                    var isMoreToRead = true;
-                    using (var contentStream = await result.Content.ReadAsStreamAsync())
+                    result.EnsureSuccessStatusCode();
+
+                    using (var fs = new System.IO.FileStream(_zipFilePath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None))
                     {
-                        do
+                        const int defaultCopyBufferSize = 8192;
+                        long totalBytes = result.Content.Headers.ContentLength ?? -1L;
+                        var canReportProgress = totalBytes != -1;
+                        var totalRead = 0L;
+                        var buffer = new byte[defaultCopyBufferSize];
+                        var isMoreToRead = true;
+                        using (var contentStream = await result.Content.ReadAsStreamAsync())
                         {
-                            var read = await contentStream.ReadAsync(buffer.AsMemory(0, buffer.Length));
-                            if (read == 0)
+                            do
                             {
-                                isMoreToRead = false;
-                                TriggerProgressChanged(totalRead, totalBytes);
-                                continue;
-                            }
+                                var read = await contentStream.ReadAsync(buffer.AsMemory(0, buffer.Length));
+                                if (read == 0)
+                                {
+                                    isMoreToRead = false;
+                                    TriggerProgressChanged(totalRead, totalBytes);
+                                    continue;
+                                }
 
-                            await fs.WriteAsync(buffer.AsMemory(0, read));
+                                await fs.WriteAsync(buffer.AsMemory(0, read));
 
-                            totalRead += read;
-                            if (canReportProgress)
-                            {
-                                TriggerProgressChanged(totalRead, totalBytes);
+                                totalRead += read;
+                                if (canReportProgress)
+                                {
+                                    TriggerProgressChanged(totalRead, totalBytes);
+                                }
                             }
+                            while (isMoreToRead);
                         }
-                        while (isMoreToRead);
                     }
-                }
 
-                // Zipを展開する。
-                try
-                {
-                    System.IO.Compression.ZipFile.ExtractToDirectory(_zipFilePath, _installersPath);
-                }
-                catch { }
+                    // Zipを展開する。
+                    try
+                    {
+                        System.IO.Compression.ZipFile.ExtractToDirectory(_zipFilePath, _installersPath);
+                        IsPrepared = true;
+                    }
+                    catch (Exception ex)
+                    {
+                        NorneTia.SystemLog.WriteError(ex);
+                    }
 
+                    progressBar.Value = 100;
+                    progressBar.IsIndeterminate = false;
+                }
+            }
+            catch (Exception ex)
+            {
+                // A failed download is logged; IsPrepared stays false.
+                NorneTia.SystemLog.WriteError(ex);
+            }
+            finally
+            {
                 // zipファイルを削除する。
                 System.IO.File.Delete(_zipFilePath);
-
-                progressBar.Value = 100;
-                progressBar.IsIndeterminate = false;
             }
 
             this.Close();

@@ -424,6 +424,15 @@ namespace Melvania.Properties {
         }
         
         /// <summary>
+        ///   &quot;Timed out&quot; に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        public static string CommandStatusTimeout {
+            get {
+                return ResourceManager.GetString("CommandStatusTimeout", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   &quot;Trial license has already been used by this computer.&quot; に類似しているローカライズされた文字列を検索します。
         /// </summary>
         public static string CommandStatusTrialAlreadyUsed {

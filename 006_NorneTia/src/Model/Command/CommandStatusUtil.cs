@@ -195,6 +195,10 @@ public static class CommandStatusUtil
                 response.Message = Melvania.Properties.Resources.CommandStatusCancel;
                 break;
 
+            case CommandStatus.Timeout:
+                response.Message = Melvania.Properties.Resources.CommandStatusTimeout;
+                break;
+
             // Any unlisted value, including an integer cast to CommandStatus that names no member,
             // is rewritten to Failed with the Failed text. This method never leaves an unknown
             // status in place.
