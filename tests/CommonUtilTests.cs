@@ -91,6 +91,6 @@ public class CommonUtilTests
     {
         var response = new CommandResponseBase();
         response.CommandStatusAssembler(CommandStatus.Timeout);
-        Assert.Equal(CommandStatus.Timeout, response.Status);
+        Assert.Equal((CommandStatus.Timeout, "Timed out"), (response.Status, response.Message));
     }
 }
