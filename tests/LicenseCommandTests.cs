@@ -36,6 +36,7 @@ public class LicenseCommandTests
         var deviceKey = Runtime.DeviceKey;
         // An empty log file gets its columns again.
         var failureLog = Path.Combine(PribedexDirectory.System, "FailureLog.csv");
+        Directory.CreateDirectory(PribedexDirectory.System);
         File.WriteAllText(failureLog, string.Empty);
         Assert.Equal(CommandStatus.LicenseNotAvailable,
             CommandClient.Authorization(session.SessionId, ApplicationId, DeveloperKey, TokenType.Network, false, "app", deviceKey, Runtime.CloudUrl).Status);
