@@ -111,7 +111,7 @@ namespace Service
                 NorneTia.Util.CreateAppDirectory();
 
                 // .NET ThreadPool 設定
-                ThreadUtil.SetThreadPool(20, 200);
+                ThreadUtil.SetThreadPool(NorneTia.Const.MinThreadPool, NorneTia.Const.MaxThreadPool);
 
                 //ネットワークが繋がるまで待機する
                 for (var i = 0; i < NorneTia.Const.ConnectionCheckTrials; i++)

@@ -35,7 +35,7 @@ namespace Service.Commands
                 {
                     SystemLog.WriteError("WinUser is empty");
                 }
-                response.DeviceKey = Machin.getDeviceUserId(request.WinUser);
+                response.DeviceKey = Machine.getDeviceUserId(request.WinUser);
 
                 if (ProcessUtil.Exist(ProcessName.Agent))
                 {
@@ -210,7 +210,7 @@ namespace Service.Commands
                         break;
 
                     // WebThreadがOKを返すまで少し待つ。
-                    Thread.Sleep(1000);
+                    Thread.Sleep(Const.Interval1);
                 }
 
                 if (status == HttpStatusCode.OK)

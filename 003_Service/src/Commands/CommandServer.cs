@@ -30,7 +30,7 @@ namespace Service.Commands
             try
             {
                 //コマンド受付サーバーを4タスク動作
-                for (int i = 0; i < 4; i++)
+                for (int i = 0; i < Const.MaxServerInstances; i++)
                 {
                     //コマンド受付サーバー起動
                     RevivalCommandServer();
@@ -50,15 +50,15 @@ namespace Service.Commands
             try
             {
                 //コマンド受付サーバー4タスクを停止
-                for (int i = 0; i < 4; i++)
+                for (int i = 0; i < Const.MaxServerInstances; i++)
                 {
                     using (NamedPipeClientStream pipeClient =
-                        new NamedPipeClientStream("PribedexRuntimeService3"))
+                        new NamedPipeClientStream(Const.CommandServerID))
                     {
-                        pipeClient.Connect(15000);
+                        pipeClient.Connect(Const.Timeout);
                         using (StreamWriter sw = new StreamWriter(pipeClient))
                         {
-                            sw.WriteLine("NorneTiaDown");
+                            sw.WriteLine(Const.SystemShutdownCmd);
                             sw.Flush();
                         }
                     }
@@ -137,8 +137,8 @@ namespace Service.Commands
                         }
                     }
 
-                    using (var pipeServer = NamedPipeServerStreamAcl.Create("PribedexRuntimeService3", PipeDirection.InOut,
-                        4, PipeTransmissionMode.Message, PipeOptions.Asynchronous,
+                    using (var pipeServer = NamedPipeServerStreamAcl.Create(Const.CommandServerID, PipeDirection.InOut,
+                        Const.MaxServerInstances, PipeTransmissionMode.Message, PipeOptions.Asynchronous,
                         102400, 102400, pipeSecurity, HandleInheritability.None))
                     {
                         // クライアントからの接続を待つ
@@ -158,7 +158,7 @@ namespace Service.Commands
                         }
 
                         //サービス終了
-                        if (requestStr.CompareNoCase("NorneTiaDown"))
+                        if (requestStr.CompareNoCase(Const.SystemShutdownCmd))
                         {
                             //ログを残す
                             SystemLog.WriteInfo($"Server-{serverId} Quit!");

@@ -241,9 +241,9 @@ namespace Service.Commands
                         DateTime dtTrialEndAt;
                 
                         if (response.Body.License.IsTrial) {
-                            var returnTrinalCheckUsed = CommandUtil.CheckUsedTrialAndChangeLicenseEndAt(developerKey, response.Body.License.ApplicationSetId, ParseUtil.StrToDateTime(response.Body.License.LicenseEndAt), true);
-                            var returnValue = returnTrinalCheckUsed.Item1;
-                            dtTrialEndAt = returnTrinalCheckUsed.Item2;
+                            var returnTrialCheckUsed = CommandUtil.CheckUsedTrialAndChangeLicenseEndAt(developerKey, response.Body.License.ApplicationSetId, ParseUtil.StrToDateTime(response.Body.License.LicenseEndAt), true);
+                            var returnValue = returnTrialCheckUsed.Item1;
+                            dtTrialEndAt = returnTrialCheckUsed.Item2;
                 
                             if (ParseUtil.StrToDateTime(response.Body.License.LicenseEndAt) != dtTrialEndAt) {
                                 response.Body.License.LicenseEndAt = ParseUtil.DateTimeToStr(dtTrialEndAt);
@@ -623,7 +623,7 @@ namespace Service.Commands
                 if (response.StatusCode == System.Net.HttpStatusCode.NoContent) {
                     return response;
                 }
-                Thread.Sleep(1000);
+                Thread.Sleep(Const.Interval1);
             }
 
             return response;

@@ -156,11 +156,11 @@ public class UsageLog
 
     public string GetHashedToken(string token)
     {
-        var tokeBytes = Encoding.UTF8.GetBytes(token);
+        var tokenBytes = Encoding.UTF8.GetBytes(token);
 
         using (var sha256 = SHA256.Create())
         {
-            var hashBytes = sha256.ComputeHash(tokeBytes);
+            var hashBytes = sha256.ComputeHash(tokenBytes);
 
             var hashedToken = new StringBuilder();
 

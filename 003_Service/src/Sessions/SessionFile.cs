@@ -116,11 +116,11 @@ public static class SessionFile
         }
     }
 
-    public static bool DeleteSession(string filePase)
+    public static bool DeleteSession(string filePath)
     {
         try
         {
-            return FileUtil.DeleteFile(filePase);
+            return FileUtil.DeleteFile(filePath);
         }
         catch (Exception ex)
         {

@@ -291,9 +291,9 @@ public static class SessionRegistry
     /// </summary>
     /// <param name="applicationSetId"></param>
     /// <returns></returns>
-    public static DateTime? ReadTermDateFrom(string applicationSetId, string developperKey)
+    public static DateTime? ReadTermDateFrom(string applicationSetId, string developerKey)
     {
-        string regName = RegName(applicationSetId + developperKey);
+        string regName = RegName(applicationSetId + developerKey);
         if (RegistryUtil.Exist("Software\\Pribedex3\\su", regName))
         {
             RegistryUtil.Read("Software\\Pribedex3\\su", regName, out object? val);
@@ -311,10 +311,10 @@ public static class SessionRegistry
     /// </summary>
     /// <param name="applicationSetId"></param>
     /// <param name="licenseEndAt"></param>
-    public static void WriteTermDateFrom(string applicationSetId, string developperKey, DateTime licenseEndAt)
+    public static void WriteTermDateFrom(string applicationSetId, string developerKey, DateTime licenseEndAt)
     {
         // The two ids are concatenated, so ("ab", "c") and ("a", "bc") share one entry.
-        string regName = RegName(applicationSetId + developperKey);
+        string regName = RegName(applicationSetId + developerKey);
         // Fractions of a second are dropped. An int holds about 68 years of seconds, so dates
         // further than that from Const.TermBaseDT do not fit.
         int sec = (int)licenseEndAt.Subtract(Const.TermBaseDT).TotalSeconds;

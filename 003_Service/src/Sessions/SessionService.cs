@@ -267,7 +267,7 @@ public static class SessionService
             {
                 // Polls once a second until the Agent process exists. The token stays registered
                 // while waiting.
-                Thread.Sleep(1000);
+                Thread.Sleep(Const.Interval1);
             }
 
             // Each pass checks the session lookup, ends vanished processes, returns an idle
@@ -405,7 +405,7 @@ public static class SessionService
                 }
 
                 // 次の監視まで待機
-                Thread.Sleep(5 * 1000);
+                Thread.Sleep(Const.Interval5);
 
                 // ループ続行
             }
@@ -471,7 +471,7 @@ public static class SessionService
                             break;
                         }
 
-                        Thread.Sleep(3000);
+                        Thread.Sleep(Const.Interval3);
                     }
 
                     if (res?.StatusCode == HttpStatusCode.OK)

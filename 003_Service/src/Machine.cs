@@ -10,7 +10,7 @@ namespace Service
     /// 端末情報
     /// </summary>
     [SupportedOSPlatform("windows")]
-    public static class Machin
+    public static class Machine
     {
         /// <summary>
         /// デバイスキー: マシン (MachineGuid、無ければコンピューター名) と Windows ユーザーから作る、端末とユーザーごとに一定の値
