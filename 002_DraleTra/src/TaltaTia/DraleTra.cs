@@ -10,7 +10,7 @@ namespace TaltaTia
     public static class DraleTra
     {
         /// <summary>
-        /// Store targets are this prefix plus the proxy "host:port", e.g. "Draletra:8080", so
+        /// Store targets are this prefix plus the proxy "host:port", e.g. "Pribedex_proxy:8080", so
         /// GetCredential and SetCredential must build it alike.
         /// </summary>
         private const string CredentialsDomainPrefix = "Pribedex_";
@@ -159,8 +159,7 @@ namespace TaltaTia
                     // Blocks on the request. Error statuses such as 407 come back in the response
                     // and do not throw.
                     var response = client.GetAsync(url).GetAwaiter().GetResult();
-                    statusCode = response.StatusCode;
-                    return statusCode;
+                    return response.StatusCode;
                 }
                 using HttpClient defaultClient = new();
                 var defaultResponse = defaultClient.GetAsync(url).GetAwaiter().GetResult();
