@@ -18,7 +18,7 @@ public static class Procedure
     {
         try
         {
-            ThreadUtil.SetThreadPool(20, 200);
+            ThreadUtil.SetThreadPool(Const.MinThreadPool, Const.MaxThreadPool);
             ApiClient.WebApi.Setup();
             ApiClient.AgentServer.StartAgentServer();
         }

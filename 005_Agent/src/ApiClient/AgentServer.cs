@@ -34,7 +34,7 @@ public static class AgentServer
                 SystemLog.WriteError(e);
             }
 
-            for (int index = 0; index < 4; index++)
+            for (int index = 0; index < Const.MaxServerInstances; index++)
                 RevivalRuntimeServer(windowsUserCount);
         }
         catch (Exception e)
@@ -102,9 +102,9 @@ public static class AgentServer
         {
             while (true)
             {
-                int inboundNumbers = 4 * windowsUserCount;
+                int inboundNumbers = Const.MaxServerInstances * windowsUserCount;
                 if (inboundNumbers <= 0)
-                    inboundNumbers = 4;
+                    inboundNumbers = Const.MaxServerInstances;
                 if (inboundNumbers > 254)
                     inboundNumbers = 254;
 
@@ -117,7 +117,7 @@ public static class AgentServer
                 SecurityIdentifier network = new SecurityIdentifier(WellKnownSidType.NetworkSid, null);
                 pipeSecurity.AddAccessRule(new PipeAccessRule(network, PipeAccessRights.FullControl, AccessControlType.Deny));
 
-                using (NamedPipeServerStream stream = NamedPipeServerStreamAcl.Create("PribedexRuntimeAgent3",
+                using (NamedPipeServerStream stream = NamedPipeServerStreamAcl.Create(Const.AgentServerID,
                     PipeDirection.InOut,
                     inboundNumbers, PipeTransmissionMode.Message,
                     PipeOptions.Asynchronous, 100 * (1 << 10), 100 * (1 << 10), pipeSecurity))
@@ -138,8 +138,7 @@ public static class AgentServer
                     }
                     catch
                     {
-                        string str = JsonConvert.SerializeObject(new ApiResponse());
-                        sw.Write(str);
+                        sw.Write(JsonConvert.SerializeObject(new ApiResponse()));
                         continue;
                     }
 

@@ -92,7 +92,7 @@ public static class WebApi
         catch (HttpRequestException ex)
         {
             SystemLog.WriteError(ex);
-            HttpRequestExceptionErroeCode(ex);
+            HttpRequestExceptionErrorCode(ex);
             isReachable = false;
         }
         catch (AggregateException aex)
@@ -156,7 +156,7 @@ public static class WebApi
         catch (HttpRequestException ex)
         {
             SystemLog.WriteError(ex);
-            HttpRequestExceptionErroeCode(ex);
+            HttpRequestExceptionErrorCode(ex);
             isReachable = false;
         }
         catch (AggregateException aex)
@@ -226,7 +226,7 @@ public static class WebApi
         catch (HttpRequestException ex)
         {
             SystemLog.WriteError(ex);
-            result.StatusCode = HttpRequestExceptionErroeCode(ex);
+            result.StatusCode = HttpRequestExceptionErrorCode(ex);
         }
         catch (AggregateException aex)
         {
@@ -302,13 +302,13 @@ public static class WebApi
         catch (HttpRequestException ex)
         {
             SystemLog.WriteError(ex);
-            result.StatusCode = HttpRequestExceptionErroeCode(ex);
+            result.StatusCode = HttpRequestExceptionErrorCode(ex);
         }
         catch (AggregateException aex)
         {
             // .Result wraps any failure of the awaited task in AggregateException, including
             // timeouts and connection errors. Those failures arrive here and are reported as 500,
-            // not through the mapping in HttpRequestExceptionErroeCode.
+            // not through the mapping in HttpRequestExceptionErrorCode.
             SystemLog.WriteError(aex);
             foreach (var innerEx in aex.InnerExceptions)
             {
@@ -369,7 +369,7 @@ public static class WebApi
         catch (HttpRequestException ex)
         {
             SystemLog.WriteError(ex);
-            result.StatusCode = HttpRequestExceptionErroeCode(ex);
+            result.StatusCode = HttpRequestExceptionErrorCode(ex);
         }
         catch (AggregateException aex)
         {
@@ -431,7 +431,7 @@ public static class WebApi
         catch (HttpRequestException ex)
         {
             SystemLog.WriteError(ex);
-            result.StatusCode = HttpRequestExceptionErroeCode(ex);
+            result.StatusCode = HttpRequestExceptionErrorCode(ex);
         }
         catch (AggregateException aex)
         {
@@ -495,7 +495,7 @@ public static class WebApi
         catch (HttpRequestException ex)
         {
             SystemLog.WriteError(ex);
-            result.StatusCode = HttpRequestExceptionErroeCode(ex);
+            result.StatusCode = HttpRequestExceptionErrorCode(ex);
         }
         catch (AggregateException aex)
         {
@@ -552,7 +552,7 @@ public static class WebApi
         catch (HttpRequestException ex)
         {
             SystemLog.WriteError(ex);
-            result.StatusCode = HttpRequestExceptionErroeCode(ex);
+            result.StatusCode = HttpRequestExceptionErrorCode(ex);
         }
         catch (AggregateException aex)
         {
@@ -616,7 +616,7 @@ public static class WebApi
         catch (HttpRequestException ex)
         {
             SystemLog.WriteError(ex);
-            result.StatusCode = HttpRequestExceptionErroeCode(ex);
+            result.StatusCode = HttpRequestExceptionErrorCode(ex);
         }
         catch (AggregateException aex)
         {
@@ -672,7 +672,7 @@ public static class WebApi
         catch (HttpRequestException ex)
         {
             SystemLog.WriteError(ex);
-            result.StatusCode = HttpRequestExceptionErroeCode(ex);
+            result.StatusCode = HttpRequestExceptionErrorCode(ex);
         }
         catch (AggregateException aex)
         {
@@ -731,7 +731,7 @@ public static class WebApi
         catch (HttpRequestException ex)
         {
             SystemLog.WriteError(ex);
-            result.StatusCode = HttpRequestExceptionErroeCode(ex);
+            result.StatusCode = HttpRequestExceptionErrorCode(ex);
         }
         catch (AggregateException aex)
         {
@@ -792,7 +792,7 @@ public static class WebApi
         catch (HttpRequestException ex)
         {
             SystemLog.WriteError(ex);
-            result.StatusCode = HttpRequestExceptionErroeCode(ex);
+            result.StatusCode = HttpRequestExceptionErrorCode(ex);
         }
         catch (AggregateException aex)
         {
@@ -856,7 +856,7 @@ public static class WebApi
         catch (HttpRequestException ex)
         {
             SystemLog.WriteError(ex);
-            result.StatusCode = HttpRequestExceptionErroeCode(ex);
+            result.StatusCode = HttpRequestExceptionErrorCode(ex);
         }
         catch (AggregateException aex)
         {
@@ -922,7 +922,7 @@ public static class WebApi
     /// Turns an HttpRequestException into a single HttpStatusCode, so every result type can report
     /// failures through StatusCode alone.
     /// </summary>
-    private static HttpStatusCode HttpRequestExceptionErroeCode(HttpRequestException hre)
+    private static HttpStatusCode HttpRequestExceptionErrorCode(HttpRequestException hre)
     {
         // When the exception carries a status from the server, that status is returned unchanged.
         if (hre.StatusCode.HasValue)
