@@ -14,7 +14,7 @@ namespace Updater;
 [SupportedOSPlatform("windows")]
 internal class Program
 {
-    private static System.Threading.Mutex? mx; // ミューテックス
+    private static System.Threading.Mutex? _mutex; // ミューテックス
 
     [STAThread]
     public static int Main(string[] args)
@@ -26,7 +26,7 @@ internal class Program
             {
                 return 1;
             }
-            var options = ((Parsed<Options>)parserResult).Value;
+            var options = parserResult.Value;
             if (options == null)
             {
                 return 1;
@@ -38,7 +38,7 @@ internal class Program
             {
                 mutexName = $"{mutexName}_{options.ApplicationId}";
             }
-            if (!CommonUtil.MutexUtil.CanStartup(ref mx, mutexName))
+            if (!CommonUtil.MutexUtil.CanStartup(ref _mutex, mutexName))
             {
                 return 1;
             }
@@ -57,8 +57,8 @@ internal class Program
 
                 // Runtimeのアップデートがスキップされていないか？
                 var skipVersion = RegistryUtil.SkipVersionFromReg(RegistryUtil.SkipVersionRegName(options.RuntimeId));
-                var updateVersionToStr = CommonUtil.ParseUtil.StrToVersion(options.RuntimeNewVersion);
-                if (skipVersion != null && skipVersion.ToString(3).CompareTo(updateVersionToStr.ToString(3)) == 0)
+                var updateVersion = CommonUtil.ParseUtil.StrToVersion(options.RuntimeNewVersion);
+                if (skipVersion != null && skipVersion.ToString(3).CompareTo(updateVersion.ToString(3)) == 0)
                 {
                     options.RuntimeUpdate = false;
                 }
@@ -73,8 +73,8 @@ internal class Program
 
                 // Applicationのアップデートがスキップされていないか？
                 var skipVersion = RegistryUtil.SkipVersionFromReg(RegistryUtil.SkipVersionRegName(options.ApplicationId));
-                var updateVersionToStr = CommonUtil.ParseUtil.StrToVersion(options.ApplicationNewVersion);
-                if (skipVersion != null && skipVersion.ToString(3).CompareTo(updateVersionToStr.ToString(3)) == 0)
+                var updateVersion = CommonUtil.ParseUtil.StrToVersion(options.ApplicationNewVersion);
+                if (skipVersion != null && skipVersion.ToString(3).CompareTo(updateVersion.ToString(3)) == 0)
                 {
                     options.ApplicationUpdate = false;
                 }
@@ -187,7 +187,7 @@ internal class Program
             }
 
             // セットアップ用バッチファイル取得
-            string settings = CreateDatFile(setups);
+            string settings = CreateBatFile(setups);
             Process.Start(settings);
 
             // 正常終了
@@ -202,7 +202,7 @@ internal class Program
     }
 
 
-    private static string CreateDatFile(List<string> setups)
+    private static string CreateBatFile(List<string> setups)
     {
         Guid guid = Guid.NewGuid();
         var batName = guid.ToString() + ".bat";

@@ -16,7 +16,7 @@ namespace Updater
         public static void Skip(string appId, string version)
         {
             var name = SkipVersionRegName(appId);
-            WriteRegistry("Software\\Pribedex3\\skip", name, version);
+            WriteRegistry(NorneTia.PribedexRegistry.RegkeySkipVersion, name, version);
         }
 
         /// <summary>
@@ -36,13 +36,13 @@ namespace Updater
         /// <returns>バージョン</returns>
         public static System.Version SkipVersionFromReg(string name)
         {
-            if (!ExistRegistry("Software\\Pribedex3\\skip", name))
+            if (!ExistRegistry(NorneTia.PribedexRegistry.RegkeySkipVersion, name))
             {
                 return null;
             }
 
             object val;
-            ReadRegistry("Software\\Pribedex3\\skip", name, out val);
+            ReadRegistry(NorneTia.PribedexRegistry.RegkeySkipVersion, name, out val);
 
             var str = val?.ToString();
             if( str == null )

@@ -75,7 +75,7 @@ namespace Updater.Windows
         public static void Skip(string appId, string version)
         {
             var name = RegistryUtil.SkipVersionRegName(appId);
-            RegistryUtil.WriteRegistry("Software\\Pribedex3\\skip", name, version);
+            RegistryUtil.WriteRegistry(NorneTia.PribedexRegistry.RegkeySkipVersion, name, version);
         }
     }
 }

@@ -37,7 +37,7 @@ namespace Updater.Windows
             _installersPath = installersPath;
         }
 
-        private async void DownlordFile(object sender, EventArgs e)
+        private async void DownloadFile(object sender, EventArgs e)
         {
             label.Content = Properties.Resources.MessageFileBeingDownloaded;
             progressBar.Value = 0;
@@ -127,7 +127,7 @@ namespace Updater.Windows
             else
             {
                 progressBar.IsIndeterminate = false;
-                progressBar.Value = (int)((totalRead * 100) / totalBytes);
+                progressBar.Value = totalRead * 100 / totalBytes;
             }
         }
     }
