@@ -95,7 +95,7 @@ public static class SessionRegistry
     {
         try
         {
-            return RegistryUtil.Exist("Software\\Pribedex3\\vst", RegName(sessionId));
+            return RegistryUtil.Exist(PribedexRegistry.RegkeySessionId, RegName(sessionId));
         }
         catch (Exception ex)
         {
@@ -112,7 +112,7 @@ public static class SessionRegistry
     {
         try
         {
-            RegistryUtil.List("Software\\Pribedex3\\vst", out string[]? names);
+            RegistryUtil.List(PribedexRegistry.RegkeySessionId, out string[]? names);
             if (names == null)
             {
                 return Array.Empty<string>();
@@ -144,7 +144,7 @@ public static class SessionRegistry
             // The vst value holds the encrypted, comma-joined chunk ids, and the chunks are
             // concatenated in that order. A single missing chunk makes the whole result empty
             // rather than partial.
-            RegistryUtil.Read("Software\\Pribedex3\\vst", RegName(sessionId), out object? val);
+            RegistryUtil.Read(PribedexRegistry.RegkeySessionId, RegName(sessionId), out object? val);
             if (val == null)
             {
                 return string.Empty;
@@ -156,7 +156,7 @@ public static class SessionRegistry
             string[] splits = FileUtil.Decryption(val.ToString() ?? string.Empty).Split(',');
             foreach (string split in splits)
             {
-                RegistryUtil.Read("Software\\Pribedex3\\vss", RegName(split), out val);
+                RegistryUtil.Read(PribedexRegistry.RegkeySession, RegName(split), out val);
                 if (val == null)
                 {
                     return string.Empty;
@@ -194,7 +194,7 @@ public static class SessionRegistry
                 // Each chunk is stored under its own random GUID without hyphens. The ids are
                 // recorded in chunk order so ReadSession can reassemble them.
                 id = Guid.NewGuid().ToString().Replace("-", string.Empty);
-                RegistryUtil.Write("Software\\Pribedex3\\vss", RegName(id), splits[i]);
+                RegistryUtil.Write(PribedexRegistry.RegkeySession, RegName(id), splits[i]);
 
                 if (0 < i)
                 {
@@ -205,7 +205,7 @@ public static class SessionRegistry
 
             // The index is written only after all chunks. If the method stops earlier, no index
             // points at the chunks already written.
-            RegistryUtil.Write("Software\\Pribedex3\\vst", RegName(sessionId), FileUtil.Encryption(strKeys));
+            RegistryUtil.Write(PribedexRegistry.RegkeySessionId, RegName(sessionId), FileUtil.Encryption(strKeys));
 
             // ダミーデータ作成
             DummyRegistryData.WriteDummyData();
@@ -227,18 +227,18 @@ public static class SessionRegistry
         {
             // Chunks are deleted while the index still names them, and the index is deleted last.
             // A missing entry still returns true, and only an exception returns false.
-            RegistryUtil.Read("Software\\Pribedex3\\vst", RegName(sessionId), out object? val);
+            RegistryUtil.Read(PribedexRegistry.RegkeySessionId, RegName(sessionId), out object? val);
             if (val != null)
             {
                 // 暗号化解除
                 string[] splits = FileUtil.Decryption(val.ToString() ?? string.Empty).Split(',');
                 foreach (string split in splits)
                 {
-                    RegistryUtil.Delete("Software\\Pribedex3\\vss", RegName(split));
+                    RegistryUtil.Delete(PribedexRegistry.RegkeySession, RegName(split));
                 }
             }
 
-            RegistryUtil.Delete("Software\\Pribedex3\\vst", RegName(sessionId));
+            RegistryUtil.Delete(PribedexRegistry.RegkeySessionId, RegName(sessionId));
 
             return true;
         }
@@ -258,7 +258,7 @@ public static class SessionRegistry
     {
         try
         {
-            return RegistryUtil.Exist("Software\\Pribedex3\\it", RegName(licenseToken));
+            return RegistryUtil.Exist(PribedexRegistry.RegkeyImportedToken, RegName(licenseToken));
         }
         catch (Exception ex)
         {
@@ -278,7 +278,7 @@ public static class SessionRegistry
         {
             // Only the presence of the value is checked by ExistImported. The random number in the
             // range 1000000 to 1999999 is not read here.
-            RegistryUtil.Write("Software\\Pribedex3\\it", RegName(token), new Random().Next(1000000, 2000000));
+            RegistryUtil.Write(PribedexRegistry.RegkeyImportedToken, RegName(token), new Random().Next(1000000, 2000000));
         }
         catch (Exception ex)
         {
@@ -294,9 +294,9 @@ public static class SessionRegistry
     public static DateTime? ReadTermDateFrom(string applicationSetId, string developerKey)
     {
         string regName = RegName(applicationSetId + developerKey);
-        if (RegistryUtil.Exist("Software\\Pribedex3\\su", regName))
+        if (RegistryUtil.Exist(PribedexRegistry.RegkeyTermTrial, regName))
         {
-            RegistryUtil.Read("Software\\Pribedex3\\su", regName, out object? val);
+            RegistryUtil.Read(PribedexRegistry.RegkeyTermTrial, regName, out object? val);
             // The value is whole seconds after Const.TermBaseDT, so 86400 means one day after it.
             // There is no try here, so a non-numeric value makes int.Parse throw to the caller.
             int sec = int.Parse(val.ToString() ?? string.Empty);
@@ -318,6 +318,6 @@ public static class SessionRegistry
         // Fractions of a second are dropped. An int holds about 68 years of seconds, so dates
         // further than that from Const.TermBaseDT do not fit.
         int sec = (int)licenseEndAt.Subtract(Const.TermBaseDT).TotalSeconds;
-        RegistryUtil.Write("Software\\Pribedex3\\su", regName, sec);
+        RegistryUtil.Write(PribedexRegistry.RegkeyTermTrial, regName, sec);
     }
 }
