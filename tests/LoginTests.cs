@@ -30,7 +30,7 @@ public class LoginTests
         Runtime.Ready();
         CommandClient.Deauthentication(Runtime.CloudUrl);
         FirebaseWebApi.Setup();
-        var signIn = FirebaseWebApi.SignInWithCustomTokenAsync("custom-token-1001", "api-key", Runtime.CloudUrl);
+        var signIn = FirebaseWebApi.SignInWithCustomToken("custom-token-1001", "api-key", Runtime.CloudUrl);
         Assert.Equal(System.Net.HttpStatusCode.OK, signIn.StatusCode);
 
         var created = CommandClient.CreateSession("Bearer " + signIn.Body!.IdToken, signIn.Body.ExpiresIn, DateTime.UtcNow.AddSeconds(signIn.Body.ExpiresIn),

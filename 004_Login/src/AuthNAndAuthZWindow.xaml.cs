@@ -194,11 +194,11 @@ namespace Login
         private void DoOnlineAuth()
         {
             // A null IsChecked counts as unchecked, so the embedded browser is used.
-            var isUseDefaultBrower = useDefaultBrowserCheckBox.IsChecked ?? false;
+            var isUseDefaultBrowser = useDefaultBrowserCheckBox.IsChecked ?? false;
             var token = string.Empty;
             var isCanceled = false;
 
-            if (isUseDefaultBrower)
+            if (isUseDefaultBrowser)
             {
                 var authWindow = new DefaultBrowserAuthWindow(_displayUrl);
                 authWindow.ShowDialog();
@@ -240,7 +240,7 @@ namespace Login
             try
             {
                 FirebaseWebApi.Setup();
-                ResponseSignInWithCustomToken response = FirebaseWebApi.SignInWithCustomTokenAsync(token, _firebaseApiKey, _serverUrl);
+                ResponseSignInWithCustomToken response = FirebaseWebApi.SignInWithCustomToken(token, _firebaseApiKey, _serverUrl);
                 // A null body or non-200 status is thrown into the general catch below, which
                 // reports -1.
                 if (response.Body is null || response.StatusCode != System.Net.HttpStatusCode.OK)

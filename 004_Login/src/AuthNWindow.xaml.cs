@@ -87,7 +87,7 @@ namespace Login
             try
             {
                 FirebaseWebApi.Setup();
-                ResponseSignInWithCustomToken response = FirebaseWebApi.SignInWithCustomTokenAsync(authWindow.Token, _firebaseApiKey, _serverUrl);
+                ResponseSignInWithCustomToken response = FirebaseWebApi.SignInWithCustomToken(authWindow.Token, _firebaseApiKey, _serverUrl);
                 // A null body or non-200 status is thrown into the catch below, which leaves
                 // ExitCode unchanged.
                 if (response.Body is null || response.StatusCode != System.Net.HttpStatusCode.OK)

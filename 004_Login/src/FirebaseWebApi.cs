@@ -61,7 +61,7 @@ namespace Login
         /// <param name="customToken">カスタムトークン</param>
         /// <param name="firebaseApiKey">firebaseApiKeyの値</param>
         /// <param name="pribedexServerUrl">サーバーのURL</param>
-        public static ResponseSignInWithCustomToken SignInWithCustomTokenAsync(string customToken, string firebaseApiKey, string pribedexServerUrl)
+        public static ResponseSignInWithCustomToken SignInWithCustomToken(string customToken, string firebaseApiKey, string pribedexServerUrl)
         {
             var response = new ResponseSignInWithCustomToken();
             string url = UseAuthPribedexDomain
@@ -97,7 +97,7 @@ namespace Login
             catch (HttpRequestException ex)
             {
                 SystemLog.WriteError(ex);
-                response.StatusCode = HttpRequestExceptionErroeCode(ex);
+                response.StatusCode = HttpRequestExceptionErrorCode(ex);
             }
             catch (AggregateException ex)
             {
@@ -135,11 +135,11 @@ namespace Login
             WebProxy? webProxy = null;
             try
             {
-                var bp = TaltaTia.DraleTra.ReadProxyData();
-                if (bp is not null && bp.IsEnabled)
+                var proxyData = TaltaTia.DraleTra.ReadProxyData();
+                if (proxyData is not null && proxyData.IsEnabled)
                 {
                     webProxy = TaltaTia.DraleTra.GetProxy();
-                    if (webProxy is not null && string.IsNullOrEmpty(bp.User))
+                    if (webProxy is not null && string.IsNullOrEmpty(proxyData.User))
                     {
                         webProxy.UseDefaultCredentials = true;
                     }
@@ -152,7 +152,7 @@ namespace Login
             return webProxy;
         }
 
-        static HttpStatusCode HttpRequestExceptionErroeCode(HttpRequestException hre)
+        static HttpStatusCode HttpRequestExceptionErrorCode(HttpRequestException hre)
         {
             if (hre.StatusCode.HasValue)
             {

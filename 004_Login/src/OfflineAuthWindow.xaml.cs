@@ -123,7 +123,7 @@ namespace Login
                     return;
                 }
                 // The company and user names are sent with the request under these keys.
-                var expandoObject = new Dictionary<string, string>
+                var metadata = new Dictionary<string, string>
                 {
                     ["CompanyName"] = this.CompanyName,
                     ["UserName"] = this.UserName
@@ -139,7 +139,7 @@ namespace Login
                 }
                 // The expiry date is sent as UTC, while the success message below formats the
                 // value before conversion.
-                CommandResponseExportSeedFile response = CommandClient.ExportSeedFile(_applicationId, _developerKey, NorneTia.TokenType.Borrow, this.Id.Trim(), this.Password.Trim(), _deviceKey, standaloneWindow.ExpireDate.ToUniversalTime(), expandoObject);
+                CommandResponseExportSeedFile response = CommandClient.ExportSeedFile(_applicationId, _developerKey, NorneTia.TokenType.Borrow, this.Id.Trim(), this.Password.Trim(), _deviceKey, standaloneWindow.ExpireDate.ToUniversalTime(), metadata);
                 if (response.Status == CommandStatus.Succeed && response.Content.IsEmpty() == false)
                 {
                     string temporaryFile;

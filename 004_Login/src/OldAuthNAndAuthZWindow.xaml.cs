@@ -106,9 +106,9 @@ namespace Login
                     ExitCode = 0;
                     this.Close();
                 }
-                else if ((int)response.Status == -5011)
+                else if (response.Status == NorneTia.Model.Command.CommandStatus.UsedActivationFile)
                 {
-                    // Status -5011 gets its own warning, and every other failure gets the generic
+                    // UsedActivationFile gets its own warning, and every other failure gets the generic
                     // import message. In both cases the window stays open.
                     MessageBox.Show(Login.Properties.Resources.MessageUsedActivationFile, Login.Properties.Resources.MessageBoxTitle, MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
