@@ -34,7 +34,7 @@ namespace Console
         /// Holds the last successful GetSessions result. It is replaced wholesale on each
         /// successful poll.
         /// </summary>
-        private List<Session> _session = new List<Session>();
+        private List<Session> _sessions = new List<Session>();
         /// <summary>
         /// This collection is bound once as UserView.ItemsSource and only ever mutated, never
         /// replaced.
@@ -42,7 +42,7 @@ namespace Console
         private ObservableCollection<UserRow> UserRows { get; set; } = new ObservableCollection<UserRow>();
         /// <summary>
         /// This instance is replaced in InitTaskTray. The tray menu is attached to the replacement,
-        /// so InitTaskTray must run before InitTasktrayContextMenu.
+        /// so InitTaskTray must run before InitTaskTrayContextMenu.
         /// </summary>
         private Forms.NotifyIcon _notifyIcon = new Forms.NotifyIcon();
 
@@ -64,10 +64,10 @@ namespace Console
             Closing += OnClosing;
             PreviewKeyDown += OnPreviewKeyDown;
 
-            // InitTaskTray must come before InitTasktrayContextMenu, which hangs its menu on the
+            // InitTaskTray must come before InitTaskTrayContextMenu, which hangs its menu on the
             // _notifyIcon created here.
             InitTaskTray();
-            InitTasktrayContextMenu();
+            InitTaskTrayContextMenu();
             InitUsersViewContextMenu();
             InitLicensesViewContextMenu();
         }
@@ -239,7 +239,7 @@ namespace Console
                 Task.Run(() =>
                 {
                     // This loop never ends and runs for the life of the process on a thread-pool
-                    // thread. It is the only thing that drives Tm2OnTick and TmOnTick.
+                    // thread. It is the only thing that drives PollSignalFiles and PollUsersView.
                     while (true)
                     {
                         // Both ticks touch WPF objects, so they run on the UI thread.
@@ -247,8 +247,8 @@ namespace Console
                         // pile up in the dispatcher queue.
                         Dispatcher.Invoke(() =>
                         {
-                            Tm2OnTick();
-                            TmOnTick();
+                            PollSignalFiles();
+                            PollUsersView();
                         });
                         // The gap between passes is 500 ms plus however long the previous pass
                         // held the UI thread.
@@ -508,7 +508,7 @@ namespace Console
         /// Tray menu with a show item, a separator and a service restart item. In a context menu
         /// strip, the text "-" becomes a separator.
         /// </summary>
-        private void InitTasktrayContextMenu()
+        private void InitTaskTrayContextMenu()
         {
             try
             {
@@ -714,7 +714,7 @@ namespace Console
                     return;
                 }
 
-                if (MessageBox.Show(Properties.Resources.MessageConfirmationLogput,
+                if (MessageBox.Show(Properties.Resources.MessageConfirmationLogout,
                                     Properties.Resources.MessageBoxTitle,
                                     MessageBoxButton.OKCancel,
                                     MessageBoxImage.Information) != MessageBoxResult.OK)
@@ -868,7 +868,7 @@ namespace Console
                 // Both handlers are removed before one is added back, so item 2 never carries more
                 // than one Click handler. Removing a handler that was never attached does nothing.
                 var mi = (MenuItem)LicenseView.ContextMenu.Items[2];
-                mi.Click -= BrrowLicense;
+                mi.Click -= BorrowLicense;
                 mi.Click -= ReturnLicense;
 
                 // A Network token offers to start borrowing, and a Borrow token offers to end it.
@@ -876,7 +876,7 @@ namespace Console
                 if (licenseTokenType.CompareNoCase(TokenType.Network))
                 {
                     mi.Header = Properties.Resources.CaptionStartBorrowLicense;
-                    mi.Click += BrrowLicense;
+                    mi.Click += BorrowLicense;
 
                     if (isAuthorized)
                     {
@@ -977,7 +977,7 @@ namespace Console
         /// Starts borrowing the selected Network license until a date the user picks. The user's
         /// BuyerRole must be admin or borrow, checked on a refreshed copy of the session.
         /// </summary>
-        private void BrrowLicense(object sender, RoutedEventArgs e)
+        private void BorrowLicense(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -1190,11 +1190,11 @@ namespace Console
                     !session.Type.CompareNoCase(SessionType.SuperKey))
                 {
                     // ライセンスを返却する前にデアクティベーションを行う.
-                    var res2 = InternetGetConnectedState(out _, 0);
+                    var isConnected = InternetGetConnectedState(out _, 0);
                     // Online deactivation needs both the OS connection flag and a successful Ping
                     // of the session's own server. If either check fails, the offline branch below
                     // runs.
-                    if (res2 && 
+                    if (isConnected && 
                         CommandClient.Ping(session.ServerUrl).Status == CommandStatus.Succeed)
                     {
                         var deauthorizationResponse = CommandClient.Deauthorization(license.LicenseToken);
@@ -1304,7 +1304,7 @@ namespace Console
         /// file in Const.PribedexBalloonDir. This method turns both into UI actions and removes the
         /// files it has acted on.
         /// </summary>
-        private void Tm2OnTick()
+        private void PollSignalFiles()
         {
             try
             {
@@ -1340,7 +1340,7 @@ namespace Console
                             break;
                         }
 
-                        System.Threading.Thread.Sleep(3000);
+                        System.Threading.Thread.Sleep(Const.Interval3);
                     }
                 }
 
@@ -1374,7 +1374,7 @@ namespace Console
         /// タイマで呼ばれるポーリング処理
         /// 表示時のみ、定期的にユーザー情報を更新する
         /// </summary>
-        private void TmOnTick()
+        private void PollUsersView()
         {
             try
             {
@@ -1409,14 +1409,14 @@ namespace Console
                     return res;
                 }
 
-                _session = sessionsResponse.Sessions;
+                _sessions = sessionsResponse.Sessions;
 
                 var removeRowList = new List<UserRow>();
                 // Rows to remove are collected first, because removing from an
                 // ObservableCollection while enumerating it throws InvalidOperationException.
                 foreach (var user in UserRows)
                 {
-                    if (_session.Find(ss => ss.User != null && ss.User.UserId.Equals( user.UserId)) == null)
+                    if (_sessions.Find(ss => ss.User != null && ss.User.UserId.Equals( user.UserId)) == null)
                     {
                         removeRowList.Add(user);
                     }
@@ -1428,7 +1428,7 @@ namespace Console
                     UserRows.Remove(row);
                 }
 
-                foreach (var session in _session)
+                foreach (var session in _sessions)
                 {
                     // A session counts as already shown only when a row has both the same UserId
                     // and the same ServerUrl.
@@ -1446,7 +1446,7 @@ namespace Console
 
                 foreach (var user in UserRows)
                 {
-                    var session = _session.Find(ss =>
+                    var session = _sessions.Find(ss =>
                         ss.User != null && ss.User.UserId.Equals(user.UserId) && ss.ServerUrl.Equals(user.ServerUrl));
                     if (session != null)
                     {

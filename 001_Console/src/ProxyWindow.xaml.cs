@@ -46,11 +46,11 @@ namespace Console
                 }
                 else if (string.IsNullOrWhiteSpace(txtPortNumber.Text))
                 {
-                    error = Properties.Resources.MessageEntertPortNumber;
+                    error = Properties.Resources.MessageEnterPortNumber;
                 }
                 else if (!int.TryParse(txtPortNumber.Text.Trim(), out port))
                 {
-                    error = Properties.Resources.MessagePortNuberNumeric;
+                    error = Properties.Resources.MessagePortNumberNumeric;
                 }
                 else if (port < 1 || port > 65535)
                 {

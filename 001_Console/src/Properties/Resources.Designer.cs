@@ -339,9 +339,9 @@ namespace Console.Properties
             }
         }
         
-        public static string MessageConfirmationLogput {
+        public static string MessageConfirmationLogout {
             get {
-                return ResourceManager.GetString("MessageConfirmationLogput", resourceCulture);
+                return ResourceManager.GetString("MessageConfirmationLogout", resourceCulture);
             }
         }
         
@@ -357,9 +357,9 @@ namespace Console.Properties
             }
         }
         
-        public static string MessageEntertPortNumber {
+        public static string MessageEnterPortNumber {
             get {
-                return ResourceManager.GetString("MessageEntertPortNumber", resourceCulture);
+                return ResourceManager.GetString("MessageEnterPortNumber", resourceCulture);
             }
         }
         
@@ -417,9 +417,9 @@ namespace Console.Properties
             }
         }
         
-        public static string MessagePortNuberNumeric {
+        public static string MessagePortNumberNumeric {
             get {
-                return ResourceManager.GetString("MessagePortNuberNumeric", resourceCulture);
+                return ResourceManager.GetString("MessagePortNumberNumeric", resourceCulture);
             }
         }
         
