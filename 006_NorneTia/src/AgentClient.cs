@@ -101,7 +101,7 @@ namespace NorneTia
                     ServerUrl = serverUrl,
                 };
                 string content = JsonConvert.SerializeObject(request);
-                if (Send(content, 15000, out string response))
+                if (Send(content, Const.Timeout, out string response))
                 {
                     ResponsePing responseData = JsonConvert.DeserializeObject<ResponsePing>(response);
                     if (responseData == null)
@@ -137,7 +137,7 @@ namespace NorneTia
                     Password = password,
                 };
                 string content = JsonConvert.SerializeObject(request);
-                if (Send(content, 15000, out string response))
+                if (Send(content, Const.Timeout, out string response))
                 {
                     ResponsePostRuntimeAccessToken responseData = JsonConvert.DeserializeObject<ResponsePostRuntimeAccessToken>(response);
                     if (responseData == null)
@@ -173,7 +173,7 @@ namespace NorneTia
                     RefreshToken = refreshToken,
                 };
                 string content = JsonConvert.SerializeObject(request);
-                if (Send(content, 15000, out string response))
+                if (Send(content, Const.Timeout, out string response))
                 {
                     ResponsePostRuntimeAccessTokenRefresh responseData = JsonConvert.DeserializeObject<ResponsePostRuntimeAccessTokenRefresh>(response);
                     if (responseData == null)
@@ -208,7 +208,7 @@ namespace NorneTia
                     AccessToken = accessToken,
                 };
                 string content = JsonConvert.SerializeObject(request);
-                if (Send(content, 15000, out string response))
+                if (Send(content, Const.Timeout, out string response))
                 {
                     ResponseGetRuntimeUser responseData = JsonConvert.DeserializeObject<ResponseGetRuntimeUser>(response);
                     if (responseData == null)
@@ -233,7 +233,7 @@ namespace NorneTia
         /// <summary>
         /// ランタイムライセンストークン発行
         /// </summary>
-        public static ResponsePostRuntimeLicenseToken PostRuntimeLicenseToken(string accessToken, string developerKey, string applicationId, string deviceKey, string licenseType, bool isFailureLoging, string serverUrl)
+        public static ResponsePostRuntimeLicenseToken PostRuntimeLicenseToken(string accessToken, string developerKey, string applicationId, string deviceKey, string licenseType, bool isFailureLogging, string serverUrl)
         {
             try
             {
@@ -249,11 +249,11 @@ namespace NorneTia
                         ApplicationId = CommonUtil.ParseUtil.StrToInt(applicationId),
                         DeviceKey = deviceKey,
                         LicenseType = licenseType,
-                        IsFailureLoging = isFailureLoging,
+                        IsFailureLogging = isFailureLogging,
                     }
                 };
                 string content = JsonConvert.SerializeObject(request);
-                if (Send(content, 15000, out string response))
+                if (Send(content, Const.Timeout, out string response))
                 {
                     ResponsePostRuntimeLicenseToken responseData = JsonConvert.DeserializeObject<ResponsePostRuntimeLicenseToken>(response);
                     if (responseData == null)
@@ -289,7 +289,7 @@ namespace NorneTia
                 };
 
                 string content = JsonConvert.SerializeObject(request);
-                if (Send(content, 15000, out string response))
+                if (Send(content, Const.Timeout, out string response))
                 {
                     ResponseDeleteRuntimeLicenseToken responseData = JsonConvert.DeserializeObject<ResponseDeleteRuntimeLicenseToken>(response);
                     if (responseData == null)
@@ -328,7 +328,7 @@ namespace NorneTia
                     }
                 };
                 string content = JsonConvert.SerializeObject(request);
-                if (Send(content, 15000, out string response))
+                if (Send(content, Const.Timeout, out string response))
                 {
                     ResponsePostRuntimeLicenseTokenBorrow responseData = JsonConvert.DeserializeObject<ResponsePostRuntimeLicenseTokenBorrow>(response);
                     if (responseData == null)
@@ -363,7 +363,7 @@ namespace NorneTia
                     LicenseToken = licenseToken,
                 };
                 string content = JsonConvert.SerializeObject(request);
-                if (Send(content, 15000, out string response))
+                if (Send(content, Const.Timeout, out string response))
                 {
                     ResponseDeleteRuntimeLicenseTokenBorrow responseData = JsonConvert.DeserializeObject<ResponseDeleteRuntimeLicenseTokenBorrow>(response);
                     if (responseData == null)
@@ -398,7 +398,7 @@ namespace NorneTia
                     LicenseToken = licenseToken,
                 };
                 string content = JsonConvert.SerializeObject(request);
-                if (Send(content, 15000, out string response))
+                if (Send(content, Const.Timeout, out string response))
                 {
                     ResponseGetRuntimeLicenseToken responseData = JsonConvert.DeserializeObject<ResponseGetRuntimeLicenseToken>(response);
                     if (responseData == null)
@@ -433,7 +433,7 @@ namespace NorneTia
                     ApplicationId = applicationId
                 };
                 string content = JsonConvert.SerializeObject(request);
-                if (Send(content, 15000, out string response))
+                if (Send(content, Const.Timeout, out string response))
                 {
                     ResponseGetLatestVersion responseData = JsonConvert.DeserializeObject<ResponseGetLatestVersion>(response);
                     if (responseData == null)
@@ -479,7 +479,7 @@ namespace NorneTia
                     }
                 };
                 string content = JsonConvert.SerializeObject(request);
-                if (Send(content, 15000, out string response))
+                if (Send(content, Const.Timeout, out string response))
                 {
                     ResponsePostRuntimeMonitoringUsageLog responseData = JsonConvert.DeserializeObject<ResponsePostRuntimeMonitoringUsageLog>(response);
                     if (responseData == null)
@@ -534,7 +534,7 @@ namespace NorneTia
                     return false;
                 }
             }
-            using NamedPipeClientStream pipeClient = new(".", "PribedexRuntimeAgent3", PipeDirection.InOut, PipeOptions.None, TokenImpersonationLevel.Impersonation);
+            using NamedPipeClientStream pipeClient = new(".", Const.AgentServerID, PipeDirection.InOut, PipeOptions.None, TokenImpersonationLevel.Impersonation);
             try
             {
                 // -1 means the configured timeout has not been read yet; the ini file is read once

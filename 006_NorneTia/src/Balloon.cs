@@ -34,7 +34,7 @@ namespace NorneTia
         /// </summary>
         public static string PribedexBalloonFileName(string devKey, string appId)
         {
-            return Const.PribedexBalloonFileNamePrefix + Const.PribedexBalloonFileNameSepareter + devKey + Const.PribedexBalloonFileNameSepareter + appId;
+            return Const.PribedexBalloonFileNamePrefix + Const.PribedexBalloonFileNameSeparator + devKey + Const.PribedexBalloonFileNameSeparator + appId;
         }
 
         /// <summary>
@@ -44,7 +44,7 @@ namespace NorneTia
         {
             // Only the last two segments are used, so the prefix may contain the separator but
             // devKey and appId must not. A name with no separator throws.
-            string[] dataStrArray = fileName.Split(Const.PribedexBalloonFileNameSepareter);
+            string[] dataStrArray = fileName.Split(Const.PribedexBalloonFileNameSeparator);
             int length = dataStrArray.Length;
 
             return [dataStrArray[length - 2], dataStrArray[length - 1]];

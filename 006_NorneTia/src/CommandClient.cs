@@ -320,11 +320,11 @@ namespace NorneTia
 
             return new CommandResponseAuthorization();
         }
-        public static CommandResponseDeauthorization Deauthorization(string icenseToken)
+        public static CommandResponseDeauthorization Deauthorization(string licenseToken)
         {
             try
             {
-                Send(JsonConvert.SerializeObject(new CommandRequestDeauthorization { ClientPath = Assembly.GetExecutingAssembly().Location, LicenseToken = icenseToken }),
+                Send(JsonConvert.SerializeObject(new CommandRequestDeauthorization { ClientPath = Assembly.GetExecutingAssembly().Location, LicenseToken = licenseToken }),
                      out string response);
 
                 if (response.Length > 0)
@@ -1259,9 +1259,9 @@ namespace NorneTia
         private static void Send(string jsonStr, out string response)
         {
             // パイプサーバへの接続
-            using (var ngpPipeClient = new NamedPipeClientStream(
+            using (var pipeClient = new NamedPipeClientStream(
                 ".",
-                "PribedexRuntimeService3",
+                Const.CommandServerID,
                 PipeDirection.InOut,
                 PipeOptions.None,
                 TokenImpersonationLevel.Impersonation))
@@ -1273,15 +1273,15 @@ namespace NorneTia
                     // Blocks for at most 15000 ms (15 seconds) waiting for the service to accept.
                     // If it does not, TimeoutException is thrown and handled by the catch below.
                     // This wait applies to connecting only.
-                    ngpPipeClient.Connect(15000);
+                    pipeClient.Connect(Const.Timeout);
 
                     // テキストを送信
-                    StreamWriter streamWriter = new(ngpPipeClient);
+                    StreamWriter streamWriter = new(pipeClient);
                     // The reader is created before anything is written so that both wrap the same
                     // open stream. ReadToEnd returns only when the service closes its end of the
                     // pipe. The service must therefore close the connection after writing its
                     // reply, and no timeout applies to this read.
-                    StreamReader streamReader = new(ngpPipeClient);
+                    StreamReader streamReader = new(pipeClient);
                     // Without AutoFlush the request could stay in the writer's buffer while
                     // ReadToEnd waits, and neither side would move on.
                     streamWriter.AutoFlush = true;

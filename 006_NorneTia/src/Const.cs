@@ -67,7 +67,7 @@ public class Const
 
     public static string PribedexBalloonFileNamePrefix = "PribedexBalloon";
 
-    public static char PribedexBalloonFileNameSepareter = '_';
+    public static char PribedexBalloonFileNameSeparator = '_';
 
     public static string ConsoleDialogShowFileName = "DialogShow";
 

@@ -296,7 +296,7 @@ public static class WebApi
             // error page from a proxy, throws here, and the real status is replaced by 500 in the
             // catch below. An empty body parses to null, leaving Body null and keeping the
             // server's status.
-            result.Body = JsonConvert.DeserializeObject<ResponsePostRuntimeAccessTokenBoby>(responseBody);
+            result.Body = JsonConvert.DeserializeObject<ResponsePostRuntimeAccessTokenBody>(responseBody);
             result.StatusCode = responseMessage.StatusCode;
         }
         catch (HttpRequestException ex)

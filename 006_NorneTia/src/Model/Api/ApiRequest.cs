@@ -188,10 +188,10 @@ public class RequestPostRuntimeLicenseTokenBody
     public required string DeviceKey { get; set; }
 
     /// <summary>
-    /// IsFailureLoging
+    /// IsFailureLogging
     /// </summary>
     [JsonProperty("isFailureLoging", NullValueHandling = NullValueHandling.Ignore)]
-    public bool? IsFailureLoging { get; set; }
+    public bool? IsFailureLogging { get; set; }
 }
 
 /// <summary>

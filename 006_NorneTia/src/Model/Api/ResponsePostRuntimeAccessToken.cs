@@ -8,5 +8,5 @@ public class ResponsePostRuntimeAccessToken : ApiResponse
 	/// Stays null when the response JSON has no body field.
 	/// </summary>
 	[JsonProperty("body")]
-	public ResponsePostRuntimeAccessTokenBoby Body { get; set; }
+	public ResponsePostRuntimeAccessTokenBody Body { get; set; }
 }

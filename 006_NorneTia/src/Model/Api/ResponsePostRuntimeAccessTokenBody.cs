@@ -2,7 +2,7 @@ using Newtonsoft.Json;
 
 namespace NorneTia.Model.Api;
 
-public class ResponsePostRuntimeAccessTokenBoby
+public class ResponsePostRuntimeAccessTokenBody
 {
 	[JsonProperty("access_token")]
 	public required string AccessToken { get; set; }
