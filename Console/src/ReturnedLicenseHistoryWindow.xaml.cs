@@ -65,7 +65,7 @@ namespace Console
                         sw.Write(response.Content);
                     }
 
-                    System.Windows.MessageBox.Show((Properties.Resources.MessageExportedAuthenticationFile).Build(dlg.FileName), Properties.Resources.MessageBoxTitle,
+                    System.Windows.MessageBox.Show(Properties.Resources.MessageExportedAuthenticationFile.Build(dlg.FileName), Properties.Resources.MessageBoxTitle,
                         MessageBoxButton.OK, MessageBoxImage.Information);
                 }
             }
